@@ -1,0 +1,323 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Dll.Shared.norraRix.MobileApps;
+using Dll.Shared.norraRix.MobileApps.Constants;
+using Dll.Shared.norraRix.MobileApps.iRekognition;
+using norraRix.Personas.Helpers;
+using norraRix.Personas.Models;
+using Newtonsoft.Json;
+using jalmeRo._Objetos.norraRix;
+using jalmeRo._Objetos.iRekognition.Requests;
+using jalmeRo._Objetos.iRekognition.Responses;
+using jalmeRo._Objetos.iSign;
+using PMgr.ObjetosDelNegocio.iSign;
+using TB.Objects;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using static norraRix.Personas.Constants.PreferenciasConstants;
+
+namespace norraRix.Personas.Views
+{
+	public partial class HomePage : MasterDetailPage
+	{
+        /// <summary>
+        /// Returns the signed-in person's documents awaiting upload, newest first by creation date.
+        /// The cached list is returned when it is still valid; otherwise the server is asked. Every
+        /// failure path falls back to whatever the cache held, so this never returns null.
+        /// </summary>
+        private async Task<List<Documentos>> GetDocumentosForUpload(bool forceRefresh)
+        {
+            // A missing cache entry, a null list or a null expiry all count as no cache at all.
+            if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(DocumentosForUploadPersistedData)) is DocumentosForUploadPersistedData documentosPersistedData) ||
+                documentosPersistedData.Documentos == null || documentosPersistedData.ValidUntil == null)
+            {
+                documentosPersistedData = new DocumentosForUploadPersistedData();
+                documentosPersistedData.Documentos = new List<Documentos>();
+                // An expiry a year in the past makes this blank cache count as stale at once, so
+                // the next check moves on to the server.
+                documentosPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddYears(-1);
+            }
+
+            try
+            {
+                // The cache is served only if it is non-empty, not forced, and not yet expired. An
+                // empty cached list never counts as fresh, so it always goes to the server.
+                if (documentosPersistedData.Documentos.Count() > 0 && !forceRefresh &&
+                    documentosPersistedData.ValidUntil >= Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime())
+                {
+                    return documentosPersistedData.Documentos.OrderByDescending(o => o.Documento.DTFechaCreacion.Value).ToList();
+                }
+
+                // When offline, the cache is returned even if it has expired, or an empty list if
+                // there is none.
+                if (!(await App.GetApp().HayInternet()))
+                {
+                    return documentosPersistedData.Documentos.OrderByDescending(o => o.Documento.DTFechaCreacion.Value).ToList();
+                }
+
+                var oTools = App.GetApp().iTools;
+                var apiHelper = App.GetApp().apiHelper;
+                var encripter = App.GetApp().iEncripter;
+
+                var user = Helpers.PreferencesHelper.GetLoginUser();
+
+                // Header names are the token property names themselves. Null token strings are
+                // sent as empty values, and Product_Id is sent as its integer value.
+                var headers = new Dictionary<string, string>()
+                {
+                    { nameof(user.Empresa.NorraRixConfig.Token.Access_Token), user.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Refresh_Token), user.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Product_Id), string.Format("{0}", (int)user.Empresa.NorraRixConfig.Token.Product_Id) },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Version), user.Empresa.NorraRixConfig.Token.Version ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Origin), user.Empresa.NorraRixConfig.Token.Origin ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Server), user.Empresa.NorraRixConfig.Token.Server ?? "" },
+                };
+
+                var parametros = string.Format("?CDP={0}", loginUser.CDPersona);
+
+                var returns = await apiHelper.GetAsync("sDocuments" + parametros, headers, new System.Threading.CancellationToken());
+
+                // On any status other than OK, the failure is logged and the old cache is
+                // returned. Its expiry is left untouched, so the next call tries again.
+                if (returns.Key != System.Net.HttpStatusCode.OK)
+                {
+                    LogHelper.WriteLog($"Al Obtener Documentos Para Subir{Environment.NewLine}\tCodigo: {returns.Key}{Environment.NewLine}\tMensaje: {returns.Value}", true, true);
+
+                    return documentosPersistedData.Documentos.OrderByDescending(o => o.Documento.DTFechaCreacion.Value).ToList();
+                }
+
+                var DocumentosUpserver = JsonConvert.DeserializeObject<List<Documento_Persona>>(returns.Value);
+
+                // A null or empty reply keeps the previous cache and its expiry. An empty server
+                // answer therefore never wipes the stored documents.
+                if (DocumentosUpserver != null && DocumentosUpserver.Count > 0)
+                {
+                    var lstDocumentosUpserver = new List<Documentos>();
+                    foreach (var item in DocumentosUpserver)
+                    {
+                        var doc = new Documentos(item, false);
+                        lstDocumentosUpserver.Add(doc);
+                    }
+                    documentosPersistedData.Documentos = lstDocumentosUpserver;
+                    // Replaces the whole list and sets the expiry thirty minutes from now, using
+                    // the same clock as the freshness check.
+                    documentosPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddMinutes(30);
+
+                    Helpers.PreferencesHelper.SetPersistedData(typeof(DocumentosForUploadPersistedData), documentosPersistedData);
+                }
+
+                return documentosPersistedData.Documentos.OrderByDescending(o => o.Documento.DTFechaCreacion.Value).ToList();
+            }
+            catch (Exception ex)//error al traer Documentos
+            {
+                // Any exception, including a bad JSON body, falls back to the cache loaded above.
+                LogHelper.WriteLog($"GetDocumentosForUpload: '{ex.Message}'", true, true);
+
+                return documentosPersistedData.Documentos.OrderByDescending(o => o.Documento.DTFechaCreacion.Value).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Same cache-then-server flow as the document list, for leave requests, newest first by
+        /// request date. The cache is shared across both values of tipo. A list fetched as "Todas"
+        /// can therefore be served while it is valid to a "Pendientes" call, and the reverse.
+        /// </summary>
+        private async Task<List<Licencias>> GetLicencias(string tipo, bool forceRefresh)
+        {
+            if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(LicenciasPersistedData)) is LicenciasPersistedData licenciasPersistedData) ||
+                licenciasPersistedData.Licencias == null || licenciasPersistedData.ValidUntil == null)
+            {
+                licenciasPersistedData = new LicenciasPersistedData();
+                licenciasPersistedData.Licencias = new List<Licencias>();
+                licenciasPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddYears(-1);
+            }
+
+            try
+            {
+                // Served only when non-empty, not forced and unexpired, whatever tipo is asked
+                // for.
+                if (licenciasPersistedData.Licencias.Count() > 0 && !forceRefresh &&
+                    licenciasPersistedData.ValidUntil >= Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime())
+                {
+                    return licenciasPersistedData.Licencias.OrderByDescending(o => o.Licencia.DTFechaSolicito.Value).ToList();
+                }
+
+                if (!(await App.GetApp().HayInternet()))
+                {
+                    return licenciasPersistedData.Licencias.OrderByDescending(o => o.Licencia.DTFechaSolicito.Value).ToList();
+                }
+
+                var oTools = App.GetApp().iTools;
+                var apiHelper = App.GetApp().apiHelper;
+                var encripter = App.GetApp().iEncripter;
+
+                var user = Helpers.PreferencesHelper.GetLoginUser();
+
+                var headers = new Dictionary<string, string>()
+                {
+                    { nameof(user.Empresa.NorraRixConfig.Token.Access_Token), user.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Refresh_Token), user.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Product_Id), string.Format("{0}", (int)user.Empresa.NorraRixConfig.Token.Product_Id) },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Version), user.Empresa.NorraRixConfig.Token.Version ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Origin), user.Empresa.NorraRixConfig.Token.Origin ?? "" },
+                    { nameof(user.Empresa.NorraRixConfig.Token.Server), user.Empresa.NorraRixConfig.Token.Server ?? "" },
+                };
+
+                var filtro = "";
+                // Only "Pendientes" narrows the request. "Todas" and any other value send an empty
+                // filter.
+                switch (tipo)
+                {
+                    case "Pendientes":
+                        filtro = "Pendiente";
+                        break;
+                    case "Todas":
+                        filtro = "";
+                        break;
+                }
+
+                // The date range runs from the first of January 2000 to the first day of next
+                // month. A day in March of year Y gives FH "Y0401", and a day in December gives
+                // "(Y+1)0101".
+                var parametros = string.Format("?CDP={0}&FD={1}&FH={2}&Filtro={3}", loginUser.CDPersona, "20000101", DateTimeConstants.currentArgentinianDateTime().AddMonths(1).ToString("yyyyMM01"), filtro);
+
+                var returns = await apiHelper.GetAsync("norraRixJustificaciones" + parametros, headers, new System.Threading.CancellationToken());
+
+                if (returns.Key != System.Net.HttpStatusCode.OK)
+                {
+                    LogHelper.WriteLog($"Al Obtener Licencias{Environment.NewLine}\tCodigo: {returns.Key}{Environment.NewLine}\tMensaje: {returns.Value}", true, true);
+
+                    return licenciasPersistedData.Licencias.OrderByDescending(o => o.Licencia.DTFechaSolicito.Value).ToList();
+                }
+
+                var LicenciasUpserver = JsonConvert.DeserializeObject<List<Licencia_Persona>>(returns.Value);
+
+                // A null or empty reply leaves the cached list and expiry as they were.
+                if (LicenciasUpserver != null && LicenciasUpserver.Count > 0)
+                {
+                    var lstLicenciasUpserver = new List<Licencias>();
+                    foreach (var item in LicenciasUpserver)
+                    {
+                        var lic = new Licencias(item);
+                        lstLicenciasUpserver.Add(lic);
+                    }
+                    // The newly fetched list replaces the whole cache, whichever filter produced
+                    // it.
+                    licenciasPersistedData.Licencias = lstLicenciasUpserver;
+                    licenciasPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddMinutes(30);
+
+                    Helpers.PreferencesHelper.SetPersistedData(typeof(LicenciasPersistedData), licenciasPersistedData);
+                }
+
+                return licenciasPersistedData.Licencias.OrderByDescending(o => o.Licencia.DTFechaSolicito.Value).ToList();
+            }
+            catch (Exception ex)//error al traer Licencias
+            {
+                LogHelper.WriteLog($"GetLicencias: '{ex.Message}'", true, true);
+
+                return licenciasPersistedData.Licencias.OrderByDescending(o => o.Licencia.DTFechaSolicito.Value).ToList();
+            }
+        }
+
+        /// <summary>
+        /// Same cache-then-server flow for messages, newest first by FechaHora. Unlike the other
+        /// two, loading the cache happens inside the outer try.
+        /// </summary>
+        private async Task<List<Mensajes>> GetMensajes(bool forceRefresh)
+        {
+            try
+            {
+                if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(MensajesPersistedData)) is MensajesPersistedData mensajesPersistedData) ||
+                    mensajesPersistedData.Mensajes == null || mensajesPersistedData.ValidUntil == null)
+                {
+                    mensajesPersistedData = new MensajesPersistedData();
+                    mensajesPersistedData.Mensajes = new List<Mensajes>();
+                    // An expiry a year back marks the blank cache as stale straight away.
+                    mensajesPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddYears(-1);
+                }
+
+                try
+                {
+                    // An empty cached list is never treated as fresh.
+                    if (mensajesPersistedData.Mensajes.Count() > 0 && !forceRefresh &&
+                        mensajesPersistedData.ValidUntil >= Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime())
+                    {
+                        return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
+                    }
+
+                    // When offline, the cache is returned whether or not it has expired.
+                    if (!(await App.GetApp().HayInternet()))
+                    {
+                        return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
+                    }
+
+                    var oTools = App.GetApp().iTools;
+                    var apiHelper = App.GetApp().apiHelper;
+                    var encripter = App.GetApp().iEncripter;
+
+                    var user = Helpers.PreferencesHelper.GetLoginUser();
+
+                    var headers = new Dictionary<string, string>()
+                    {
+                        { nameof(user.Empresa.NorraRixConfig.Token.Access_Token), user.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
+                        { nameof(user.Empresa.NorraRixConfig.Token.Refresh_Token), user.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
+                        { nameof(user.Empresa.NorraRixConfig.Token.Product_Id), string.Format("{0}", (int)user.Empresa.NorraRixConfig.Token.Product_Id) },
+                        { nameof(user.Empresa.NorraRixConfig.Token.Version), user.Empresa.NorraRixConfig.Token.Version ?? "" },
+                        { nameof(user.Empresa.NorraRixConfig.Token.Origin), user.Empresa.NorraRixConfig.Token.Origin ?? "" },
+                        { nameof(user.Empresa.NorraRixConfig.Token.Server), user.Empresa.NorraRixConfig.Token.Server ?? "" },
+                    };
+
+                    // The date range is the same as for leave requests, ending at the first day of
+                    // next month. No filter is sent for messages.
+                    var parametros = string.Format("?CDP={0}&FD={1}&FH={2}", loginUser.CDPersona, "20000101", DateTimeConstants.currentArgentinianDateTime().AddMonths(1).ToString("yyyyMM01"));
+
+                    var returns = await apiHelper.GetAsync("norraRixMensajes" + parametros, headers, new System.Threading.CancellationToken());
+
+                    // A non-OK reply is logged and the previous cache is returned with its expiry
+                    // unchanged.
+                    if (returns.Key != System.Net.HttpStatusCode.OK)
+                    {
+                        LogHelper.WriteLog($"Al Obtener Mensajes{Environment.NewLine}\tCodigo: {returns.Key}{Environment.NewLine}\tMensaje: {returns.Value}", true);
+
+                        return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
+                    }
+
+                    var mensajesUpserver = JsonConvert.DeserializeObject<List<Mensaje_Persona>>(returns.Value);
+
+                    // An empty or null reply does not overwrite the stored messages.
+                    if (mensajesUpserver != null && mensajesUpserver.Count > 0)
+                    {
+                        var lstMensajesUpserver = new List<Mensajes>();
+                        foreach (var item in mensajesUpserver)
+                        {
+                            var lic = new Mensajes(item);
+                            lstMensajesUpserver.Add(lic);
+                        }
+                        mensajesPersistedData.Mensajes = lstMensajesUpserver;
+                        // The new cache stays valid for thirty minutes on the same clock used by
+                        // the freshness check.
+                        mensajesPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddMinutes(30);
+
+                        Helpers.PreferencesHelper.SetPersistedData(typeof(MensajesPersistedData), mensajesPersistedData);
+                    }
+
+                    return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
+                }
+                catch (Exception ex)//error al traer Mensajes
+                {
+                    // A failure while fetching or parsing returns the cache loaded above.
+                    LogHelper.WriteLog($"GetMensajes: '{ex.Message}'", true);
+
+                    return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
+                }
+            }
+            catch (Exception exx)
+            {
+                throw exx;
+            }
+        }
+	}
+}
