@@ -14,7 +14,7 @@ namespace TB
     {
         readonly protected Common _Comun = null;
         readonly protected string LicenseKey;
-        readonly protected jalmeRo._Tipos.Product_Data _Product = null;
+        readonly protected jalmeRo._Tipos.Product_Data? _Product = null;
 
 
         #region Constructores y Destructores

@@ -179,7 +179,7 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             return string.IsNullOrEmpty(resultContent) ? "" : JToken.Parse(resultContent).ToString();
         }
 
-        public async Task<object> GetGenericAsync(string connectionString, TdcApi TDC, string executingString, Dictionary<string, string> headers, CancellationToken cancellationToken, int qTry = 0, string endpoint = null)
+        public async Task<object> GetGenericAsync(string connectionString, TdcApi TDC, string executingString, Dictionary<string, string> headers = null, CancellationToken cancellationToken = default, int qTry = 0, string endpoint = null)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             }
         }
 
-        public async Task<KeyValuePair<System.Net.HttpStatusCode, string>> GetAsync(string endpoint, Dictionary<string, string> headers, CancellationToken cancellationToken, int qTry = 0)
+        public async Task<KeyValuePair<System.Net.HttpStatusCode, string>> GetAsync(string endpoint, Dictionary<string, string> headers, CancellationToken cancellationToken = default, int qTry = 0)
         {
             try
             {
@@ -225,7 +225,7 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             }
         }
 
-        public async Task<KeyValuePair<System.Net.HttpStatusCode, string>> PostAsync(string endpoint, Dictionary<string, string> headers, object body, CancellationToken cancellationToken, int qTry = 0)
+        public async Task<KeyValuePair<System.Net.HttpStatusCode, string>> PostAsync(string endpoint, Dictionary<string, string> headers, object body = null, CancellationToken cancellationToken = default, int qTry = 0)
         {
             try
             {
@@ -248,7 +248,7 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             }
         }
 
-        public async Task<KeyValuePair<System.Net.HttpStatusCode, string>> PutAsync(string endpoint, Dictionary<string, string> headers, object body, CancellationToken cancellationToken, int qTry = 0)
+        public async Task<KeyValuePair<System.Net.HttpStatusCode, string>> PutAsync(string endpoint, Dictionary<string, string> headers, object body = null, CancellationToken cancellationToken = default, int qTry = 0)
         {
             try
             {

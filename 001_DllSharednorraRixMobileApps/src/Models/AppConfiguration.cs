@@ -54,6 +54,12 @@ namespace Dll.Shared.norraRix.MobileApps.Models
         /// Show a countdown when taking shots and movements
         /// </summary>
         public bool LivenessProofCountDown { get; set; } = true;
+
+        /// <summary>
+        /// Sin la cuenta regresiva completa, muestra la cantidad de tomas una sola vez antes de la primera
+        /// </summary>
+        public bool LivenessProofCountDownOnlyOne { get; set; }
+
         /// <summary>
         /// Enable screen validation
         /// </summary>

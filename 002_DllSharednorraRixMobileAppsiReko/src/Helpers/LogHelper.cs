@@ -6,7 +6,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition.Helpers
 {
     public static class LogHelper
     {
-        public static void WriteLog(string text, bool useFecha = true)
+        public static void WriteLog(string text, bool useFecha = true, bool verbose_Mode = false)
         {
             try
             {
@@ -16,6 +16,10 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition.Helpers
                 }
                 string directorioLog = "LDE" + "/" + DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMdd");
                 string archivo = "LDE_" + DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHH") + ".mlde";
+                if (verbose_Mode)
+                {
+                    Console.WriteLine(text);
+                }
                 FileHelper.SaveFile(text, directorioLog, archivo, true, out string _, Environment.SpecialFolder.LocalApplicationData);
             }
             catch (Exception) { }
