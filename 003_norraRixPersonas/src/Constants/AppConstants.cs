@@ -55,6 +55,7 @@ namespace norraRix.Personas.Constants
 
         public static jalmeRo._Tipos.Product_Data SData = (jalmeRo._Tipos.Product_Data)4000;
         public static jalmeRo._Tipos.Product_Data API_Product_Id = (jalmeRo._Tipos.Product_Data)2020;
+        public static jalmeRo._Tipos.Product_Data systemInternalIdentifier = jalmeRo._Tipos.Product_Data.iAPI;
 
         public static string DefaultErrorMsg = $"Alguno de los datos ingresados es incorrecto{Environment.NewLine}Intente nuevamente";
 

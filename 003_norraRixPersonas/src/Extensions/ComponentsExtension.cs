@@ -36,7 +36,7 @@ namespace norraRix.Personas.Extensions
         /// delay comes after starting, or before stopping, so the spinner stays visible for at
         /// least that long.
         /// </summary>
-        public static async Task SpinnerRender(this ActivityIndicator spinner, View mainLayout, bool isSpinnerRunning, int awaitDelay = 0)
+        public static async Task SpinnerRender(this ActivityIndicator spinner, View mainLayout, bool isSpinnerRunning = true, int awaitDelay = 0)
         {
             if (isSpinnerRunning)
             {

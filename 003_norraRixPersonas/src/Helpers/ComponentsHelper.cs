@@ -181,7 +181,7 @@ namespace norraRix.Personas.Helpers
             return map;
         }
 
-        public static string GetCoordinatesString(double latitud, double longitud)
+        public static string GetCoordinatesString(double latitud = 0, double longitud = 0)
         {
             // Commas are replaced with dots so coordinates read the same in cultures that use a
             // decimal comma.

@@ -1,7 +1,6 @@
 using Dll.Shared.norraRix.MobileApps.Constants;
 using Dll.Shared.norraRix.MobileApps.Helpers;
 using Dll.Shared.norraRix.MobileApps.iRekognition;
-using norraRix.Personas.Commons;
 using norraRix.Personas.Models;
 using System;
 using System.Linq;
@@ -23,20 +22,26 @@ namespace norraRix.Personas.Helpers
         public const string logDir = "LDE/";
 
         // Método simple para grabar logs en archivos.
-        public static void WriteLog(string text, bool isImportant, bool useFecha = true)
+        // forceShow y forceReport graban aunque la sucursal no registre logs; consoleOut tambien lo muestra por consola;
+        // isError lo marca como error; skipStackLevel no agrega nada (el registro no lleva la pila).
+        public static void WriteLog(string text, bool isImportant = true, bool useFecha = true, bool forceShow = false, bool forceReport = false, bool consoleOut = false, bool isError = false, bool skipStackLevel = false)
 		{
 			User userLogged = PreferencesHelper.GetLoginUser();
 
 			try
 			{
 				// Si se indica mostrar fecha y hora, la antepongo a cada registro.
+				if (isError)
+					text = "ERROR - " + text;
+				if (consoleOut)
+					Console.WriteLine(text);
 				if (useFecha)
 					text = DateTimeConstants.currentArgentinianDateTime().ToString("dd/MM/yyyy HH:mm:ss") + " - " + text;
 
 				// With no logged-in user everything is written. Otherwise important entries follow
 				// Sucursal.Log and the rest follow Sucursal.LogDetallado; a user whose Sucursal is
 				// null throws here, and the catch below drops the entry.
-				if (userLogged == null || (isImportant ? userLogged.Sucursal.Log : userLogged.Sucursal.LogDetallado))
+				if (userLogged == null || forceShow || forceReport || (isImportant ? userLogged.Sucursal.Log : userLogged.Sucursal.LogDetallado))
 				{
 					// Variables temporales.
 					string subLogDir = logDir + DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMdd");
@@ -53,7 +58,7 @@ namespace norraRix.Personas.Helpers
 		}
 
 		// Limpia los logs antiguos.
-		public static void CleanLogs(int qDias)
+		public static void CleanLogs(int qDias = -1)
 		{
 			try
 			{

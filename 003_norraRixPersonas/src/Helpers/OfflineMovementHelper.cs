@@ -1,7 +1,6 @@
 using Dll.Shared.norraRix.MobileApps.Constants;
 using Dll.Shared.norraRix.MobileApps.Extensions;
 using Dll.Shared.norraRix.MobileApps.Helpers;
-using norraRix.Personas.Commons;
 using norraRix.Personas.Models;
 using Newtonsoft.Json;
 using System;

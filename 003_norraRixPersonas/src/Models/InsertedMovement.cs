@@ -27,7 +27,7 @@ namespace norraRix.Personas.Models
         public string Mensaje { get; set; }
         public bool HasUploaded { get; set; }
 
-        public InsertedMovement(FaceDetail faceDetail, byte[] img, byte[] thumbnail, PhotoResultExpectedExpression photoResultExpectedExpression, User loggedUserData, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, string titulo, string mensaje, bool hasUploaded)
+        public InsertedMovement(FaceDetail faceDetail, byte[] img, byte[] thumbnail, PhotoResultExpectedExpression photoResultExpectedExpression, User loggedUserData, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, string titulo, string mensaje, bool hasUploaded = false)
         {
             FaceDetail = faceDetail;
             Img = img;

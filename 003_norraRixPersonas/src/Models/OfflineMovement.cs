@@ -12,7 +12,7 @@ namespace norraRix.Personas.Models
     {
         public PhotoResultExpectedExpression PhotoResultExpectedExpression { get; set; }
         public RecognitionAccess RecognitionAccess { get; set; }
-        public OfflineMovement(PhotoResultExpectedExpression photoResultExpectedExpression, RecognitionAccess recognitionAccess, User loggedUserData, List<Resultados> imagesFromResult, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, bool hasUploaded) : base(loggedUserData, imagesFromResult, tags, serverTime, localTime, hasUploaded)
+        public OfflineMovement(PhotoResultExpectedExpression photoResultExpectedExpression, RecognitionAccess recognitionAccess, User loggedUserData, List<Resultados> imagesFromResult, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, bool hasUploaded = false) : base(loggedUserData, imagesFromResult, tags, serverTime, localTime, hasUploaded)
         {
             PhotoResultExpectedExpression = photoResultExpectedExpression;
             RecognitionAccess = recognitionAccess;

@@ -17,7 +17,7 @@ namespace norraRix.Personas.Models
         public DateTime LocalTime { get; set; }
         public bool HasUploaded { get; set; }
 
-        public ProcessingMovement(User loggedUserData, List<Resultados> imagesFromResult, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, bool hasUploaded)
+        public ProcessingMovement(User loggedUserData, List<Resultados> imagesFromResult, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, bool hasUploaded = false)
         {
             LoggedUserData = loggedUserData;
             ImagesFromResult = imagesFromResult;

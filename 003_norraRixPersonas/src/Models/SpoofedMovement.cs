@@ -11,7 +11,7 @@ namespace norraRix.Personas.Models
     {
         public MotivoRechazo MotivoRechazo { get; set; }
         public string Causa { get; set; }
-        public SpoofedMovement(MotivoRechazo motivoRechazo, string causa, User loggedUserData, List<Resultados> imagesFromResult, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, bool hasUploaded) : base(loggedUserData, imagesFromResult, tags, serverTime, localTime, hasUploaded)
+        public SpoofedMovement(MotivoRechazo motivoRechazo, string causa, User loggedUserData, List<Resultados> imagesFromResult, Dictionary<string, object> tags, DateTime? serverTime, DateTime localTime, bool hasUploaded = false) : base(loggedUserData, imagesFromResult, tags, serverTime, localTime, hasUploaded)
         {
             MotivoRechazo = motivoRechazo;
             Causa = causa;

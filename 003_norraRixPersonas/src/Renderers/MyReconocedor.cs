@@ -5,7 +5,6 @@ using Dll.Shared.norraRix.MobileApps.Helpers;
 using Dll.Shared.norraRix.MobileApps.Models;
 using norraRix.Personas.Helpers;
 using norraRix.Personas.Models;
-using TB.ComponentModel;
 using Xamarin.Forms;
 
 namespace norraRix.Personas.Renderers

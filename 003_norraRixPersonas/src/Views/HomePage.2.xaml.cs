@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using norraRix.Personas.Constants;
-using norraRix.Personas.Data;
 using norraRix.Personas.Entities;
 using norraRix.Personas.Extensions;
 using norraRix.Personas.Helpers;

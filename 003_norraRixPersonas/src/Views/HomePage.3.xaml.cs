@@ -23,56 +23,6 @@ namespace norraRix.Personas.Views
 {
     public partial class HomePage : MasterDetailPage
     {
-        public async Task<List<Licencias>> GetLicencias(string tipo, bool forceRefresh)
-        {
-           
-            try
-            {
-                if (!await App.GetApp().HayInternet())
-                {
-                    return new List<Licencias>();
-                }
-
-                var iTools = App.GetApp().iTools;
-                var apiHelper = App.GetApp().apiHelper;
-                var iEncripter = App.GetApp().iEncripter;
-
-                var loginUser = PreferencesHelper.GetLoginUser();
-
-                var headers = new Dictionary<string, string>
-                {
-                    {"Access_Token", loginUser.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
-                    {"Refresh_Token", loginUser.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
-                    {"Product_Id", $"{ (int)loginUser.Empresa.NorraRixConfig.Token.Product_Id}" },
-                    {"Version", loginUser.Empresa.NorraRixConfig.Token.Version ?? "" },
-                    {"Origin", loginUser.Empresa.NorraRixConfig.Token.Origin ?? "" },
-                    {"Server", loginUser.Empresa.NorraRixConfig.Token.Server ?? "" },
-                    {"SDTipoOperacion", tipo ?? "" },
-                    {"SDCDPersona", $"{loginUser.CDPersona}" }
-                };
-
-                var response = await apiHelper.GetAsync("norraRixLicencia", headers);
-
-                if (response.Key != HttpStatusCode.OK)
-                {
-                    LogHelper.WriteLog($"Al Obtener Licencias{Environment.NewLine}\tCodigo: {response.Key}{Environment.NewLine}\tMensaje: {response.Value}");
-
-                    return new List<Licencias>();
-                }
-
-                return JsonConvert.DeserializeObject<List<Licencias>>(response.Value);
-            }
-            catch (Exception ex)
-            {
-                LogHelper.WriteLog("GetLicencias: '" + ex.Message + "'");
-
-                return new List<Licencias>();
-            }
-        }
-        static async Task<List<iS3Manager.s3Obj>> S3_GetNovedades()
-        {
-            return new List<iS3Manager.s3Obj>();
-        }
         public async Task<List<Justificacion>> GetTipoJustificaciones(bool forceRefresh)
         {
 
@@ -285,52 +235,6 @@ namespace norraRix.Personas.Views
             }
 
         }
-        public async Task<List<Documentos>> GetDocumentos(string tipo, bool forceRefresh)
-        {
-
-            try
-            {
-                if (!await App.GetApp().HayInternet())
-                {
-                    return new List<Documentos>();
-                }
-
-                var iTools = App.GetApp().iTools;
-                var apiHelper = App.GetApp().apiHelper;
-                
-
-                var loginUser = PreferencesHelper.GetLoginUser();
-
-                var headers = new Dictionary<string, string>
-                {
-                    {"Access_Token", loginUser.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
-                    {"Refresh_Token", loginUser.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
-                    {"Product_Id", $"{ (int)loginUser.Empresa.NorraRixConfig.Token.Product_Id}" },
-                    {"Version", loginUser.Empresa.NorraRixConfig.Token.Version ?? "" },
-                    {"Origin", loginUser.Empresa.NorraRixConfig.Token.Origin ?? "" },
-                    {"Server", loginUser.Empresa.NorraRixConfig.Token.Server ?? "" },
-                    {"Tipo", tipo ?? "" },
-                    {"CDP", $"{loginUser.CDPersona}" },
-                };
-
-                var response = await apiHelper.GetAsync("Documentos", headers);
-
-                if (response.Key != HttpStatusCode.OK)
-                {
-                    LogHelper.WriteLog($"Al Obtener Licencias{Environment.NewLine}\tCodigo: {response.Key}{Environment.NewLine}\tMensaje: {response.Value}");
-
-                    return new List<Documentos>();
-                }
-
-                return JsonConvert.DeserializeObject<List<Documentos>>(response.Value);
-            }
-            catch (Exception ex)
-            {
-                LogHelper.WriteLog("GetDocumentos: '" + ex.Message + "'");
-
-                return new List<Documentos>();
-            }
-        }
         public async Task<jalmeRo._Objetos.sCertificado> GetCertificado(bool forceRefresh)
         {
             if (forceRefresh)
@@ -392,53 +296,6 @@ namespace norraRix.Personas.Views
                 LogHelper.WriteLog("Al Obtener Certificado: '" + ex.Message + "'");
 
                 return new jalmeRo._Objetos.sCertificado();
-            }
-        }
-
-        public async Task<List<Documentos>> GetDocumentosForUpload(bool forceRefresh)
-        {
-
-            try
-            {
-                if (!await App.GetApp().HayInternet())
-                {
-                    return new List<Documentos>();
-                }
-
-                var iTools = App.GetApp().iTools;
-                var apiHelper = App.GetApp().apiHelper;
-
-
-                var loginUser = PreferencesHelper.GetLoginUser();
-
-                var headers = new Dictionary<string, string>
-                {
-                    {"Access_Token", loginUser.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
-                    {"Refresh_Token", loginUser.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
-                    {"Product_Id", $"{ (int)loginUser.Empresa.NorraRixConfig.Token.Product_Id}" },
-                    {"Version", loginUser.Empresa.NorraRixConfig.Token.Version ?? "" },
-                    {"Origin", loginUser.Empresa.NorraRixConfig.Token.Origin ?? "" },
-                    {"Server", loginUser.Empresa.NorraRixConfig.Token.Server ?? "" },
-                };
-
-                var query = $"?CDP={loginUser.CDPersona}&CDE={loginUser.Empresa.GuidToken}";
-
-                var response = await apiHelper.GetAsync("sDocuments" + query, headers);
-
-                if (response.Key != HttpStatusCode.OK)
-                {
-                    LogHelper.WriteLog($"Al Obtener DocumentosSubir{Environment.NewLine}\tCodigo: {response.Key}{Environment.NewLine}\tMensaje: {response.Value}");
-
-                    return new List<Documentos>();
-                }
-
-                return JsonConvert.DeserializeObject<List<Documentos>>(response.Value);
-            }
-            catch (Exception ex)
-            {
-                LogHelper.WriteLog("GetDocumentosForUpload: '" + ex.Message + "'");
-
-                return new List<Documentos>();
             }
         }
 
@@ -534,12 +391,6 @@ namespace norraRix.Personas.Views
             }
 
 
-        }
-
-        public async Task<ConfiguracionesFirmas> getSignatureConfigs(bool forceRefresh)
-        {
-            return null;
-            
         }
 
         public async Task<bool> setSignatureConfigs(Stream contents)

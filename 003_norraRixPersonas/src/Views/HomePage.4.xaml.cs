@@ -22,13 +22,11 @@ namespace norraRix.Personas.Views
         /// </summary>
         private void InitializeComponent()
         {
-            var menuTemplateLoader = new MenuTemplateLoader();
-            var cells = new Xamarin.Forms.DataTemplate(menuTemplateLoader.LoadDataTemplate);
+            var cells = new Xamarin.Forms.DataTemplate(CrearCeldaMenu);
             var listViewCells = new Xamarin.Forms.ListView();
             var page = new Xamarin.Forms.ContentPage();
             var FirstPage = new norraRix.Personas.Views.Menu.Inicio();
             var HomePage = new Xamarin.Forms.NavigationPage((Xamarin.Forms.Page)FirstPage);
-            wHolder = this;
             MainListView = listViewCells;
             this.SetValue(Xamarin.Forms.Page.TitleProperty, "norraRix");
             this.SetValue(Xamarin.Forms.NavigationPage.HasNavigationBarProperty, false);
@@ -46,8 +44,6 @@ namespace norraRix.Personas.Views
             listViewCells.SetValue(Xamarin.Forms.ListView.HasUnevenRowsProperty, true);
             listViewCells.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 150d / 10d);
             listViewCells.ItemTapped += MainListView_ItemTapped;
-            menuTemplateLoader.parentValues = new object[4] { cells, listViewCells, page, this };
-            menuTemplateLoader.root = this;
             listViewCells.SetValue(Xamarin.Forms.ListView.ItemTemplateProperty, cells);
             page.SetValue(Xamarin.Forms.ContentPage.ContentProperty, listViewCells);
             this.Master = page;
@@ -62,7 +58,7 @@ namespace norraRix.Personas.Views
         /// it is still valid, when offline, or when the request or parsing fails; otherwise from
         /// the server.
         /// </summary>
-        public async Task<List<TB.Objects.Documentos>> GetDocumentos(string tipo, bool forceRefresh)
+        public async Task<List<TB.Objects.Documentos>> GetDocumentos(string tipo = "Todos", bool forceRefresh = false)
         {
             var persistedData = PreferencesHelper.GetPersistedData(typeof(DocumentosPersistedData)) as DocumentosPersistedData;
             if (persistedData == null || persistedData.Documentos == null || !persistedData.ValidUntil.HasValue)

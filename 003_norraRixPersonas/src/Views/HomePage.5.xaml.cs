@@ -10,10 +10,7 @@ using norraRix.Personas.Helpers;
 using norraRix.Personas.Models;
 using Newtonsoft.Json;
 using jalmeRo._Objetos.norraRix;
-using jalmeRo._Objetos.iRekognition.Requests;
-using jalmeRo._Objetos.iRekognition.Responses;
 using jalmeRo._Objetos.iSign;
-using PMgr.ObjetosDelNegocio.iSign;
 using TB.Objects;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -28,7 +25,7 @@ namespace norraRix.Personas.Views
         /// The cached list is returned when it is still valid; otherwise the server is asked. Every
         /// failure path falls back to whatever the cache held, so this never returns null.
         /// </summary>
-        private async Task<List<Documentos>> GetDocumentosForUpload(bool forceRefresh)
+        public async Task<List<Documentos>> GetDocumentosForUpload(bool forceRefresh = false)
         {
             // A missing cache entry, a null list or a null expiry all count as no cache at all.
             if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(DocumentosForUploadPersistedData)) is DocumentosForUploadPersistedData documentosPersistedData) ||
@@ -125,7 +122,7 @@ namespace norraRix.Personas.Views
         /// request date. The cache is shared across both values of tipo. A list fetched as "Todas"
         /// can therefore be served while it is valid to a "Pendientes" call, and the reverse.
         /// </summary>
-        private async Task<List<Licencias>> GetLicencias(string tipo, bool forceRefresh)
+        public async Task<List<Licencias>> GetLicencias(string tipo, bool forceRefresh)
         {
             if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(LicenciasPersistedData)) is LicenciasPersistedData licenciasPersistedData) ||
                 licenciasPersistedData.Licencias == null || licenciasPersistedData.ValidUntil == null)
@@ -222,102 +219,5 @@ namespace norraRix.Personas.Views
             }
         }
 
-        /// <summary>
-        /// Same cache-then-server flow for messages, newest first by FechaHora. Unlike the other
-        /// two, loading the cache happens inside the outer try.
-        /// </summary>
-        private async Task<List<Mensajes>> GetMensajes(bool forceRefresh)
-        {
-            try
-            {
-                if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(MensajesPersistedData)) is MensajesPersistedData mensajesPersistedData) ||
-                    mensajesPersistedData.Mensajes == null || mensajesPersistedData.ValidUntil == null)
-                {
-                    mensajesPersistedData = new MensajesPersistedData();
-                    mensajesPersistedData.Mensajes = new List<Mensajes>();
-                    // An expiry a year back marks the blank cache as stale straight away.
-                    mensajesPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddYears(-1);
-                }
-
-                try
-                {
-                    // An empty cached list is never treated as fresh.
-                    if (mensajesPersistedData.Mensajes.Count() > 0 && !forceRefresh &&
-                        mensajesPersistedData.ValidUntil >= Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime())
-                    {
-                        return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
-                    }
-
-                    // When offline, the cache is returned whether or not it has expired.
-                    if (!(await App.GetApp().HayInternet()))
-                    {
-                        return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
-                    }
-
-                    var oTools = App.GetApp().iTools;
-                    var apiHelper = App.GetApp().apiHelper;
-                    var encripter = App.GetApp().iEncripter;
-
-                    var user = Helpers.PreferencesHelper.GetLoginUser();
-
-                    var headers = new Dictionary<string, string>()
-                    {
-                        { nameof(user.Empresa.NorraRixConfig.Token.Access_Token), user.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
-                        { nameof(user.Empresa.NorraRixConfig.Token.Refresh_Token), user.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
-                        { nameof(user.Empresa.NorraRixConfig.Token.Product_Id), string.Format("{0}", (int)user.Empresa.NorraRixConfig.Token.Product_Id) },
-                        { nameof(user.Empresa.NorraRixConfig.Token.Version), user.Empresa.NorraRixConfig.Token.Version ?? "" },
-                        { nameof(user.Empresa.NorraRixConfig.Token.Origin), user.Empresa.NorraRixConfig.Token.Origin ?? "" },
-                        { nameof(user.Empresa.NorraRixConfig.Token.Server), user.Empresa.NorraRixConfig.Token.Server ?? "" },
-                    };
-
-                    // The date range is the same as for leave requests, ending at the first day of
-                    // next month. No filter is sent for messages.
-                    var parametros = string.Format("?CDP={0}&FD={1}&FH={2}", loginUser.CDPersona, "20000101", DateTimeConstants.currentArgentinianDateTime().AddMonths(1).ToString("yyyyMM01"));
-
-                    var returns = await apiHelper.GetAsync("norraRixMensajes" + parametros, headers, new System.Threading.CancellationToken());
-
-                    // A non-OK reply is logged and the previous cache is returned with its expiry
-                    // unchanged.
-                    if (returns.Key != System.Net.HttpStatusCode.OK)
-                    {
-                        LogHelper.WriteLog($"Al Obtener Mensajes{Environment.NewLine}\tCodigo: {returns.Key}{Environment.NewLine}\tMensaje: {returns.Value}", true);
-
-                        return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
-                    }
-
-                    var mensajesUpserver = JsonConvert.DeserializeObject<List<Mensaje_Persona>>(returns.Value);
-
-                    // An empty or null reply does not overwrite the stored messages.
-                    if (mensajesUpserver != null && mensajesUpserver.Count > 0)
-                    {
-                        var lstMensajesUpserver = new List<Mensajes>();
-                        foreach (var item in mensajesUpserver)
-                        {
-                            var lic = new Mensajes(item);
-                            lstMensajesUpserver.Add(lic);
-                        }
-                        mensajesPersistedData.Mensajes = lstMensajesUpserver;
-                        // The new cache stays valid for thirty minutes on the same clock used by
-                        // the freshness check.
-                        mensajesPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddMinutes(30);
-
-                        Helpers.PreferencesHelper.SetPersistedData(typeof(MensajesPersistedData), mensajesPersistedData);
-                    }
-
-                    return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
-                }
-                catch (Exception ex)//error al traer Mensajes
-                {
-                    // A failure while fetching or parsing returns the cache loaded above.
-                    LogHelper.WriteLog($"GetMensajes: '{ex.Message}'", true);
-
-                    return mensajesPersistedData.Mensajes.OrderByDescending(o => o.Mensaje.FechaHora.Value).ToList();
-                }
-            }
-            catch (Exception exx)
-            {
-                throw exx;
-            }
-        }
 	}
 }

@@ -1,9 +1,7 @@
 using CarouselView.FormsPlugin.Abstractions;
 using Dll.Shared.norraRix.MobileApps.Constants;
-using Dll.Shared.norraRix.MobileApps.ExtensionMethods;
 using norraRix.Personas.Helpers;
 using norraRix.Personas.Models;
-using norraRix.Personas.Services;
 using Newtonsoft.Json;
 using jalmeRo._Objetos.iSign;
 using SkiaSharp;
@@ -19,7 +17,6 @@ using Xamarin.Forms.Xaml;
 using ZXing.Common;
 using ZXing.Mobile;
 using ZXing.Net.Mobile.Forms;
-using TB = iToolBox;
 
 namespace norraRix.Personas.Views
 {
@@ -27,12 +24,12 @@ namespace norraRix.Personas.Views
     public partial class HomePage : MasterDetailPage
     {
         #region Obtener Testimonios
-        private async Task<List<TB.Objects.Mensajes>> GetMensajes(bool forceRefresh = false)
+        public async Task<List<TB.Objects.Mensajes>> GetMensajes(bool forceRefresh = false)
         {
             MensajesPersistedData persistedData = PreferencesHelper.GetPersistedData(typeof(MensajesPersistedData)) as MensajesPersistedData;
             if ((persistedData == null) || (persistedData.Mensajes == null) || !persistedData.ValidUntil.HasValue)
             {
-                persistedData = new MensajesPersistedData() { Mensajes = new List<iToolBox.Objects.Mensajes>() };
+                persistedData = new MensajesPersistedData() { Mensajes = new List<TB.Objects.Mensajes>() };
                 // A missing or damaged cache is rebuilt as empty and dated a year back so the
                 // check below treats it as expired and tries the network.
                 persistedData.ValidUntil = DateTimeConstants.currentArgentinianDateTime().AddYears(-1); // Vencido
@@ -76,7 +73,7 @@ namespace norraRix.Personas.Views
 
                             if (lista != null && lista.Count > 0)
                             {
-                                List<TB.Objects.Mensajes> auxLevel = new List<iToolBox.Objects.Mensajes>();
+                                List<TB.Objects.Mensajes> auxLevel = new List<TB.Objects.Mensajes>();
 
                                 foreach (Documento_Persona l in lista)
                                 {
@@ -120,78 +117,6 @@ namespace norraRix.Personas.Views
 
         #region Subir Documento
 
-        private async Task<bool> SubirDoc(string cdJustificacion, string fechaDesde, string fechaHasta, string dsObservacion)
-        {
-            try
-            {
-            TB.Tools iTools = App.GetApp().iTools;
-            Dll.Shared.norraRix.MobileApps.Helpers.ApiHelper apiHelper = App.GetApp().apiHelper;
-            var iEncripter = App.GetApp().iEncripter;
-
-            #region Recupero variables para el llamado
-
-            User user = PreferencesHelper.GetLoginUser();
-            Dictionary<string, string> _headers = new Dictionary<string, string>() {
-                    { "Access_Token", user.Empresa.NorraRixConfig.Token.Access_Token ?? "" },
-                    { "Refresh_Token", user.Empresa.NorraRixConfig.Token.Refresh_Token ?? "" },
-                    { "Product_Id", $"{user.Empresa.NorraRixConfig.Token.Product_Id}" },
-                    { "Version", user.Empresa.NorraRixConfig.Token.Version ?? "" },
-                    { "Origin", user.Empresa.NorraRixConfig.Token.Origin ?? "" },
-                    { "Server", user.Empresa.NorraRixConfig.Token.Server ?? "" } };
-
-            // Creation time is UTC shifted by a fixed offset, for example 15:00 UTC is stored as
-            // 12:00; it does not follow daylight saving changes.
-            int paramHorasUtc = -3;
-
-            var dataPersona = new Documento_Persona() {
-                CDTipoDocumento = Convert.ToInt32(cdJustificacion),
-                DTFechaCreacion = DateTime.UtcNow.AddHours(paramHorasUtc),
-                DSDocumento = "Documento anexado por usuario.",
-                CDPersona = Convert.ToInt32(user.CDPersona),
-                DTDesde = String.IsNullOrEmpty(fechaDesde) ? (DateTime?)null : Convert.ToDateTime(fechaDesde),
-                DTHasta = String.IsNullOrEmpty(fechaHasta) ? (DateTime?)null : Convert.ToDateTime(fechaHasta),
-                CDSoftware = KeyConstants.CDSoftware_MobileApp,
-                DSObservacion = dsObservacion
-            };
-
-            var file = await Xamarin.Essentials.MediaPicker.CapturePhotoAsync(new Xamarin.Essentials.MediaPickerOptions() { Title = "Fotos de Transportistas" });
-            // If the user cancels the camera, the document is still posted, just without an image
-            // URL.
-            if(file != null) {
-                Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager s3Manager = new Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager();
-                var con = await s3Manager.UploadToBucket(await file.OpenReadAsync(), file.FileName);
-                // The URL is built from the bucket and folder names plus the value returned by the
-                // upload, so it only points at the file if the upload stores it under that folder
-                // with that name.
-                dataPersona.DSUrlImagen = $"https://{Dll.Shared.norraRix.MobileApps.Constants.KeyConstants.GetData().AWS_Bucket_iC()}.s3.amazonaws.com/{Dll.Shared.norraRix.MobileApps.Constants.KeyConstants.GetData().AWS_Bucket_Folder_Docs()}/{con}";
-            }
-                        object body = new {
-                AccessToken = user.Empresa.NorraRixConfig.Token.Access_Token,
-                CodigoInterno = KeyConstants.CodCustomer,
-                CodigoPlataforma = DecryptHelpers.GetDecryptedPassIC(),
-                CDSoftware = KeyConstants.CDSoftware_MobileApp,
-                Documento = dataPersona
-            };
-
-            var response = await apiHelper.PostAsync("mdoc", body, _headers);
-
-            if(response.Key == HttpStatusCode.OK) {
-                return true;
-            } else {
-                // Non-OK responses are shown to the user here; exceptions are only logged and
-                // return false without any alert.
-                await DisplayAlert("Atención!", $"Codigo: {response.Key}\tMensaje: {response.Value}", "Aceptar");
-                return false;
-            }
-
-            #endregion
-
-            } catch(Exception e) {
-            LogHelper.WriteLog($"SubirDoc: [{e.Message}]");
-            return false;
-            }
-        }
-       
         #endregion Subir Documento
 
         #region Novedades
@@ -294,56 +219,6 @@ namespace norraRix.Personas.Views
         #endregion Novedades
 
         #region Eventos
-
-        /// <summary>
-        /// Menu titles are matched by exact text, so renaming a title in the menu source silently
-        /// stops it from navigating.
-        /// </summary>
-        private async void OnMenuItemSelected(object sender, ItemTappedEventArgs e) {
-            var item = e.Item as norraRix.Personas.Models.MenuItem;
-            ((VisualElement)this.MainListView).Unfocus();
-            if(item != null) {
-                // The side menu is closed before navigating so the new page is visible right away.
-                IsPresented = false;
-                switch(item.MenuTitle) {
-                    case "Inicio":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.Inicio());
-                        break;
-
-                    case "Mis Datos":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.Perfil());
-                        break;
-
-                    case "Enrolamiento":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.Enrolamiento());
-                        break;
-
-                    case "Enviar Documentos":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.SubirDocumentos());
-                        break;
-
-                    case "Ultimos Movimientos":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.UltimosMovimientos());
-                        break;
-
-                    case "Dispositivo":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.Dispositivo());
-                        break;
-
-                    case "Contacto":
-                        App.SetupDetail(new norraRix.Personas.Views.Menu.Contacto());
-                        break;
-
-                    case "Salir":
-                        // Logout happens only after explicit confirmation; answering "No" leaves
-                        // the session and current page as they are.
-                        if(await DisplayAlert("Cerrar Sesión", "Confirma que desea cerrar la sesión?", "Si", "No")) {
-                            App.Logout();
-                        }
-                        break;
-                }
-            }
-        }
 
         /// <summary>
         /// This runs on every appearance, not just the first, so the menu, mini menu and both

@@ -1,7 +1,5 @@
 using Dll.Shared.norraRix.MobileApps.Constants;
-using Dll.Shared.norraRix.MobileApps.Extesions;
 using Dll.Shared.norraRix.MobileApps.Models;
-using norraRix.Personas.Components;
 using norraRix.Personas.Extensions;
 using norraRix.Personas.Helpers;
 using norraRix.Personas.Models;
@@ -19,6 +17,8 @@ using Xamarin.Forms.Xaml;
 using Map = Xamarin.Forms.Maps.Map;
 using MenuItem = norraRix.Personas.Models.MenuItem;
 using Mensajes = TB.Objects.Mensajes;
+using Documentos = TB.Objects.Documentos;
+using Licencias = TB.Objects.Licencias;
 
 namespace norraRix.Personas.Views
 {
@@ -29,6 +29,7 @@ namespace norraRix.Personas.Views
         private Models.User loginUser;
         Timer SessionKeeperTimer;
         Timer RecognitionTimer;
+        ListView MainListView;
         internal HomePage()
         {
             InitializeComponent();

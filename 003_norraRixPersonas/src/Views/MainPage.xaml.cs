@@ -21,7 +21,7 @@ using Dll.Shared.norraRix.MobileApps.Constants;
 using Dll.Shared.norraRix.MobileApps.Models;
 using Dll.Shared.norraRix.MobileApps.Helpers;
 using TB;
-using TB.Sql;
+using static TB.Sql;
 
 namespace norraRix.Personas.Views
 {

@@ -7,7 +7,6 @@ using Dll.Shared.norraRix.MobileApps.Constants;
 using Dll.Shared.norraRix.MobileApps.Helpers;
 using norraRix.Personas.Extensions;
 using norraRix.Personas.Helpers;
-using norraRix.Personas.ViewModels;
 using norraRix.Personas.Models;
 
 namespace norraRix.Personas.Views.Components {
@@ -22,7 +21,7 @@ namespace norraRix.Personas.Views.Components {
 		protected async override void OnAppearing() {
 			base.OnAppearing();
 			isVisible = true;
-			await Spinner.SpinnerRender(controlGrid);
+			await Spinner.SpinnerRender(controlGrid, false);
 		}
 
 		protected override void OnDisappearing() {
@@ -103,12 +102,12 @@ namespace norraRix.Personas.Views.Components {
 
 								await (App.GetApp().MainPage as HomePage).GetCertificado(true);
 
-								await Spinner.SpinnerRender(controlGrid);
+								await Spinner.SpinnerRender(controlGrid, false);
 								await CloseMe();
 							} else {
 								LogHelper.WriteLog($"No actualizó el mail{Environment.NewLine}\tCodigo: {response.Key}{Environment.NewLine}\tMensaje: {response.Value}", true, true);
 								await DisplayAlert("Cambio De Datos", "No pudimos actualizar los datos", "OK");
-								await Spinner.SpinnerRender(controlGrid);
+								await Spinner.SpinnerRender(controlGrid, false);
 							}
 						} else {
 							await DisplayAlert("Conectividad", "No hay conexion a internet", "OK");

@@ -17,6 +17,7 @@ namespace norraRix.Personas.Views.Components
     public partial class DocSearch : ContentPage
     {
         Page _prnt;
+        TB.Objects.Items4S3 _item;
         String _title;
         String _svd;
         bool isVisible;

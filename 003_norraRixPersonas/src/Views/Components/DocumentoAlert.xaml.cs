@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
-using TB.Extensions;
 using TB.Objects;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -370,7 +369,7 @@ namespace norraRix.Personas.Views.Components
                 {
                     await Spinner.SpinnerRender(controlGrid, true);
 
-                    Dll.Shared.norraRix.MobileApps.Helpers.TextHelper myTools =
+                    TB.Tools myTools =
                         App.GetApp().iTools;
 
 

@@ -1,12 +1,10 @@
 using norraRix.Personas.Models;
-using norraRix.Personas.ViewModels.Components;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace norraRix.Personas.Views.Components
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class LicenciaAlert : ContentPage
     {
         /// <summary>
@@ -45,11 +43,6 @@ namespace norraRix.Personas.Views.Components
         private Label MsgLabel_Volver2;
         private Label MsgLabel_Refrescar;
         private Image MsgLabel_RefrescarImg;
-
-        public LicenciaAlert()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Builds the whole page in code. Only the spinner starts visible; controlGrid (details)
@@ -236,7 +229,7 @@ namespace norraRix.Personas.Views.Components
                     VerticalItemSpacing = 10,
                     HorizontalItemSpacing = 10
                 },
-                ItemTemplate = new DataTemplate(LoadItemTemplate)
+                ItemTemplate = CrearPlantillaRpt()
             };
             RptTemplate.SelectionChanged += RptTemplate_ItemTapped;
             StkMin.Children.Add(RptTemplate);
@@ -406,39 +399,6 @@ namespace norraRix.Personas.Views.Components
             var tap = new TapGestureRecognizer { NumberOfTapsRequired = 1 };
             tap.Tapped += tapped;
             view.GestureRecognizers.Add(tap);
-        }
-
-        /// <summary>
-        /// Assumes the page was pushed modally; PopModalAsync has nothing to pop otherwise.
-        /// </summary>
-        private async void CloseButton_Clicked(object sender, System.EventArgs e)
-        {
-           await Navigation.PopModalAsync();
-        }
-
-        private async void RptTemplate_ItemTapped(object sender, SelectionChangedEventArgs e)
-        {
-        }
-
-        /// <summary>
-        /// Back from the browser view. Each tap builds a new view model, so no state carries over
-        /// between taps or reaches this page's controls.
-        /// </summary>
-        private async void uTapGestureRecognizer_Tapped(object sender, System.EventArgs e)
-        {
-            // The view model is local and discarded after the await; results are not kept here.
-            VM_LicenciaAlert VM = new VM_LicenciaAlert();
-            await VM.DownloadCertificadosToShowAsync();
-        }
-
-        /// <summary>
-        /// Refresh action in the browser footer; like the back action, it works on a throwaway view
-        /// model.
-        /// </summary>
-        private async void TapGestureRecognizer_Tapped_1(object sender, System.EventArgs e)
-        {
-            VM_LicenciaAlert VM = new VM_LicenciaAlert();
-            await VM.RefreshNovedades();
         }
     }
 }

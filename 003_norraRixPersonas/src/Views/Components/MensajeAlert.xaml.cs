@@ -91,7 +91,7 @@ namespace norraRix.Personas.Views.Components
             }
 
             //OBTENFO EL STREAM DEL ADJUNTO
-            NSData.Data _nsd = new NSData.Data(Constants.KeyConstants.internalProductsIdentifier);
+            NSData.Data _nsd = new NSData.Data(Dll.Shared.norraRix.MobileApps.Constants.KeyConstants.internalProductsIdentifier);
 
             // The object key and the URL built below must use the same four path parts in the same
             // order. With a message Id of 42 the key ends in ".../42.pdf" and the URL ends with

@@ -68,7 +68,7 @@ namespace norraRix.Personas.Views.Menu
             var photoResultExpectedExpression = PhotoResultExpectedExpression.NormalResult;
             RecognitionAccess recognitionAccess = RecognitionAccess.Biometric_Person_Enroll;
             // Abrimos camara
-            cameraPage = new MyReconocedor(recognitionExpression: photoResultExpectedExpression, recognitionAccess: recognitionAccess);
+            cameraPage = new MyReconocedor(photoResultExpectedExpression: photoResultExpectedExpression, recognitionAccess: recognitionAccess);
 
             cameraPage.OnPhotoResult += CameraPage_OnPhotoResult;
 
@@ -101,9 +101,9 @@ namespace norraRix.Personas.Views.Menu
                 var localTime = DateTimeConstants.currentArgentinianDateTime();
                 LogHelper.WriteLog("Procesando liveness Enrolamiento", consoleOut: true);
                 var processMovement = new ProcessingMovement(
-                    loggedUser: loggedUser,
+                    loggedUserData: loggedUser,
                     imagesFromResult: imagesFromResult,
-                    locationTags: locationTags,
+                    tags: locationTags,
                     serverTime: serverTime,
                     localTime: localTime
                 );
@@ -169,10 +169,10 @@ namespace norraRix.Personas.Views.Menu
 
                 LogHelper.WriteLog("Procesando localmente Enrolamiento", consoleOut: true);
                 RekognitionResultEventArgs rekognitionResult = await App.GetApp().rekognitionManager.PerformCheck(
-                    images: imagesFromResult,
+                    imagesForAnalyzing: imagesFromResult,
                     photoResultExpectedExpression: photoResultExpectedExpression,
                     recognitionAccess: recognitionAccess,
-                    appConfiguration: appConfig
+                    appConfig: appConfig
                     );
                 LogHelper.WriteLog("Procesado localmente Enrolamiento", consoleOut: true);
 

@@ -8,6 +8,7 @@ namespace norraRix.Personas.Views.Menu
     {
         #region Constructor
         public bool loaded = false;
+        List<TB.Objects.Items4S3> LOA;
         public NuevaLicencia()
         {
             InitializeComponent();

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Threading.Tasks;
 
-using Dll.Shared.norraRix.MobileApps.iRekognition.Objects;
 using Xamarin.Forms;
 using Dll.Shared.norraRix.MobileApps.Constants;
 using TB.Objects;

@@ -22,14 +22,14 @@ using PMgr;
 using norraRix.Personas.Helpers;
 using Dll.Shared.norraRix.MobileApps.Constants;
 using norraRix.Personas.Extensions;
-using NSData.Helpers;
 using norraRix.Personas.Views.Components;
 
 namespace norraRix.Personas.Views.Menu
 {
     public partial class SubirDocumentos : ContentPage
 	{
-		private List<Documentos> misDocumentos;
+		private List<TB.Objects.Documentos> misDocumentos;
+		private TB.Objects.Items4S3 adjunto;
 		public bool loaded = false;
 
         public SubirDocumentos ()
@@ -200,7 +200,7 @@ namespace norraRix.Personas.Views.Menu
 
                 await Spinner.SpinnerRender(this.controlGrid);
 
-                Documentos doc = (Documentos)this.RptTemplate.SelectedItem;
+                TB.Objects.Documentos doc = (TB.Objects.Documentos)this.RptTemplate.SelectedItem;
 
                 // Clearing the selection lets the same row be tapped again; this fires
                 // SelectionChanged once more, which the null check ends.
