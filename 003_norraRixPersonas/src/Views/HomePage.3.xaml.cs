@@ -235,7 +235,7 @@ namespace norraRix.Personas.Views
             }
 
         }
-        public async Task<jalmeRo._Objetos.sCertificado> GetCertificado(bool forceRefresh)
+        public async Task<jalmeRo._Objetos.sCertificado> GetCertificado(bool forceRefresh = false)
         {
             if (forceRefresh)
             {

@@ -1,0 +1,42 @@
+// Stand-in for Xamarin.Essentials Permissions: the stand-in device grants every permission.
+using System.Threading.Tasks;
+
+namespace Xamarin.Essentials
+{
+    public enum PermissionStatus
+    {
+        Granted
+    }
+
+    public static class Permissions
+    {
+        public static Task<PermissionStatus> CheckStatusAsync<TPermission>() where TPermission : BasePermission, new()
+            => new TPermission().CheckStatusAsync();
+
+        public static Task<PermissionStatus> RequestAsync<TPermission>() where TPermission : BasePermission, new()
+            => new TPermission().RequestAsync();
+
+        public abstract class BasePermission
+        {
+            public virtual Task<PermissionStatus> CheckStatusAsync() => Task.FromResult(PermissionStatus.Granted);
+
+            public virtual Task<PermissionStatus> RequestAsync() => Task.FromResult(PermissionStatus.Granted);
+        }
+
+        public class Camera : BasePermission { }
+
+        public class Flashlight : BasePermission { }
+
+        public class LocationWhenInUse : BasePermission { }
+
+        public class Maps : BasePermission { }
+
+        public class Media : BasePermission { }
+
+        public class Photos : BasePermission { }
+
+        public class StorageRead : BasePermission { }
+
+        public class StorageWrite : BasePermission { }
+    }
+}
