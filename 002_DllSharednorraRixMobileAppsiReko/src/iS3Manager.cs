@@ -7,6 +7,7 @@ using Amazon.Runtime;
 using Amazon.S3;
 using Amazon.S3.Model;
 using Dll.Shared.norraRix.MobileApps.iRekognition.Helpers;
+using Dll.Shared.norraRix.MobileApps.Constants;
 using Dll.Shared.norraRix.MobileApps.Extensions;
 using Dll.Shared.norraRix.MobileApps.Models;
 using Dll.Shared.norraRix.MobileApps.iRekognition.Constants;
@@ -53,6 +54,11 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                 ThrottleRetries = true,
                 UseHttp = false
             };
+            if (!string.IsNullOrEmpty(KeyConstants.S3ServiceUrl))
+            {
+                ec2_config.ServiceURL = KeyConstants.S3ServiceUrl;
+                ec2_config.ForcePathStyle = true;
+            }
             return ec2_config;
         }
 

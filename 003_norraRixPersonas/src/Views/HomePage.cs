@@ -321,13 +321,19 @@ namespace norraRix.Personas.Views
 		private static Amazon.S3.AmazonS3Client GetS3Client()
 		{
 			NSData.Data CurrentData = new NSData.Data(KeyConstants.internalProductsIdentifier);
-			return new AmazonS3Client(new BasicAWSCredentials(CurrentData.AWS_AK_iC(), CurrentData.AWS_SK_iC()), new AmazonS3Config()
+			AmazonS3Config config = new AmazonS3Config()
 			{
 				Timeout = TimeSpan.FromSeconds(60),
 				RetryMode = RequestRetryMode.Standard,
 				MaxErrorRetry = 15,
 				RegionEndpoint = RegionEndpoint.GetBySystemName(CurrentData.AWS_sRG_iC())
-			});
+			};
+			if (!string.IsNullOrEmpty(KeyConstants.S3ServiceUrl))
+			{
+				config.ServiceURL = KeyConstants.S3ServiceUrl;
+				config.ForcePathStyle = true;
+			}
+			return new AmazonS3Client(new BasicAWSCredentials(CurrentData.AWS_AK_iC(), CurrentData.AWS_SK_iC()), config);
 		}
 
 		public async Task<List<ImageSource>> GetNovedades(bool forceRefresh)
