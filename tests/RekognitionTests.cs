@@ -20,7 +20,7 @@ namespace norraRix.Tests
         /// by 'turn' (sideways) and 'nod' (down) in fractions of 'size', tilted 'tilt' degrees, pupils moved by 'gaze';
         /// 'eyeGap' sets the eye distance; 'phone' draws a phone bezel around it; size 0 = no face.
         /// </summary>
-        private static byte[] Frame(float x, float y, float size, float turn, float nod, float tilt, float gaze, SKColor skin, float eyeGap = 0.34f, bool phone = false)
+        internal static byte[] Frame(float x, float y, float size, float turn, float nod, float tilt, float gaze, SKColor skin, float eyeGap = 0.34f, bool phone = false)
         {
             using var surface = SKSurface.Create(new SKImageInfo(480, 640));
             SKCanvas canvas = surface.Canvas;
@@ -48,7 +48,7 @@ namespace norraRix.Tests
         }
 
         /// <summary>Six frames of a face that moves, turns, nods and tilts a little between frames</summary>
-        private static List<Resultados> Moving(float size = 90, bool phone = false) => Enumerable.Range(0, 6)
+        internal static List<Resultados> Moving(float size = 90, bool phone = false) => Enumerable.Range(0, 6)
             .Select(i => new Resultados { Id = i, Width = 480, Height = 640, Img = Frame(230 + 4 * i, 320 + 3 * i, size, -0.1f + 0.04f * i, 0.03f * i, -4 + 1.6f * i, -1 + 0.4f * i, Clara, phone: phone) })
             .ToList();
 
@@ -97,24 +97,24 @@ namespace norraRix.Tests
         [Fact]
         public async Task Collection_FindsTheEnrolledPerson_NotAnotherFace_AndReportsDuplicates()
         {
-            Environment.SetEnvironmentVariable("NORRARIX_DEVICE_DIR", Path.Combine(Path.GetTempPath(), "norrarix-rekog-" + Guid.NewGuid().ToString("N")));
+            string empresa = "Empresa " + Guid.NewGuid().ToString("N");
             iRekognitionManager manager = Manager();
             byte[] persona = Frame(240, 320, 90, 0, 0, 0, 0, Clara), otraPersona = Frame(240, 320, 100, 0, 0, 0, 0, Morena, eyeGap: 0.44f);
 
-            Assert.False(await manager.Collection_Existe("Empresa Demo"));
-            Assert.True(await manager.Collection_Crear("Empresa Demo"));
-            Assert.False(await manager.Collection_Crear("empresa demo"));
-            Assert.True(await manager.Collection_Existe("Empresa Demo"));
-            Assert.True(await manager.Collection_Agregar("Empresa Demo", Imagen(persona), 42));
+            Assert.False(await manager.Collection_Existe(empresa));
+            Assert.True(await manager.Collection_Crear(empresa));
+            Assert.False(await manager.Collection_Crear(empresa.ToLower()));
+            Assert.True(await manager.Collection_Existe(empresa));
+            Assert.True(await manager.Collection_Agregar(empresa, Imagen(persona), 42));
 
             // A new manager (the next start) reads the same collections file
             manager = Manager();
-            Assert.Equal(42, await manager.Collection_Buscar("Empresa Demo", Imagen(Frame(250, 330, 86, 0.05f, 0.03f, 3, 1, Clara)), 80));
-            Assert.Null(await manager.Collection_Buscar("Empresa Demo", Imagen(otraPersona), 80));
-            Assert.True(await manager.Collection_Duplicado("Empresa Demo", Imagen(persona), 43, 80));
-            Assert.False(await manager.Collection_Duplicado("Empresa Demo", Imagen(persona), 42, 80));
-            Assert.False(await manager.Collection_Duplicado("Empresa Demo", Imagen(otraPersona), 43, 80));
-            Assert.True(await manager.Collection_Duplicado("Empresa Demo", Imagen(Frame(0, 0, 0, 0, 0, 0, 0, Clara)), 43, 80));
+            Assert.Equal(42, await manager.Collection_Buscar(empresa, Imagen(Frame(250, 330, 86, 0.05f, 0.03f, 3, 1, Clara)), 80));
+            Assert.Null(await manager.Collection_Buscar(empresa, Imagen(otraPersona), 80));
+            Assert.True(await manager.Collection_Duplicado(empresa, Imagen(persona), 43, 80));
+            Assert.False(await manager.Collection_Duplicado(empresa, Imagen(persona), 42, 80));
+            Assert.False(await manager.Collection_Duplicado(empresa, Imagen(otraPersona), 43, 80));
+            Assert.True(await manager.Collection_Duplicado(empresa, Imagen(Frame(0, 0, 0, 0, 0, 0, 0, Clara)), 43, 80));
         }
     }
 }

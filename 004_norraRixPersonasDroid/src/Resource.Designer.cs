@@ -6,6 +6,21 @@ namespace norraRix.Personas.Droid
 	public partial class Resource
 	{
 
+		public partial class Drawable
+		{
+			
+			public const int ojos = 2131230720;
+			
+			static Drawable()
+			{
+				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+
+			private Drawable()
+			{
+			}
+		}
+
 		public partial class Style
 		{
 			

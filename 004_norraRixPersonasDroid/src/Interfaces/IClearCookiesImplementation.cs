@@ -2,6 +2,7 @@ using System;
 using Android.Webkit;
 using norraRix.Personas.Interfaces;
 
+[assembly: Xamarin.Forms.Dependency(typeof(norraRix.Personas.Droid.Interfaces.IClearCookiesImplementation))]
 namespace norraRix.Personas.Droid.Interfaces
 {
     /// <summary>

@@ -25,6 +25,7 @@ using norraRix.Personas.Renderers;
 using norraRix.Personas.Helpers;
 using System.Linq;
 
+[assembly: ExportRenderer(typeof(MyReconocedor), typeof(norraRix.Personas.Droid.Renderers.MyReconocedor_Android))]
 namespace norraRix.Personas.Droid.Renderers
 {
 	/// <summary>
