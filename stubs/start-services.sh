@@ -88,6 +88,7 @@ start() {
         echo "moto_server on $NORRARIX_S3_URL (pid $(cat "$RUN_DIR/moto.pid"))"
     fi
 
+    if [[ "${RESET:-0}" == 1 ]]; then stop_one api; fi
     if alive api; then
         echo "ApiServer already running (pid $(cat "$RUN_DIR/api.pid")) on $API_URL"
         return 0

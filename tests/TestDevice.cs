@@ -27,12 +27,15 @@ namespace norraRix.Tests
         }
 
         /// <summary>
-        /// A freshly installed app: no stored session, the API URL set, no GPS fix, no file to pick.
+        /// A freshly installed app (no stored session) or, with fresh false, the app started again on the same device.
         /// </summary>
-        public static Launcher Start()
+        public static Launcher Start(bool fresh = true)
         {
-            Xamarin.Essentials.SecureStorage.RemoveAll();
-            Xamarin.Essentials.Preferences.Clear();
+            if (fresh)
+            {
+                Xamarin.Essentials.SecureStorage.RemoveAll();
+                Xamarin.Essentials.Preferences.Clear();
+            }
             Xamarin.Essentials.Preferences.Set("ApiUrl", $"http://127.0.0.1:{Environment.GetEnvironmentVariable("NORRARIX_API_PORT") ?? "5080"}/");
             var launcher = new Launcher();
             launcher.Start();

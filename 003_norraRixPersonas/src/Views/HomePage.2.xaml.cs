@@ -321,7 +321,7 @@ namespace norraRix.Personas.Views
             {
                 SessionKeeperTimer.Stop();
             }
-            await MainPage.CheckAndUpdateUser();
+            await Device.InvokeOnMainThreadAsync(MainPage.CheckAndUpdateUser);
             if (SessionKeeperTimer != null)
             {
                 SessionKeeperTimer.Start();

@@ -44,6 +44,7 @@ namespace norraRix.Personas.Views
             listViewCells.SetValue(Xamarin.Forms.ListView.HasUnevenRowsProperty, true);
             listViewCells.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 150d / 10d);
             listViewCells.ItemTapped += MainListView_ItemTapped;
+            this.Appearing += Page_Appearing;
             listViewCells.SetValue(Xamarin.Forms.ListView.ItemTemplateProperty, cells);
             page.SetValue(Xamarin.Forms.ContentPage.ContentProperty, listViewCells);
             this.Master = page;

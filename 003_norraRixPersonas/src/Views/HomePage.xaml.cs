@@ -193,6 +193,7 @@ namespace norraRix.Personas.Views
             MenuItem itemLogout = new MenuItem { MenuTitle = "Salir", MenuTitleSize = itemTitleSize, MenuTitleColor = Color.FromHex("#ffffff"), MenuIcon = "Images/menu_salir.png", MenuIconWidth = itemIconSize, MenuIconHeight = itemIconSize};
 
             menuItems.Add(itemLoginMenuOption);
+            menuItems.Add(itemLoginMenu);
             menuItems.Add(itemHome);
             menuItems.Add(itemProfile);
 

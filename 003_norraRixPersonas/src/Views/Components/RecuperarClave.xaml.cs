@@ -27,7 +27,7 @@ namespace norraRix.Personas.Views.Components
             if (isVisible)
             {
                 isVisible = false;
-                await Navigation.PopModalAsync();
+                await App.PopModalAsync();
             }
         }
 
