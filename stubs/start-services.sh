@@ -4,13 +4,15 @@
 # S3 when it starts). Their process ids and logs are kept in a run folder so that a later call can
 # stop them.
 #
-#   stubs/start-services.sh [start] [--reset]   build and start both (--reset: data from the seed)
+#   stubs/start-services.sh [start] [--reset]   build and start both (--reset: data from the seed),
+#                                               then enrol the seed's faces (stubs/FaceSeed)
 #   stubs/start-services.sh stop                stop what an earlier start started
 #   stubs/start-services.sh status
 #
 # Settings (environment): NORRARIX_S3_PORT (5000; taken from NORRARIX_S3_URL when only that is
 # set), NORRARIX_S3_URL (http://127.0.0.1:$NORRARIX_S3_PORT), NORRARIX_API_PORT (5080),
-# NORRARIX_API_DATA (data file, default in the run folder), NORRARIX_SERVICES_DIR (run folder:
+# NORRARIX_API_DATA (data file, default in the run folder), NORRARIX_DEVICE_DIR (device folder
+# whose collections get the faces), NORRARIX_SERVICES_DIR (run folder:
 # pids, logs, build output; default under /tmp, one per checkout).
 set -euo pipefail
 
@@ -106,6 +108,15 @@ start() {
     echo "ApiServer on $API_URL (pid $(cat "$RUN_DIR/api.pid"), data $NORRARIX_API_DATA)"
 }
 
+# The back office's face enrolment (stubs/FaceSeed): the faces of the seed's enrolled employees in
+# the Rekognition stand-in's collections, in the device folder (NORRARIX_DEVICE_DIR).
+seed_faces() {
+    dotnet build "$ROOT/stubs/FaceSeed/FaceSeed.csproj" --artifacts-path "$RUN_DIR/art" -nologo -v q >"$RUN_DIR/build.log" 2>&1 \
+        || { tail -n 30 "$RUN_DIR/build.log" >&2; return 1; }
+    dotnet "$RUN_DIR/art/bin/FaceSeed/debug/FaceSeed.dll" >"$RUN_DIR/faceseed.log" 2>&1 || { tail -n 30 "$RUN_DIR/faceseed.log" >&2; return 1; }
+    tail -n 1 "$RUN_DIR/faceseed.log"
+}
+
 command=start
 RESET=0
 for arg in "$@"; do
@@ -117,7 +128,7 @@ for arg in "$@"; do
 done
 
 case "$command" in
-    start) start ;;
+    start) start; seed_faces ;;
     stop) stop_one api; stop_one moto ;;
     status)
         for name in moto api; do

@@ -33,11 +33,10 @@ namespace ApiServer
             $"{(firmado ? datos.AWS_Bucket_Folder_iS() : datos.AWS_Bucket_Folder_iC())}/{empresa.GuidToken}/{cdPersona}/{{{id.ToUpper()}}}.pdf";
 
         /// <summary>
-        /// Claves donde la app sube un documento pedido (la app escribe "{ ID}", con espacio).
+        /// Claves donde la app sube un documento pedido: la misma "{ID}" de la que lee los documentos.
         /// </summary>
         public static string[] ClavesSubida(Empresa empresa, int cdPersona, string id) => new[]
         {
-            $"{datos.AWS_Bucket_Folder_iC()}/{empresa.GuidToken}/{cdPersona}/{{ {id.ToUpper()}}}.pdf",
             ClaveDocumento(empresa, cdPersona, id, false)
         };
 

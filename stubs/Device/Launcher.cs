@@ -28,7 +28,7 @@ namespace StandIn.Device
         /// The commands, as listed by "help".
         /// </summary>
         public const string Help =
-@"tap TARGET               tap an element: x:Name, or its text (label, button, image file, placeholder)
+@"tap TARGET               tap an element: x:Name, or its text (label, button, image file, placeholder, toolbar item)
 type TARGET TEXT         type TEXT into an entry or editor (or a date, yyyy-MM-dd, into a date picker)
 complete TARGET          press the keyboard's return key in an entry
 select [LIST] ITEM       select a row (number from 1, or its text) of a list or collection, or an option of a picker
@@ -411,6 +411,9 @@ quit                     close the app";
                 case Switch toggle:
                     toggle.IsToggled = !toggle.IsToggled;
                     return null;
+                case ToolbarItem item:
+                    ((IMenuItemController)item).Activate();
+                    return null;
                 case Element element:
                     return TapUp(element) ? null : target + " takes no taps";
                 default:
@@ -421,6 +424,7 @@ quit                     close the app";
         /// <summary>
         /// A tap goes to the nearest element, from <paramref name="element"/> up, that has tap
         /// gestures; within a list or collection, a row without any is selected.
+        /// One tap command is one recognized gesture: a recognizer that needs two taps fires once.
         /// </summary>
         private static bool TapUp(Element element)
         {
@@ -428,7 +432,7 @@ quit                     close the app";
             {
                 if (e is View view)
                 {
-                    var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().Where(t => t.NumberOfTapsRequired <= 1).ToList();
+                    var taps = view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList();
                     if (taps.Count > 0)
                     {
                         foreach (var tap in taps)

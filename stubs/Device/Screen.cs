@@ -2,6 +2,7 @@
 // shows (the top page, the page shown inside it, the open side menu, the views of a page's
 // renderer, the open alert, action sheet or prompt) and lists what a user would see, one element a
 // line, with its x:Name where it has one; list and collection rows come numbered under their list.
+// The toolbar items of the pages shown come first (text and icon).
 // A collection's rows are made from its ItemTemplate here, as a renderer would, so that they
 // can be read and tapped. Run on the main thread only.
 using SkiaSharp.Views.Forms;
@@ -87,8 +88,21 @@ namespace StandIn.Device
             if (screen.Flyout != null && screen.Flyout.IsPresented)
                 screen.VisitPage(screen.Flyout.Flyout, screen.Nodes);
             else if (screen.Page != null)
+            {
+                screen.AddToolbar();
                 screen.VisitPage(screen.Page, screen.Nodes);
+            }
             return screen;
+        }
+
+        /// <summary>
+        /// The toolbar items (text and icon) of the pages on the way to <see cref="Page"/>.
+        /// </summary>
+        private void AddToolbar()
+        {
+            for (var page = platform.TopPage; page != null; page = page is FlyoutPage flyout ? flyout.Detail : (page as IPageContainer<Page>)?.CurrentPage)
+                foreach (var item in page.ToolbarItems)
+                    Nodes.Add(new Node { Target = item, Kind = "toolbar", Value = item.Text + " (" + Source(item.IconImageSource) + ")", Keys = { item.Text } });
         }
 
         public override string ToString()

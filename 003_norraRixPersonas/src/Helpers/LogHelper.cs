@@ -105,7 +105,7 @@ namespace norraRix.Personas.Helpers
 								var date = splitDateFile[0];
 								var filename = splitDateFile[1];
 								var content = FileHelper.ReadFile(file);
-								await awsS3Manager.StoreRemoteLog(sucursal.DSSucursal, sucursal.CDSucursal, date, filename, content);
+								await awsS3Manager.StoreRemoteLog(empresa.DSRazonSocial, sucursal.CDSucursal, date, filename, content);
 							}
 						}
 					}));

@@ -173,7 +173,7 @@ namespace norraRix.Personas.Views
                 }
             }
 
-            var s3Capture = iS3Manager.GetRekognitionCaptureDirectory(usuario.Empresa.DSRazonSocial, sucursalCdSucursal, MovementsType.Liveness, processMovementFecha)?.Replace("'", "''");
+            var s3Capture = iS3Manager.GetRekognitionCaptureDirectory(usuario.Empresa.DSRazonSocial, sucursalCdSucursal, MovementsType.INSERTADO, processMovementFecha)?.Replace("'", "''");
             var sqlStatement = $"SP_InsertarMovimiento_ONLINE_Certificado '{processMovementFecha.ToString("yyyyMMdd HH:mm:ss")}', {perIdReconocidoCasted}, {movFinger}, {movEvent}, {sucursalCdSucursal}, {by}, {methodType}, {master}, {condCoordenadas}, '{AppConstants.GetAppVersion()?.Replace("'", "''")}', '{s3Capture}'";
 
             var resultado = await apiHelper.GetGenericAsync(usuario.Empresa.NorraRixConfig.ConnectionString, TdcApi.AppMovements, sqlStatement);
@@ -183,7 +183,7 @@ namespace norraRix.Personas.Views
 
                 //Registrar movimiento para sincronizar posterior
                 //Registrar Evento
-                OfflineMovementHelper.Save(new OfflineMovement(photoResultExpectedExpression, RecognitionAccess.AccesoPermitido, processMovement.LoggedUserData, processMovement.ImagesFromResult, processMovement.Tags, processMovement.ServerTime, processMovement.LocalTime), 0);
+                OfflineMovementHelper.Save(new OfflineMovement(photoResultExpectedExpression, RecognitionAccess.REQUIERE_RECONOCIMIENTO, processMovement.LoggedUserData, processMovement.ImagesFromResult, processMovement.Tags, processMovement.ServerTime, processMovement.LocalTime), 0);
 
                 await DisplayReconocimientoAlert(processMovementFecha
                     , processMovement.LoggedUserData.AppConfiguration.LivenessProofMessagePopupTitle
@@ -199,7 +199,7 @@ namespace norraRix.Personas.Views
 
                 //Registrar movimiento para sincronizar posterior
                 //Registrar Evento
-                OfflineMovementHelper.Save(new OfflineMovement(photoResultExpectedExpression, RecognitionAccess.AccesoPermitido, processMovement.LoggedUserData, processMovement.ImagesFromResult, processMovement.Tags, processMovement.ServerTime, processMovement.LocalTime), 0);
+                OfflineMovementHelper.Save(new OfflineMovement(photoResultExpectedExpression, RecognitionAccess.REQUIERE_RECONOCIMIENTO, processMovement.LoggedUserData, processMovement.ImagesFromResult, processMovement.Tags, processMovement.ServerTime, processMovement.LocalTime), 0);
 
                 await DisplayReconocimientoAlert(processMovementFecha
                     , processMovement.LoggedUserData.AppConfiguration.LivenessProofMessagePopupTitle
@@ -214,7 +214,7 @@ namespace norraRix.Personas.Views
 
                 //Registrar movimiento para sincronizar posterior
                 //Registrar Evento
-                OfflineMovementHelper.Save(new OfflineMovement(photoResultExpectedExpression, RecognitionAccess.AccesoPermitido, processMovement.LoggedUserData, processMovement.ImagesFromResult, processMovement.Tags, processMovement.ServerTime, processMovement.LocalTime), 0);
+                OfflineMovementHelper.Save(new OfflineMovement(photoResultExpectedExpression, RecognitionAccess.REQUIERE_RECONOCIMIENTO, processMovement.LoggedUserData, processMovement.ImagesFromResult, processMovement.Tags, processMovement.ServerTime, processMovement.LocalTime), 0);
 
                 await DisplayReconocimientoAlert(processMovementFecha
                     , processMovement.LoggedUserData.AppConfiguration.LivenessProofMessagePopupTitle

@@ -88,9 +88,9 @@ namespace norraRix.Personas.Views
 
                 var DocumentosUpserver = JsonConvert.DeserializeObject<List<Documento_Persona>>(returns.Value);
 
-                // A null or empty reply keeps the previous cache and its expiry. An empty server
-                // answer therefore never wipes the stored documents.
-                if (DocumentosUpserver != null && DocumentosUpserver.Count > 0)
+                // A null reply keeps the previous cache and its expiry. An empty server answer
+                // empties it, so a document just sent leaves the list.
+                if (DocumentosUpserver != null)
                 {
                     var lstDocumentosUpserver = new List<Documentos>();
                     foreach (var item in DocumentosUpserver)

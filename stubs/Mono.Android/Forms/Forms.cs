@@ -111,7 +111,7 @@ namespace Xamarin.Forms
                 return await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             }
 
-            public IIsolatedStorageFile GetUserStoreForApplication() => throw new NotSupportedException("No isolated storage on the stand-in device.");
+            public IIsolatedStorageFile GetUserStoreForApplication() => new IsolatedStorageFile(Path.Combine(DeviceState.DeviceFolder, "IsolatedStorage"));
 
             public void OpenUriAction(Uri uri) => Console.WriteLine("(open " + uri + ")");
 
@@ -196,6 +196,42 @@ namespace Xamarin.Forms
         private sealed class SystemResourcesProvider : ISystemResourcesProvider
         {
             public IResourceDictionary GetSystemResources() => new ResourceDictionary();
+        }
+
+        /// <summary>
+        /// The app's isolated storage (Xamarin.Forms keeps its image cache there): a folder in the
+        /// device folder.
+        /// </summary>
+        private sealed class IsolatedStorageFile : IIsolatedStorageFile
+        {
+            private readonly string root;
+
+            public IsolatedStorageFile(string root)
+            {
+                this.root = root;
+            }
+
+            private string Full(string path) => Path.Combine(root, path ?? "");
+
+            public Task CreateDirectoryAsync(string path)
+            {
+                Directory.CreateDirectory(Full(path));
+                return Task.CompletedTask;
+            }
+
+            public Task<bool> GetDirectoryExistsAsync(string path) => Task.FromResult(Directory.Exists(Full(path)));
+
+            public Task<bool> GetFileExistsAsync(string path) => Task.FromResult(File.Exists(Full(path)));
+
+            public Task<DateTimeOffset> GetLastWriteTimeAsync(string path) => Task.FromResult(new DateTimeOffset(File.GetLastWriteTimeUtc(Full(path))));
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access) => OpenFileAsync(path, mode, access, FileShare.Read);
+
+            public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Full(path)));
+                return Task.FromResult<Stream>(new FileStream(Full(path), mode, access, share));
+            }
         }
 
         /// <summary>

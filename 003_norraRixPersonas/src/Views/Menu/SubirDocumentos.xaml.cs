@@ -135,9 +135,9 @@ namespace norraRix.Personas.Views.Menu
                     var iData = new Data(KeyConstants.internalProductsIdentifier);
                     var STS_File = new iS3Manager(iData.AWS_AK_iC(), iData.AWS_SK_iC(), RegionEndpoint.GetBySystemName(iData.AWS_sRG_iC()));
 
-                    // Key is folder/company token/person code/"{ ID}", with the Id upper-cased;
+                    // Key is folder/company token/person code/"{ID}", with the Id upper-cased;
                     // re-sending the same document writes to the same key.
-                    string fileKey = string.Format("{0}/{1}/{2}/{3}.pdf", iData.AWS_Bucket_Folder_iC(), loginUser.Empresa.GuidToken, loginUser.CDPersona, "{ " + svd.ToUpper() + "}");
+                    string fileKey = string.Format("{0}/{1}/{2}/{3}.pdf", iData.AWS_Bucket_Folder_iC(), loginUser.Empresa.GuidToken, loginUser.CDPersona, "{" + svd.ToUpper() + "}");
 
                     // Rewound because copying left the position at the end, and the upload reads
                     // from the current position.
