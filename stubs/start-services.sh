@@ -4,8 +4,8 @@
 # S3 when it starts). Their process ids and logs are kept in a run folder so that a later call can
 # stop them.
 #
-#   stubs/start-services.sh [start] [--reset]   build and start both (--reset: data from the seed),
-#                                               then enrol the seed's faces (stubs/FaceSeed)
+#   stubs/start-services.sh [start] [--reset]   build and start both (--reset: data from the seed)
+#   stubs/start-services.sh faces               enrol the seed's faces (stubs/FaceSeed)
 #   stubs/start-services.sh stop                stop what an earlier start started
 #   stubs/start-services.sh status
 #
@@ -121,14 +121,15 @@ command=start
 RESET=0
 for arg in "$@"; do
     case "$arg" in
-        start | stop | status) command=$arg ;;
+        start | stop | status | faces) command=$arg ;;
         --reset) RESET=1 ;;
-        *) echo "usage: $0 [start [--reset] | stop | status]" >&2; exit 2 ;;
+        *) echo "usage: $0 [start [--reset] | stop | status | faces]" >&2; exit 2 ;;
     esac
 done
 
 case "$command" in
-    start) start; seed_faces ;;
+    start) start ;;
+    faces) seed_faces ;;
     stop) stop_one api; stop_one moto ;;
     status)
         for name in moto api; do
