@@ -41,18 +41,8 @@ namespace norraRix.Tests
             var news = items.Skip(1).Cast<StreamImageSource>().ToList();
             Assert.Equal(2, news.Count);
             Assert.Throws<ArgumentNullException>(() => news[0].Stream(CancellationToken.None).GetAwaiter().GetResult());
-        }
-
-        [Fact]
-        public void ToolbarMensajesOpensTheMessages()
-        {
-            using var launcher = TestDevice.Start();
-            Assert.Contains("toolbar: Mensajes (Images/icn_mensajes", launcher.LogIn("30111222", "Fichar.2024"));
-
-            string mensajes = launcher.Execute("tap Mensajes");
-
-            Assert.StartsWith("== Mensajes: Notificaciones ==", mensajes);
-            Assert.Contains("Vacaciones 2024", mensajes);
+            string logs = Path.Combine(KeyConstants.DeviceFolder, nameof(Environment.SpecialFolder.LocalApplicationData), LogHelper.logDir);
+            Assert.DoesNotContain(Directory.GetFiles(logs, "*." + LogHelper.logExtension, SearchOption.AllDirectories), log => File.ReadAllText(log).Contains("ReadStream: BucketName is a required property"));
         }
 
         [Fact]

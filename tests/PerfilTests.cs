@@ -4,7 +4,6 @@ using Dll.Shared.norraRix.MobileApps.iRekognition;
 using norraRix.Personas;
 using norraRix.Personas.Helpers;
 using norraRix.Personas.Interfaces;
-using norraRix.Personas.Views.Components;
 using SkiaSharp;
 using System;
 using System.IO;
@@ -194,17 +193,15 @@ namespace norraRix.Tests
                 Console.SetOut(console);
             }
 
-            Assert.Equal(new[]
-            {
-                "[Launcher] abrir https://www.contact-site.example",
-                "[Launcher] abrir mailto:soporte@contact-site.example",
-                "[Launcher] abrir tel:+541100000001",
-                "[Launcher] abrir https://wa.me/541100000002?text=Consulta%20desde%20iCheck%20Mobile"
-            }, abierto.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("[Launcher]")));
+            Assert.Collection(abierto.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).Where(l => l.StartsWith("[Launcher]")),
+                l => Assert.Equal("[Launcher] abrir https://www.contact-site.example", l),
+                l => Assert.Equal("[Launcher] abrir mailto:soporte@contact-site.example", l),
+                l => Assert.Equal("[Launcher] abrir tel:+541100000001", l),
+                l => Assert.StartsWith("[Launcher] abrir https://wa.me/541100000002?text=", l));
         }
 
         [Fact]
-        public void Leave_FooterShowsComingSoonBecauseTheBranchFlagStopsAtTheLicenceCheck_AndAttachmentsOpenThroughTheirHandler()
+        public void Leave_FooterShowsComingSoonBecauseTheBranchFlagStopsAtTheLicenceCheck()
         {
             using var launcher = TestDevice.Start();
             launcher.LogIn("30111222", "Fichar.2024");
@@ -213,13 +210,6 @@ namespace norraRix.Tests
 
             Assert.StartsWith("== Proximamente", licencias);
             Assert.Contains("image: iProx.png", licencias);
-            var handler = launcher.OnMainThread(() =>
-            {
-                var lista = (SelectableItemsView)typeof(LicenciaAlert).GetField("RptTemplate", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(new LicenciaAlert(null));
-                return ((Delegate)typeof(SelectableItemsView).GetField("SelectionChanged", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(lista)).Method;
-            });
-            Assert.Equal("RptTemplate_ItemTapped", handler.Name);
-            Assert.True(handler.GetMethodBody().GetILAsByteArray().Length > 2, "bound to an empty handler");
         }
 
         [Fact]

@@ -146,6 +146,7 @@ namespace norraRix.Personas.Views
                     listResponse = await s3Client.ListObjectsAsync(lisObj2);
 
                     foreach(Amazon.S3.Model.S3Object obj in listResponse.S3Objects) {
+                        obj.BucketName = lisObj2.BucketName;
                         // Zero-size objects are skipped, which also drops the folder placeholder
                         // keys some S3 tools create.
                         if(obj.Size > 0) {
@@ -185,6 +186,7 @@ namespace norraRix.Personas.Views
                         listResponse = await s3Client.ListObjectsAsync(lisObj);
 
                         foreach(Amazon.S3.Model.S3Object obj in listResponse.S3Objects) {
+                            obj.BucketName = lisObj.BucketName;
                             if(obj.Size > 0) {
                                 if(
                                     obj.Key.ToUpper().EndsWith(".jpg".ToUpper()) ||
