@@ -3,6 +3,7 @@ using Dll.Shared.norraRix.MobileApps.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -102,6 +103,22 @@ namespace norraRix.Tests
             Assert.Equal("7", LoopbackServer.Header(request, "CDP"));
             Assert.Null(LoopbackServer.Header(request, "Empty"));
             Assert.Null(LoopbackServer.Header(request, "Access_Token"));
+        }
+
+        [Fact]
+        public async Task ConcurrentCallsEachSendOnlyTheirOwnHeaders()
+        {
+            using var server = new LoopbackServer(200, "{}");
+            var api = GetApiHelper(server.Url);
+
+            // Calls from several threads at once; a header set by one call may reach another only in a few of them.
+            for (int round = 0; round < 5; round++)
+            {
+                await Task.WhenAll(Enumerable.Range(0, 1000).Select(i => Task.Run(() => api.GetAsync($"sDato?CDP={i}", new Dictionary<string, string> { { "CDP", $"{i}" } }))));
+            }
+
+            Assert.Equal(5000, server.Requests.Count);
+            Assert.All(server.Requests, request => Assert.Equal(request.Split(' ')[1].Split("CDP=")[1], LoopbackServer.Header(request, "CDP")));
         }
 
         [Fact]

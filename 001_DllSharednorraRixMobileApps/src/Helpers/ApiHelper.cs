@@ -16,13 +16,15 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
         private readonly EncriptionHelper encripter;
         private readonly ApiConfig apiConfig;
         private readonly HttpClient masterHttpClient;
+        private readonly HttpClientHandler masterHttpHandler;
 
         public ApiHelper(ApiConfig apiConfig)
         {
             this.apiConfig = apiConfig;
 
             encripter = new EncriptionHelper();
-            masterHttpClient = new HttpClient();
+            masterHttpHandler = new HttpClientHandler();
+            masterHttpClient = new HttpClient(masterHttpHandler);
             masterHttpClient.Timeout = new TimeSpan(0, 0, this.apiConfig.timeOutInSeconds);
             masterHttpClient.BaseAddress = new Uri(this.apiConfig.apiServer, UriKind.Absolute);
         }
@@ -41,13 +43,13 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             return string.Format("Data Source={0};Initial Catalog={1};Persist Security Info=True;User ID={2};Password={3};Connection Timeout={4}", dataSource, catalog, userId, password, timeout);
         }
 
-        private void CleanHttpClientHeaders()
+        /// <summary>
+        /// A client of its own for each call, on the shared handler (and its connections), so that
+        /// concurrent calls do not share their headers
+        /// </summary>
+        private HttpClient NewHttpClient()
         {
-            masterHttpClient.DefaultRequestHeaders.Remove("Access_Token");
-            masterHttpClient.DefaultRequestHeaders.Remove("Refresh_Token");
-            masterHttpClient.DefaultRequestHeaders.Remove("TDC");
-            masterHttpClient.DefaultRequestHeaders.Remove("Product_Id");
-            masterHttpClient.DefaultRequestHeaders.Remove("Origin");
+            return new HttpClient(masterHttpHandler, false) { Timeout = masterHttpClient.Timeout, BaseAddress = masterHttpClient.BaseAddress };
         }
 
         /// <summary>
@@ -66,12 +68,12 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             var accessTokenEncrypted = encripter.XE(accessToken, $"{(int)TDC}{(int)apiConfig.PData}");
             var refreshTokenEncrypted = encripter.XE(refreshToken, accessTokenEncrypted);
 
-            CleanHttpClientHeaders();
-            masterHttpClient.DefaultRequestHeaders.Add("Access_Token", accessTokenEncrypted);
-            masterHttpClient.DefaultRequestHeaders.Add("Refresh_Token", refreshTokenEncrypted);
-            masterHttpClient.DefaultRequestHeaders.Add("TDC", $"{(int)TDC}");
-            masterHttpClient.DefaultRequestHeaders.Add("Product_Id", $"{(int)apiConfig.PData}");
-            masterHttpClient.DefaultRequestHeaders.Add("Origin", "norraRix");
+            var httpClient = NewHttpClient();
+            httpClient.DefaultRequestHeaders.Add("Access_Token", accessTokenEncrypted);
+            httpClient.DefaultRequestHeaders.Add("Refresh_Token", refreshTokenEncrypted);
+            httpClient.DefaultRequestHeaders.Add("TDC", $"{(int)TDC}");
+            httpClient.DefaultRequestHeaders.Add("Product_Id", $"{(int)apiConfig.PData}");
+            httpClient.DefaultRequestHeaders.Add("Origin", "norraRix");
 
             if (headers != null)
             {
@@ -81,21 +83,21 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
                     var value = item.Value;
                     if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(value))
                     {
-                        masterHttpClient.DefaultRequestHeaders.Remove(key);
-                        masterHttpClient.DefaultRequestHeaders.Add(key, value);
+                        httpClient.DefaultRequestHeaders.Remove(key);
+                        httpClient.DefaultRequestHeaders.Add(key, value);
                     }
                 }
             }
 
-            return masterHttpClient;
+            return httpClient;
         }
 
         private HttpClient GetHttpClient(Dictionary<string, string> headers)
         {
-            CleanHttpClientHeaders();
+            var httpClient = NewHttpClient();
 
-            masterHttpClient.DefaultRequestHeaders.Add("Product_Id", $"{(int)apiConfig.PData}");
-            masterHttpClient.DefaultRequestHeaders.Add("Origin", "norraRix");
+            httpClient.DefaultRequestHeaders.Add("Product_Id", $"{(int)apiConfig.PData}");
+            httpClient.DefaultRequestHeaders.Add("Origin", "norraRix");
             if (headers != null)
             {
                 foreach (var item in headers)
@@ -104,12 +106,12 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
                     var value = item.Value;
                     if (!string.IsNullOrEmpty(key) && !string.IsNullOrEmpty(value))
                     {
-                        masterHttpClient.DefaultRequestHeaders.Remove(key);
-                        masterHttpClient.DefaultRequestHeaders.Add(key, value);
+                        httpClient.DefaultRequestHeaders.Remove(key);
+                        httpClient.DefaultRequestHeaders.Add(key, value);
                     }
                 }
             }
-            return masterHttpClient;
+            return httpClient;
         }
 
         /// <summary>
