@@ -106,7 +106,8 @@ namespace TB
                     Pwd = iEncripter.XD(Pwd);
                 }
                 double TOUT = is4Test ? this._SQL_TOUT_TEST : this._SQL_TOUT;
-                return "Data Source=" + DS + ";Initial Catalog=" + Cat + ";Persist Security Info=True;User ID=" + User + ";Password=" + Pwd + ";Connection Timeout=" + TOUT;
+                var CSB = new System.Data.SqlClient.SqlConnectionStringBuilder { DataSource = DS, InitialCatalog = Cat, PersistSecurityInfo = true, UserID = User, Password = Pwd };
+                return CSB.ConnectionString + ";Connection Timeout=" + TOUT;
             }
             else
             {
@@ -405,6 +406,7 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjGetBack = new System.Data.DataTable("ERROR");
                 return false;
             }
@@ -477,6 +479,7 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjGetBack = "";
                 return false;
             }
@@ -549,12 +552,14 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjGetBack = 0;
                 return false;
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-                if (qt < 3)
+                // Only a request that never reached the server is sent again: once sent, the command may already have run.
+                if (qt < 3 && ex is WebException wex && (wex.Status == WebExceptionStatus.ConnectFailure || wex.Status == WebExceptionStatus.NameResolutionFailure))
                 {
                     return GetApi_Int(CS, TxtDoIt, ref ObjGetBack, PData, is4Test, qt + 1);
                 }
@@ -626,6 +631,7 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjGetBack = new System.Data.DataTable("ERROR");
                 return false;
             }
@@ -702,6 +708,7 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjGetBack = "";
                 return false;
             }
@@ -778,12 +785,14 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjGetBack = 0;
                 return false;
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
-                if (qt < 3)
+                // Only a request that never reached the server is sent again: once sent, the command may already have run.
+                if (qt < 3 && ex is WebException wex && (wex.Status == WebExceptionStatus.ConnectFailure || wex.Status == WebExceptionStatus.NameResolutionFailure))
                 {
                     return PutApi_Int(CS, TxtDoIt, ref ObjGetBack, ref LOP, PData, is4Test, qt + 1);
                 }
@@ -869,6 +878,7 @@ namespace TB
                                 return false;
                             }
                         }
+                        _Response.Close();
                         return false;
                     }
                     catch (System.Exception)
@@ -948,6 +958,7 @@ namespace TB
                     }
                     return true;
                 }
+                _Response.Close();
                 ObjReturn = "";
                 return false;
             }

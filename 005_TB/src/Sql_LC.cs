@@ -49,12 +49,13 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 // True only when the open in CreateConnectionString left the connection Open. The
-                // connection is closed again in finally. A failed open is thrown to the caller
-                // rather than returned as false.
+                // connection is closed again in finally. A failed open is logged and returned as
+                // false.
                 return SqlConn.State == ConnectionState.Open;
             }
 
@@ -81,12 +82,13 @@ namespace TB
                 return false;
             }
 
-            // The connection is opened before the try block. If the open itself fails,
-            // CreateConnectionString logs the error and rethrows it to the caller. Only failures
-            // after a successful open reach the retry in the catch below.
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            // The connection is opened inside the try block. If the open itself fails,
+            // CreateConnectionString logs the error and rethrows it to the catch below, which
+            // retries it like any other failure.
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     SqlCommand SqlCom = new SqlCommand(TxtSelect, SqlConn);
@@ -146,9 +148,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     SqlCommand SqlCom = new SqlCommand(TxtSelect, SqlConn);
@@ -194,9 +197,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     SqlCommand SqlCom = new SqlCommand(TxtDoIt, SqlConn);
@@ -214,7 +218,9 @@ namespace TB
             }
             catch (Exception ex)
             {
-                if (qt < 3)
+                // Only a connection that could not be opened is tried again: once the command
+                // was sent it may already have run, and running it again repeats its changes.
+                if (qt < 3 && SqlConn == null)
                 {
                     CloseConnectionString(SqlConn);
                     return Connect_Execute_Sql(CS, TxtDoIt, ref RowsAffected, qt + 1);
@@ -243,9 +249,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     // The reset is inside the Open branch, so it runs again on every retry. Text
@@ -276,7 +283,9 @@ namespace TB
             }
             catch (Exception ex)
             {
-                if (qt < 3)
+                // Only a connection that could not be opened is tried again: once the command
+                // was sent it may already have run, and running it again repeats its changes.
+                if (qt < 3 && SqlConn == null)
                 {
                     CloseConnectionString(SqlConn);
                     return Connect_Read_Sql(CS, TxtDoIt, ref TxtGetBack, qt + 1);
@@ -323,9 +332,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     SqlCommand SqlCom = new SqlCommand(TxtSelect, SqlConn);
@@ -354,12 +364,12 @@ namespace TB
                     CloseConnectionString(SqlConn);
 
                     //We must generate new Params each time run again because Out Params change and we would run once
-                    SqlParameter[] _LOP2 = ReBuildParams(LOP);
+                    LOP = ReBuildParams(LOP);
                     // The copies are needed because a SqlParameter already held by one command's
-                    // Parameters collection cannot be added to another. Passing LOP again would
-                    // make AddRange throw on the retry. The caller's array keeps the original
-                    // objects.
-                    return Connect_Retrieve_Sql_Parameters(CS, TxtSelect, ref DT, ref _LOP2, qt + 1);
+                    // Parameters collection cannot be added to another. Passing the old objects
+                    // again would make AddRange throw on the retry. The caller's array takes the
+                    // copies, so it reads the output values of the attempt that ran last.
+                    return Connect_Retrieve_Sql_Parameters(CS, TxtSelect, ref DT, ref LOP, qt + 1);
                 }
                 else
                 {
@@ -385,9 +395,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     SqlCommand SqlCom = new SqlCommand(TxtSelect, SqlConn);
@@ -415,8 +426,8 @@ namespace TB
                     CloseConnectionString(SqlConn);
 
                     //We must generate new Params each time run again because Out Params change and we would run once
-                    SqlParameter[] _LOP2 = ReBuildParams(LOP);
-                    return Connect_Retrieve_Sql_Parameters(CS, TxtSelect, ref DS, ref _LOP2, qt + 1);
+                    LOP = ReBuildParams(LOP);
+                    return Connect_Retrieve_Sql_Parameters(CS, TxtSelect, ref DS, ref LOP, qt + 1);
                 }
                 else
                 {
@@ -442,9 +453,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     SqlCommand SqlCom = new SqlCommand(TxtDoIt, SqlConn);
@@ -465,13 +477,15 @@ namespace TB
             }
             catch (Exception ex)
             {
-                if (qt < 3)
+                // Only a connection that could not be opened is tried again: once the command
+                // was sent it may already have run, and running it again repeats its changes.
+                if (qt < 3 && SqlConn == null)
                 {
                     CloseConnectionString(SqlConn);
 
                     //We must generate new Params each time run again because Out Params change and we would run once
-                    SqlParameter[] _LOP2 = ReBuildParams(LOP);
-                    return Connect_Execute_Sql_Parameters(CS, TxtDoIt, ref RowsAffected, ref _LOP2, qt + 1);
+                    LOP = ReBuildParams(LOP);
+                    return Connect_Execute_Sql_Parameters(CS, TxtDoIt, ref RowsAffected, ref LOP, qt + 1);
                 }
                 else
                 {
@@ -497,9 +511,10 @@ namespace TB
                 return false;
             }
 
-            SqlConnection SqlConn = CreateConnectionString(CS);
+            SqlConnection SqlConn = null;
             try
             {
+                SqlConn = CreateConnectionString(CS);
                 if (SqlConn.State == ConnectionState.Open)
                 {
                     TxtGetBack = "";
@@ -529,13 +544,15 @@ namespace TB
             }
             catch (Exception ex)
             {
-                if (qt < 3)
+                // Only a connection that could not be opened is tried again: once the command
+                // was sent it may already have run, and running it again repeats its changes.
+                if (qt < 3 && SqlConn == null)
                 {
                     CloseConnectionString(SqlConn);
 
                     //We must generate new Params each time run again because Out Params change and we would run once
-                    SqlParameter[] _LOP2 = ReBuildParams(LOP);
-                    return Connect_Read_Sql_Parameters(CS, TxtDoIt, ref TxtGetBack, ref _LOP2, qt + 1);
+                    LOP = ReBuildParams(LOP);
+                    return Connect_Read_Sql_Parameters(CS, TxtDoIt, ref TxtGetBack, ref LOP, qt + 1);
                 }
                 else
                 {
@@ -582,7 +599,7 @@ namespace TB
                 // Close and Dispose run only for an Open connection; one in any other state is
                 // left as it is. An exception here is logged and rethrown, and from a finally
                 // block it replaces the method's own result or exception.
-                if (SqlConn.State == ConnectionState.Open)
+                if (SqlConn?.State == ConnectionState.Open)
                 {
                     SqlConn.Close();
                     SqlConn.Dispose();
@@ -623,7 +640,7 @@ namespace TB
                 // bools. Everything else stays a string, including integers, and decimal commas
                 // become dots. Example: "'abc'<|*|>si<|*|>3,5<|*|>7" gives { "abc", true, "3.5",
                 // "7" }.
-                if (txt.StartsWith("'") & txt.EndsWith("'"))
+                if (txt.Length > 1 & txt.StartsWith("'") & txt.EndsWith("'"))
                     _pArray[i] = txt.Substring(1, txt.Length - 2);
                 else if (txt.ToUpper() == "TRUE" || txt.ToUpper() == "SI")
                     _pArray[i] = true;

@@ -45,7 +45,7 @@ namespace TB
         {
             if (_Comun.ValK())
             {
-                var rdm = new Random();
+                var rdm = new Random(Guid.NewGuid().GetHashCode());
                 if (qChars > 0)
                 {
                     int mi = 1, ma = 9;
@@ -88,7 +88,7 @@ namespace TB
         {
             if (_Comun.ValK())
             {
-                var rdm = new Random();
+                var rdm = new Random(Guid.NewGuid().GetHashCode());
                 return rdm.Next(Min, Max);
             }
 
@@ -776,13 +776,13 @@ namespace TB
                 string[] Spl = Regex.Split(txt, @"\.");
                 if (Spl.Length != 4)
                     return false;
-                if (IsNumeric(Spl[0]))
+                if (byte.TryParse(Spl[0], out _))
                 {
-                    if (IsNumeric(Spl[1]))
+                    if (byte.TryParse(Spl[1], out _))
                     {
-                        if (IsNumeric(Spl[2]))
+                        if (byte.TryParse(Spl[2], out _))
                         {
-                            if (IsNumeric(Spl[3]))
+                            if (byte.TryParse(Spl[3], out _))
                                 return true;
                             return false;
                         }
@@ -1202,8 +1202,9 @@ namespace TB
             if (Nothing_DBNull_Empty(Item))
                 return defaulted;
             // Rounds to at most four decimals, so 3.14159 gives "3.1416" and 2.0 gives "2". The
-            // digits follow the thread's current culture, which the constructor may have changed.
-            return $"{Convert.ToDouble(Item):0.####}";
+            // digits are written with the invariant culture, so the decimal separator is always a
+            // dot whatever culture the constructor set.
+            return Convert.ToDouble(Item).ToString("0.####", CultureInfo.InvariantCulture);
         }
 
         public string GetSql_Boolean(object Item, string defaulted = "NULL")
