@@ -174,7 +174,6 @@ namespace norraRix.Tests
             var keys = new NSData.Data(KeyConstants.internalProductsIdentifier);
             var s3 = new iS3Manager(keys.AWS_AK_iC(), keys.AWS_SK_iC(), Amazon.RegionEndpoint.GetBySystemName(keys.AWS_sRG_iC()));
             using var pdf = await s3.ReadStream(keys.AWS_Bucket_iC(), $"{keys.AWS_Bucket_Folder_iC()}/{user.Empresa.GuidToken}/{user.CDPersona}/{{C5F3E4D6-7B80-4192-8C13-D4E5F6A7B803}}.pdf");
-            pdf.Position = 0;
             Assert.StartsWith("%PDF", new StreamReader(pdf).ReadToEnd());
         }
 

@@ -18,9 +18,9 @@ namespace norraRix.Tests
         /// <summary>
         /// Camera frame (480x640 JPEG, quality 40): a face ellipse of half width 'size' at (x, y), its eyes and mouth moved
         /// by 'turn' (sideways) and 'nod' (down) in fractions of 'size', tilted 'tilt' degrees, pupils moved by 'gaze';
-        /// 'eyeGap' sets the eye distance; 'phone' draws a phone bezel around it; size 0 = no face.
+        /// 'eyeGap' sets the eye distance; 'phone' draws a phone bezel around it; 'mouth' false hides the mouth (occluded); size 0 = no face.
         /// </summary>
-        internal static byte[] Frame(float x, float y, float size, float turn, float nod, float tilt, float gaze, SKColor skin, float eyeGap = 0.34f, bool phone = false)
+        internal static byte[] Frame(float x, float y, float size, float turn, float nod, float tilt, float gaze, SKColor skin, float eyeGap = 0.34f, bool phone = false, bool mouth = true)
         {
             using var surface = SKSurface.Create(new SKImageInfo(480, 640));
             SKCanvas canvas = surface.Canvas;
@@ -41,7 +41,7 @@ namespace norraRix.Tests
                     canvas.DrawOval(fx + side * eyeGap * size, eyeY, 0.16f * size, 0.09f * size, new SKPaint { Color = new SKColor(60, 40, 30), IsAntialias = true });
                     canvas.DrawCircle(fx + side * eyeGap * size + gaze * 0.08f * size, eyeY, 0.06f * size, new SKPaint { Color = SKColors.Black, IsAntialias = true });
                 }
-                canvas.DrawOval(fx, y + (nod + 0.65f) * size, 0.26f * size, 0.07f * size, new SKPaint { Color = new SKColor(90, 30, 30), IsAntialias = true });
+                if (mouth) canvas.DrawOval(fx, y + (nod + 0.65f) * size, 0.26f * size, 0.07f * size, new SKPaint { Color = new SKColor(90, 30, 30), IsAntialias = true });
             }
             using SKData jpeg = surface.Snapshot().Encode(SKEncodedImageFormat.Jpeg, 40);
             return jpeg.ToArray();
@@ -85,6 +85,10 @@ namespace norraRix.Tests
             Assert.True(moving.Success, moving.Result);
             Assert.Equal(config.LivenessProofNoValidationsMessage, moving.Result);
             Assert.True((await manager.PerformCheck(Moving(), PhotoResultExpectedExpression.LookLeftRight, RecognitionAccess.Menu, config)).Success);
+            // The best picture is ranked by occlusion first (the sort's first key), then by the other keys
+            List<Resultados> occluded = Moving();
+            occluded.Add(new Resultados { Id = 6, Width = 480, Height = 640, Img = Frame(240, 326, 90, 0, 0, 0, 0, Clara, mouth: false) });
+            Assert.Equal(6, (await manager.PerformCheck(occluded, PhotoResultExpectedExpression.NoExpression, RecognitionAccess.Menu, config)).FaceDetail.Resultado.Id);
 
             List<Resultados> blank = Moving(size: 0);
             Assert.Equal(config.RecognitionResultNoFaces, (await manager.PerformCheck(blank, PhotoResultExpectedExpression.NoExpression, RecognitionAccess.Menu, config)).Result);

@@ -557,12 +557,12 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
             // Orden inverso para que salgan los que solo llevan lentes primero luego los demás, obviamente, en cada grupo, el más perfecto
             IOrderedEnumerable<FaceDetailExtended> bestPicture = rekognitionFaces
                 .OrderByDescending(face => face.FaceDetail.FaceOccluded.Value)
-                .OrderByDescending(face => face.FaceDetail.FaceOccluded.Confidence)
-                .OrderBy(face => face.FaceDetail.EyesOpen.Value)
-                .OrderByDescending(face => face.FaceDetail.EyesOpen.Confidence)
-                .OrderBy(face => face.FaceDetail.Smile.Value)
-                .OrderByDescending(face => face.FaceDetail.Smile.Confidence)
-                .OrderByDescending(face => face.FaceDetail.Confidence);
+                .ThenByDescending(face => face.FaceDetail.FaceOccluded.Confidence)
+                .ThenBy(face => face.FaceDetail.EyesOpen.Value)
+                .ThenByDescending(face => face.FaceDetail.EyesOpen.Confidence)
+                .ThenBy(face => face.FaceDetail.Smile.Value)
+                .ThenByDescending(face => face.FaceDetail.Smile.Confidence)
+                .ThenByDescending(face => face.FaceDetail.Confidence);
 
             if (appConfig.LivenessProofTooCloseValidation)
             {

@@ -127,10 +127,10 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                     BucketName = bucket,
                     Key = fullpath
                 };
-                GetObjectResponse getResponse = await s3Client.GetObjectAsync(getRequest);
+                using GetObjectResponse getResponse = await s3Client.GetObjectAsync(getRequest);
                 if (getResponse.HttpStatusCode.HasSuccessResult() && getResponse.ContentLength > 0)
                 {
-                    StreamReader reader = new StreamReader(getResponse.ResponseStream);
+                    using StreamReader reader = new StreamReader(getResponse.ResponseStream);
                     returner = reader.ReadToEnd();
                 }
             }
@@ -171,12 +171,12 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
             long availableBytes = 0;
             try
             {
-                GetObjectRequest getRequest = new GetObjectRequest()
+                GetObjectMetadataRequest getRequest = new GetObjectMetadataRequest()
                 {
                     BucketName = bucket,
                     Key = fullpath
                 };
-                GetObjectResponse getResponse = await s3Client.GetObjectAsync(getRequest);
+                GetObjectMetadataResponse getResponse = await s3Client.GetObjectMetadataAsync(getRequest);
                 if (getResponse.HttpStatusCode.HasSuccessResult())
                 {
                     availableBytes = getResponse.ContentLength;
@@ -200,10 +200,11 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                     BucketName = bucket,
                     Key = fullpath
                 };
-                GetObjectResponse getResponse = await s3Client.GetObjectAsync(getRequest);
+                using GetObjectResponse getResponse = await s3Client.GetObjectAsync(getRequest);
                 if (getResponse.HttpStatusCode.HasSuccessResult() && getResponse.ContentLength > 0)
                 {
                     getResponse.ResponseStream.CopyTo(ms);
+                    ms.Position = 0;
                 }
             }
             catch (Exception ex)
