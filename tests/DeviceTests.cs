@@ -52,6 +52,20 @@ namespace norraRix.Tests
             Assert.Equal(6, shots.Count);
             Assert.All(shots, shot => Assert.InRange(SKBitmap.Decode(shot.Img).Width, 1, 600));
             Assert.True(shots.Select(shot => System.Convert.ToBase64String(shot.Img)).Distinct().Count() > 1);
+
+            // Leaving the page while it counts down releases the camera; the capture then ends without an error
+            shots = null;
+            launcher.OnMainThread(() =>
+            {
+                var camera = new MyReconocedor(PhotoResultExpectedExpression.NoExpression, RecognitionAccess.probar);
+                camera.OnPhotoResult += (images, expression, access) => shots = images;
+                return Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(camera, false);
+            });
+            launcher.OnMainThread(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync(false));
+            launcher.Execute("wait 100");
+
+            Assert.NotNull(shots);
+            Assert.Empty(launcher.Errors);
         }
     }
 }

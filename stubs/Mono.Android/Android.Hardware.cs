@@ -103,6 +103,7 @@ namespace Android.Hardware
 
         public void StopPreview()
         {
+            CheckNotReleased();
             Previewing = false;
             if (texture != null && texture.Producer == this)
                 texture.Producer = null;

@@ -289,10 +289,15 @@ namespace norraRix.Personas.Droid.Renderers
 		}
 		void StopCamera(bool release)
 		{
+			// Once the surface is destroyed the camera is released and gone, and a capture still
+			// running has nothing left to stop.
+			if (camera == null)
+				return;
 			camera.StopPreview();
 			if (release)
 			{
 				camera.Release();
+				camera = null;
 			}
 		}
 		/// <summary>
