@@ -1,4 +1,5 @@
 using Dll.Shared.norraRix.MobileApps.Constants;
+using Dll.Shared.norraRix.MobileApps.Extensions;
 using Dll.Shared.norraRix.MobileApps.iRekognition;
 using Dll.Shared.norraRix.MobileApps.iRekognition.Constants;
 using Dll.Shared.norraRix.MobileApps.Models;
@@ -34,6 +35,10 @@ namespace norraRix.Tests
             // Far from the branch: behind the licence check its coordinates are 0, so the fence lets every position through
             launcher.Execute("gps 40.4168 -3.7038");
 
+            // The employees' access mode closes the camera once the liveness check passes
+            launcher.OnMainThread(() => ((HomePage)Xamarin.Forms.Application.Current.MainPage).IniciarReconocimiento(PhotoResultExpectedExpression.NoExpression, RecognitionAccess.empleados));
+            Assert.StartsWith("== Inicio", launcher.Execute("wait 100"));
+
             string alert = launcher.Execute("tap footer_fichar.png");
             Assert.StartsWith("== ReconocimientoAlert", alert);
             Assert.Contains("image UserImg: (image data)", alert);
@@ -45,13 +50,21 @@ namespace norraRix.Tests
             string repetido = launcher.Execute("tap footer_fichar.png").Replace("\r", "");
             Assert.Contains("label TitleLbl: Movimiento Repetido", repetido);
             Assert.Matches("Aguarda al menos [1-9][0-9]* segundos para volver a fichar", repetido);
-            launcher.Execute("tap ActionBtn");
+            Assert.StartsWith("== Inicio", launcher.Execute("back"));
 
             // No connection: the app finds the API unreachable (App.HayInternet reads the ApiUrl preference on every call)
             string apiUrl = Xamarin.Essentials.Preferences.Get("ApiUrl", null);
             Xamarin.Essentials.Preferences.Set("ApiUrl", "http://127.0.0.1:1/");
             Assert.Contains("Movimiento offline\nSera guardado para posterior procesamiento", launcher.Execute("tap footer_fichar.png").Replace("\r", ""));
             Assert.StartsWith("== Inicio", launcher.Execute("tap ActionBtn"));
+            // Saved without tags it is processed all the same, and a corrupt file beside it hides neither it nor the approved ones
+            var sinTags = Assert.Single(launcher.OnMainThread(OfflineMovementHelper.GetOfflineMovements));
+            sinTags.Value.Tags = null;
+            OfflineMovementHelper.Update(sinTags.Key, sinTags.Value);
+            string offline = sinTags.Key;
+            string[] corruptos = { Path.Combine(Path.GetDirectoryName(offline), "0.json"), Path.Combine(Path.GetDirectoryName(InsertedMovementHelper.GetRawMovements()[0]), "0.json") };
+            foreach (string corrupto in corruptos)
+                File.WriteAllText(corrupto, "{ roto".EncodeString());
             Assert.Single(launcher.OnMainThread(OfflineMovementHelper.GetOfflineMovements));
 
             // The API is back: the recognition timer checks, searches and inserts the offline movement, and uploads the captures
@@ -61,6 +74,8 @@ namespace norraRix.Tests
             TickRecognition(home, () => InsertedMovementHelper.GetInsertedMovements().All(m => m.Value.HasUploaded));
 
             List<InsertedMovement> insertados = InsertedMovementHelper.GetInsertedMovements().Select(m => m.Value).ToList();
+            foreach (string corrupto in corruptos)
+                File.Delete(corrupto);
             Assert.Contains(insertados, m => m.ServerTime != null && m.Titulo == "Entrada" && m.Tags.ContainsKey("Latitud"));
             Assert.Contains(insertados, m => m.ServerTime == null && m.Titulo == "Movimiento Repetido" && m.Mensaje.EndsWith("Movimiento Offline"));
             var s3 = new iS3Manager(KeyConstants.aK, KeyConstants.sK, KeyConstants.Reg);
@@ -107,6 +122,7 @@ namespace norraRix.Tests
             launcher.Execute("back");
 
             Assert.Contains("label MessageLbl: Para poder fichar primero deber enrolarte", launcher.Execute("tap footer_fichar.png"));
+            Assert.StartsWith("== Inicio", launcher.Execute("back"));
         }
 
         /// <summary>A camera folder with the frames, in name order</summary>

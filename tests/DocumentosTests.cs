@@ -93,7 +93,7 @@ namespace norraRix.Tests
             Assert.StartsWith("== DocumentoAlert", alert);
             Assert.Contains("/vDocs/", alert);
             Assert.DoesNotContain("Firmar", alert);
-            launcher.Execute("back");
+            Assert.StartsWith("== Documentos", launcher.Execute("back"));
             Assert.NotNull((await Documento(launcher, "Reglamento interno 2024")).DTLeido);
         }
 
@@ -109,6 +109,14 @@ namespace norraRix.Tests
             Assert.Contains("Tenes documentos anteriores sin firmar, por favor firmalos para visualizar este.", blocked);
             Assert.StartsWith("== Documentos", launcher.Execute("answer OK"));
             Assert.Null((await Documento(launcher, "Recibo de haberes 01/2024")).DTLeido);
+
+            // Two pending documents created together do not block each other
+            launcher.Execute("menu");
+            launcher.Execute("select Salir");
+            launcher.Execute("answer Si");
+            launcher.LogIn("30840002", "Horario.2024");
+            launcher.Execute("tap Documentos");
+            Assert.StartsWith("== DocumentoAlert", launcher.Execute("select Anexo recibo 02/2024"));
         }
 
         [Fact]
@@ -165,6 +173,16 @@ namespace norraRix.Tests
             launcher.LogIn("30111222", "Fichar.2024");
             launcher.Execute("menu");
             Assert.Contains("Certificado de alumno regular", launcher.Execute("select Enviar Documentos"));
+            Assert.StartsWith("== DocSearch", launcher.Execute("select Certificado de alumno regular"));
+            Assert.Contains("No seleccionado un archivo valido", launcher.Execute("back"));
+            Assert.Contains("Certificado de alumno regular", launcher.Execute("answer OK"));
+            // An image that cannot be made a PDF is not sent
+            string rota = Path.ChangeExtension(foto, ".rota.png");
+            File.WriteAllText(rota, "no es una imagen");
+            launcher.Execute("pick " + rota);
+            launcher.Execute("select Certificado de alumno regular");
+            Assert.Contains("No pudimos procesar el adjunto", launcher.Execute("tap Camara"));
+            Assert.Contains("Certificado de alumno regular", launcher.Execute("answer OK"));
             launcher.Execute("pick " + foto);
             launcher.Execute("select Certificado de alumno regular");
 

@@ -48,6 +48,8 @@ namespace norraRix.Tests
             using var launcher = TestDevice.Start();
             OpenPerfil(launcher, "30840001", "Perfil.2024");
             launcher.Execute("tap ImgObtained");
+            Assert.StartsWith("== Perfil", launcher.Execute("back"));
+            launcher.Execute("tap ImgObtained");
 
             launcher.Execute("pick none");
             Assert.Contains("No seleccionaste ningún archivo", launcher.Execute("tap Camara"));
@@ -66,6 +68,8 @@ namespace norraRix.Tests
             using var launcher = TestDevice.Start();
             OpenPerfil(launcher, "30840001", "Perfil.2024");
             launcher.Execute("tap ChgMail");
+            Assert.StartsWith("== Perfil", launcher.Execute("back"));
+            launcher.Execute("tap ChgMail");
 
             Assert.Contains("El mail es inválido", Submit(launcher, "MailEntry valeria@", "ClaveEntry Perfil.2024"));
             Assert.Contains("La constraseña es incorrecta", Submit(launcher, "MailEntry valeria.paz@nueva.example", "ClaveEntry Otra.2024$"));
@@ -81,6 +85,8 @@ namespace norraRix.Tests
         {
             using var launcher = TestDevice.Start();
             OpenPerfil(launcher, "30840003", "Clave.2024");
+            launcher.Execute("tap ChgClave");
+            Assert.StartsWith("== Perfil", launcher.Execute("back"));
             launcher.Execute("tap ChgClave");
 
             // "Abcdefg1" has no symbol: strength 4 of 5.
@@ -104,6 +110,8 @@ namespace norraRix.Tests
             using var launcher = TestDevice.Start();
             OpenPerfil(launcher, "30840001", "Perfil.2024");
             Assert.StartsWith("== CambiarFirma", launcher.Execute("tap BtnMiFirma"));
+            Assert.StartsWith("== Perfil", launcher.Execute("back"));
+            launcher.Execute("tap BtnMiFirma");
 
             launcher.Execute("draw PaintPad 20,40 300,40");
             launcher.Execute("draw PaintPad 100,10 100,200");

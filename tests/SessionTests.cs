@@ -30,6 +30,20 @@ namespace norraRix.Tests
             {
                 Assert.StartsWith("== Inicio: Hola Lucia!", restarted.Screen);
             }
+
+            // Without a connection the stored session stays
+            string puerto = Environment.GetEnvironmentVariable("NORRARIX_API_PORT");
+            Environment.SetEnvironmentVariable("NORRARIX_API_PORT", "1");
+            try
+            {
+                using var offline = TestDevice.Start(fresh: false);
+                Assert.StartsWith("== Inicio: Hola Lucia!", offline.Screen);
+                Assert.NotNull(offline.OnMainThread(PreferencesHelper.GetLoginUser));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("NORRARIX_API_PORT", puerto);
+            }
         }
 
         [Theory]
@@ -50,6 +64,8 @@ namespace norraRix.Tests
         public void InitialPasswordMustBeChangedToAStrongOne_ThenTheNewOneLogsIn()
         {
             using var launcher = TestDevice.Start();
+            Assert.StartsWith("== SolicitaCambioClaveInicial", launcher.LogIn("30222333", "Inicial.2024"));
+            Assert.StartsWith("== MainPage", launcher.Execute("back"));
             Assert.StartsWith("== SolicitaCambioClaveInicial", launcher.LogIn("30222333", "Inicial.2024"));
 
             launcher.Execute("type oClaveEntry Inicial.2024");

@@ -227,7 +227,7 @@ namespace norraRix.Personas
             {
                 // A short five-second timeout keeps the reachability check from blocking for the
                 // full API timeout; any exception counts as no connection.
-                var client = new HttpClient
+                using var client = new HttpClient
                 {
                     BaseAddress = new Uri(PreferencesHelper.GetApiUrl()),
                     Timeout = TimeSpan.FromSeconds(5)
@@ -248,7 +248,7 @@ namespace norraRix.Personas
         {
             try
             {
-                var client = new HttpClient
+                using var client = new HttpClient
                 {
                     BaseAddress = new Uri(PreferencesHelper.GetApiUrl()),
                     Timeout = TimeSpan.FromSeconds(5)

@@ -33,8 +33,8 @@ namespace norraRix.Personas.Helpers
 		{
 			try
 			{
-				// Genero el nombre del archivo en base a la hora actual. Ej: "20191112010101.json".
-				string filename = DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHHmmss") + ".json";
+				// Genero el nombre del archivo en base a la hora actual, con milisegundos para que dos movimientos del mismo segundo no se pisen. Ej: "20191112010101123.json".
+				string filename = DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHHmmssfff") + ".json";
 
 				string newPath;
 				// The JSON is encoded before writing, so GetInsertedMovements must call
@@ -152,16 +152,16 @@ namespace norraRix.Personas.Helpers
 		{
 			try
 			{
-				// Files that are missing, empty, undecodable or deserialize to null are skipped
-				// without a trace. An exception in any step (for example bad JSON) drops the whole
-				// list to empty through the catch below.
+				// Files that are missing, empty, undecodable, corrupt or deserialize to null are
+				// skipped without a trace. An exception in any other step drops the whole list to
+				// empty through the catch below.
 				var insertedMovements = GetRawMovements()
 										.Where(item => File.Exists(item))
                                         .Select(item => new KeyValuePair<string, string>(item, File.ReadAllText(item)))
                                         .Where(item => (!string.IsNullOrEmpty(item.Key) && !string.IsNullOrEmpty(item.Value)))
 										.Select(item => new KeyValuePair<string, string>(item.Key, item.Value.DecodeString()))
 										.Where(item => (!string.IsNullOrEmpty(item.Key) && !string.IsNullOrEmpty(item.Value)))
-										.Select(item => new KeyValuePair<string, InsertedMovement>(item.Key, JsonConvert.DeserializeObject<InsertedMovement>(item.Value)))
+										.Select(item => { try { return new KeyValuePair<string, InsertedMovement>(item.Key, JsonConvert.DeserializeObject<InsertedMovement>(item.Value)); } catch (JsonException) { return new KeyValuePair<string, InsertedMovement>(item.Key, null); } })
 										.Where(item => (!string.IsNullOrEmpty(item.Key) && item.Value != null))
 										.OrderBy(item => item.Value.ServerTime.HasValue ? item.Value.ServerTime : item.Value.LocalTime).ToList();
 

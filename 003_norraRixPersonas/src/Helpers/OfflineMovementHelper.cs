@@ -33,8 +33,8 @@ namespace norraRix.Personas.Helpers
 		{
 			try
 			{
-				// Genero el nombre del archivo en base a la hora actual. Ej: "20191112010101.json".
-				string filename = DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHHmmss") + ".json";
+				// Genero el nombre del archivo en base a la hora actual, con milisegundos para que dos movimientos del mismo segundo no se pisen. Ej: "20191112010101123.json".
+				string filename = DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHHmmssfff") + ".json";
 
 				string newPath;
 				// The JSON is encoded, so GetOfflineMovements must decode before deserializing.
@@ -141,15 +141,15 @@ namespace norraRix.Personas.Helpers
 		{
 			try
 			{
-                // Unreadable or empty files are skipped without a trace, and any exception in the
-                // chain turns the whole result into an empty list.
+                // Unreadable, empty or corrupt files are skipped without a trace; any other
+                // exception in the chain turns the whole result into an empty list.
                 var offlineMovements = GetRawMovements()
 										.Where(item => File.Exists(item))
                                         .Select(item => new KeyValuePair<string, string>(item, File.ReadAllText(item)))
                                         .Where(item => (!string.IsNullOrEmpty(item.Key) && !string.IsNullOrEmpty(item.Value)))
 										.Select(item => new KeyValuePair<string, string>(item.Key, item.Value.DecodeString()))
 										.Where(item => (!string.IsNullOrEmpty(item.Key) && !string.IsNullOrEmpty(item.Value)))
-										.Select(item => new KeyValuePair<string, OfflineMovement>(item.Key, JsonConvert.DeserializeObject<OfflineMovement>(item.Value)))
+										.Select(item => { try { return new KeyValuePair<string, OfflineMovement>(item.Key, JsonConvert.DeserializeObject<OfflineMovement>(item.Value)); } catch (JsonException) { return new KeyValuePair<string, OfflineMovement>(item.Key, null); } })
 										.Where(item => (!string.IsNullOrEmpty(item.Key) && item.Value != null))
 										.OrderBy(item => item.Value.ServerTime.HasValue ? item.Value.ServerTime : item.Value.LocalTime).ToList();
 

@@ -29,9 +29,10 @@ namespace norraRix.Personas.Helpers
         {
             try
             {
-                // Files are named to the second. Each retry builds a new name, so a retried save
-                // may land under a later timestamp.
-                var fileName = $"{DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHHmmss")}.json";
+                // Files are named to the millisecond, so two saves in one second do not overwrite
+                // each other. Each retry builds a new name, so a retried save may land under a
+                // later timestamp.
+                var fileName = $"{DateTimeConstants.currentArgentinianDateTime().ToString("yyyyMMddHHmmssfff")}.json";
 
                 if (!FileHelper.SaveFile(JsonConvert.SerializeObject(spoofedMovement).EncodeString(), dirName, fileName, false, out string savedFileName, Environment.SpecialFolder.LocalApplicationData))
                     throw new ApplicationException($"No se guardo el archivo de tipo '{typeof(SpoofedMovement).Name}': '{fileName}'");
@@ -150,7 +151,7 @@ namespace norraRix.Personas.Helpers
                     .Where(item => !string.IsNullOrEmpty(item.Key) && !string.IsNullOrEmpty(item.Value))
                     .Select(item => new KeyValuePair<string, string>(item.Key, item.Value.DecodeString())).ToList()?
                     .Where(item => !string.IsNullOrEmpty(item.Key) && !string.IsNullOrEmpty(item.Value))
-                    .Select(item => new KeyValuePair<string, SpoofedMovement>(item.Key, JsonConvert.DeserializeObject<SpoofedMovement>(item.Value))).ToList()?
+                    .Select(item => { try { return new KeyValuePair<string, SpoofedMovement>(item.Key, JsonConvert.DeserializeObject<SpoofedMovement>(item.Value)); } catch (JsonException) { return new KeyValuePair<string, SpoofedMovement>(item.Key, null); } }).ToList()?
                     .Where(item => !string.IsNullOrEmpty(item.Key) && item.Value != null)
                     .OrderBy(item => item.Value.ServerTime.HasValue ? item.Value.ServerTime.Value : item.Value.LocalTime).ToList();
 

@@ -22,6 +22,7 @@ namespace norraRix.Personas.Models
     public class LicenciasPersistedData : PersistedData
     {
         public List<TB.Objects.Licencias> Licencias { get; set; }
+        public string Tipo { get; set; }
     }
     public class JustificacionesPersistedData : PersistedData
     {
@@ -30,6 +31,7 @@ namespace norraRix.Personas.Models
     public class DocumentosPersistedData : PersistedData
     {
         public List<TB.Objects.Documentos> Documentos { get; set; }
+        public string Tipo { get; set; }
     }
     public class DocumentosForUploadPersistedData : PersistedData
     {

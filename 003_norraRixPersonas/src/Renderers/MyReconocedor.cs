@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using Dll.Shared.norraRix.MobileApps;
 using Dll.Shared.norraRix.MobileApps.Extensions;
 using Dll.Shared.norraRix.MobileApps.Helpers;
@@ -36,8 +37,8 @@ namespace norraRix.Personas.Renderers
         }
 
         /// <summary>
-        /// Redraws until an enabled expression comes up; if no expression is enabled this recursion
-        /// never ends.
+        /// Redraws until an enabled expression comes up; if no expression is enabled, no expression
+        /// is asked for.
         /// </summary>
         private PhotoResultExpectedExpression GetAvailableExpresion()
         {
@@ -47,6 +48,10 @@ namespace norraRix.Personas.Renderers
 
             if (!xconf.Available)
             {
+                if (!Enumerable.Range(0, 6).Any(e => this.loginUser.AppConfiguration.GetExpressionConfig((PhotoResultExpectedExpression)e).Available))
+                {
+                    return PhotoResultExpectedExpression.NoExpression;
+                }
                 return this.GetAvailableExpresion();
             }
 

@@ -224,7 +224,7 @@ namespace norraRix.Personas.Views
 
             cdEvent = list.GetFromDB("RESULTADO", cdEvent);
             dsEvent = list.GetFromDB("DSEvent", dsEvent);
-            var fechaMarcacionStr = list.GetFromDB("GetDateInsertado", dsEvent);
+            var fechaMarcacionStr = list.GetFromDB("GetDateInsertado", "");
             var espera = list.GetFromDB("CantidadSegundosDiferencia", 0);
 
             if (!DateTime.TryParseExact(fechaMarcacionStr, "yyyyMMdd HH:mm:ss", null, DateTimeStyles.None, out DateTime fechaMarcacionDetectada))

@@ -161,6 +161,12 @@ namespace norraRix.Personas.Views
                         {
                             Items4S3.Str.Seek(0, SeekOrigin.Begin);
                             var b64Img = await ConvertirImg(iTools.StreamToBAse64(Items4S3.Str));
+                            if (string.IsNullOrEmpty(b64Img))
+                            {
+                                LogHelper.WriteLog("No Subio Adjunto De Solicitud De Justificaciones '" + Items4S3.FleDestino + "'" +
+                                     Environment.NewLine + "No se convirtio a pdf");
+                                continue;
+                            }
                             tmps = new MemoryStream(Convert.FromBase64String(b64Img));
 
                         }
@@ -248,7 +254,9 @@ namespace norraRix.Personas.Views
             {
                 certificado = await _GetCertificado();
 
-                PreferencesHelper.SetCertificado(certificado);
+                // The empty certificate of a failed call is not kept, so the next call asks again
+                if (certificado.CDCertificado != null)
+                    PreferencesHelper.SetCertificado(certificado);
             }
 
             return certificado;

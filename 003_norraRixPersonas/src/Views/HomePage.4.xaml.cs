@@ -55,16 +55,16 @@ namespace norraRix.Personas.Views
         }
 
         /// <summary>
-        /// Returns the user's documents newest first by creation date, from the device cache while
-        /// it is still valid, when offline, or when the request or parsing fails; otherwise from
-        /// the server.
+        /// Returns the user's documents newest first by creation date, from the device cache of the
+        /// same tipo while it is still valid, when offline, or when the request or parsing fails;
+        /// otherwise from the server.
         /// </summary>
         public async Task<List<TB.Objects.Documentos>> GetDocumentos(string tipo = "Todos", bool forceRefresh = false)
         {
             var persistedData = PreferencesHelper.GetPersistedData(typeof(DocumentosPersistedData)) as DocumentosPersistedData;
-            if (persistedData == null || persistedData.Documentos == null || !persistedData.ValidUntil.HasValue)
+            if (persistedData == null || persistedData.Documentos == null || !persistedData.ValidUntil.HasValue || persistedData.Tipo != tipo)
             {
-                persistedData = new DocumentosPersistedData();
+                persistedData = new DocumentosPersistedData() { Tipo = tipo };
                 persistedData.Documentos = new List<TB.Objects.Documentos>();
                 // Setting the expiry a year in the past makes a freshly created cache count as
                 // expired, so the next check goes to the server.
@@ -128,9 +128,9 @@ namespace norraRix.Personas.Views
                 }
 
                 var documentosPersona = JsonConvert.DeserializeObject<List<Documento_Persona>>(response.Value);
-                // A null or empty response leaves the stored cache and its expiry untouched, so
-                // the previous documents are returned.
-                if (documentosPersona != null && documentosPersona.Count > 0)
+                // A null response leaves the stored cache and its expiry untouched, so the previous
+                // documents are returned; an empty one empties it.
+                if (documentosPersona != null)
                 {
                     var documentos = new List<TB.Objects.Documentos>();
                     foreach (var documentoPersona in documentosPersona)

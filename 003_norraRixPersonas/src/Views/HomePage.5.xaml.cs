@@ -119,23 +119,22 @@ namespace norraRix.Personas.Views
 
         /// <summary>
         /// Same cache-then-server flow as the document list, for leave requests, newest first by
-        /// request date. The cache is shared across both values of tipo. A list fetched as "Todas"
-        /// can therefore be served while it is valid to a "Pendientes" call, and the reverse.
+        /// request date. The cache holds the list of the tipo it was fetched for; a call for the
+        /// other tipo starts without it.
         /// </summary>
         public async Task<List<Licencias>> GetLicencias(string tipo, bool forceRefresh)
         {
             if (!(Helpers.PreferencesHelper.GetPersistedData(typeof(LicenciasPersistedData)) is LicenciasPersistedData licenciasPersistedData) ||
-                licenciasPersistedData.Licencias == null || licenciasPersistedData.ValidUntil == null)
+                licenciasPersistedData.Licencias == null || licenciasPersistedData.ValidUntil == null || licenciasPersistedData.Tipo != tipo)
             {
-                licenciasPersistedData = new LicenciasPersistedData();
+                licenciasPersistedData = new LicenciasPersistedData() { Tipo = tipo };
                 licenciasPersistedData.Licencias = new List<Licencias>();
                 licenciasPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddYears(-1);
             }
 
             try
             {
-                // Served only when non-empty, not forced and unexpired, whatever tipo is asked
-                // for.
+                // Served only when non-empty, not forced and unexpired.
                 if (licenciasPersistedData.Licencias.Count() > 0 && !forceRefresh &&
                     licenciasPersistedData.ValidUntil >= Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime())
                 {
@@ -192,8 +191,9 @@ namespace norraRix.Personas.Views
 
                 var LicenciasUpserver = JsonConvert.DeserializeObject<List<Licencia_Persona>>(returns.Value);
 
-                // A null or empty reply leaves the cached list and expiry as they were.
-                if (LicenciasUpserver != null && LicenciasUpserver.Count > 0)
+                // A null reply leaves the cached list and expiry as they were; an empty one empties
+                // it, so a request that is no longer pending leaves the list.
+                if (LicenciasUpserver != null)
                 {
                     var lstLicenciasUpserver = new List<Licencias>();
                     foreach (var item in LicenciasUpserver)
@@ -201,8 +201,7 @@ namespace norraRix.Personas.Views
                         var lic = new Licencias(item);
                         lstLicenciasUpserver.Add(lic);
                     }
-                    // The newly fetched list replaces the whole cache, whichever filter produced
-                    // it.
+                    // The newly fetched list replaces the whole cache of its tipo.
                     licenciasPersistedData.Licencias = lstLicenciasUpserver;
                     licenciasPersistedData.ValidUntil = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime().AddMinutes(30);
 

@@ -270,7 +270,7 @@ namespace norraRix.Personas.Views
 			cdEvent = InsertedData.GetFromDB("RESULTADO", cdEvent);
 			dsEvent = InsertedData.GetFromDB("DSEvent", dsEvent);
 
-			string strFechaInsert = InsertedData.GetFromDB("GetDateInsertado", dsEvent);
+			string strFechaInsert = InsertedData.GetFromDB("GetDateInsertado", "");
 			int espera = InsertedData.GetFromDB("CantidadSegundosDiferencia", 0);
 			DateTime fecha;
 			if (!DateTime.TryParseExact(strFechaInsert, "yyyyMMdd HH:mm:ss", null, System.Globalization.DateTimeStyles.None, out fecha))
@@ -301,6 +301,9 @@ namespace norraRix.Personas.Views
 					break;
 			}
 
+			// Un movimiento guardado sin tags (ver arriba) recibe aca las suyas
+			if (offlineMovement.Tags == null)
+				offlineMovement.Tags = new Dictionary<string, object>();
 			offlineMovement.Tags.Add("PersonId", $"{nPersonIdReconocido}");
 			offlineMovement.Tags.Add("IdPersona", $"{nIdPersona}");
 			offlineMovement.Tags.Add("Nombres", dsNombres ?? "");

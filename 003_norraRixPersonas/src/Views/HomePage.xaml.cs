@@ -352,7 +352,7 @@ namespace norraRix.Personas.Views
                             // with a fixed 250 span and the false flag, so only the allowed fence
                             // is drawn.
                             Map map = await ComponentsHelper.StartMapWithFence(250, sucursal.LatitudHabilitada, sucursal.LongitudHabilitada, false, sucursal.LatitudHabilitada, sucursal.LongitudHabilitada, sucursal.PrecisionGeoLocalizacion);
-                            await DisplayMapAlert(loginUser.AppConfiguration.LivenessProofMessagePopupTitle, loginUser.AppConfiguration.PerimetralControlOutsideBoundariesMsg, "OK", Components.Alert.TiposIconos.Error, map, () => FinalizarReconocido());
+                            await DisplayMapAlert(loginUser.AppConfiguration.LivenessProofMessagePopupTitle, loginUser.AppConfiguration.PerimetralControlNoLocationMsg, "OK", Components.Alert.TiposIconos.Error, map, () => FinalizarReconocido());
                             return;
                         }
                     }
@@ -489,8 +489,7 @@ namespace norraRix.Personas.Views
 
         /// <summary>
         /// Only fichar goes on to face recognition. probar just confirms the test, and empleados
-        /// does nothing, so it never calls FinalizarReconocido and the camera page stays open with
-        /// isRecognizing still set.
+        /// only closes the capture.
         /// </summary>
         private async Task ProcesarResultadoCaptura(ProcessingMovement processMovement, PhotoResultExpectedExpression photoResultExpectedExpression, RekognitionResultEventArgs rekognitionResult)
         {
@@ -505,6 +504,7 @@ namespace norraRix.Personas.Views
 
                     break;
                 case RecognitionAccess.empleados:
+                    await FinalizarReconocido();
                     break;
             }
         }

@@ -53,6 +53,11 @@ namespace norraRix.Personas.Views
             {
                 await LogoutAndStart(false);
             }
+            else if (!await App.GetApp().HayInternet())
+            {
+                // Sin internet la sesion guardada sigue; se valida de nuevo cuando vuelva la conexion
+                App.GetApp().ChangePage(AppConstants.AppPages.Home);
+            }
             else
             {
                 LogHelper.WriteLog("Iniciando sesion previamente iniciada", false);
@@ -404,7 +409,7 @@ namespace norraRix.Personas.Views
             sucursal.DSSucursal = ((object)param4.Valor).ToString();
 
             SqlSenderParameters param5 = Datos.FirstOrDefault(obj => obj.Nombre == "@ICValidarGPS");
-            sucursal.ValidarGPS = Convert.ToInt32(((object)param5.Valor).ToString());
+            sucursal.ValidarGPS = int.TryParse(((object)param5.Valor).ToString(), out int validarGPS) ? validarGPS : 0;
 
             string paramLatitudHabilitadaValue = ((object)Datos.FirstOrDefault(obj => obj.Nombre == "@Coordenada1").Valor).ToString();
             if (!iTools.IsDecimal(paramLatitudHabilitadaValue))

@@ -383,6 +383,7 @@ namespace Xamarin.Forms.Platform.Android
 
             public Task PushModalAsync(Page page, bool animated)
             {
+                CheckMainThread();
                 platform.modals.Add(page);
                 platform.ScheduleUpdate();
                 return Task.CompletedTask;
@@ -392,6 +393,7 @@ namespace Xamarin.Forms.Platform.Android
 
             public Task<Page> PopModalAsync(bool animated)
             {
+                CheckMainThread();
                 if (platform.modals.Count == 0)
                     throw new InvalidOperationException("PopModalAsync failed because modal stack is currently empty.");
                 var page = platform.modals[platform.modals.Count - 1];
@@ -415,6 +417,15 @@ namespace Xamarin.Forms.Platform.Android
             public Task PushAsync(Page page, bool animated) => throw Global();
 
             public void RemovePage(Page page) => throw Global();
+
+            /// <summary>
+            /// The views of a page are touched only from the main thread, as on a phone.
+            /// </summary>
+            private static void CheckMainThread()
+            {
+                if (Device.IsInvokeRequired)
+                    throw new InvalidOperationException("Only the original thread that created a view hierarchy can touch its views.");
+            }
 
             private static Exception Global() => new InvalidOperationException("Page-to-page navigation is not supported globally on Android, please use a NavigationPage.");
         }

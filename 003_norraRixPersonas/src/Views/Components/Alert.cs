@@ -112,12 +112,12 @@ namespace norraRix.Personas.Views.Components
         /// press, <c>false</c> if further handling should commence as normal.</returns>
         protected override bool OnBackButtonPressed()
         {
-            // Blocks the calling thread until closing and the follow-up action finish, then
-            // returns true so the platform does not also handle the back press.
-            Task.Run(async () =>
+            // Closing and the follow-up action run on the main thread once this has returned true,
+            // so the platform does not also handle the back press.
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await CloseMe();
-            }).Wait();
+            });
             return true;
         }
 
@@ -141,9 +141,8 @@ namespace norraRix.Personas.Views.Components
                     {
                         await CloseMe();
                     });
-                    // The timer keeps repeating after the alert closes; later ticks are no-ops
-                    // only because CloseMe checks isVisible.
-                    return true; // True = Repeat again, False = Stop the timer
+                    // One tick closes the alert, so the timer stops there.
+                    return false; // True = Repeat again, False = Stop the timer
                 });
             }
         }

@@ -45,10 +45,10 @@ namespace norraRix.Personas.Views.Components
 
 		protected override bool OnBackButtonPressed()
 		{
-			Task.Run(async () =>
+			Device.BeginInvokeOnMainThread(async () =>
 			{
 				await CloseMe();
-			}).Wait();
+			});
 			return true; //This to diseabled backbutton
 		}
 
@@ -90,6 +90,7 @@ namespace norraRix.Personas.Views.Components
 			if (!iTools.ValidarClave(nClaveEntry.Text, out msg))
 			{
 				await DisplayAlert("Cambio De Datos", "La Clave no cumple los requerimientos mínimos", "OK");
+				nClaveEntry.Text = "";
 				cClaveEntry.Text = "";
 				return;
 			}
@@ -152,6 +153,9 @@ namespace norraRix.Personas.Views.Components
 				}
 				else
 				{
+					// The server has the new password now, so the stored login takes it before anything else can fail
+					loginUser.Clave = ePass;
+					PreferencesHelper.SetLoginUser(loginUser);
 					var loginNow = await MainPage.ValidarLogin(string.Format("{0}", loginUser.Documento), ePass);
 					loginNow.Key.Iniciada = loginUser.Iniciada;
 					loginNow.Key.Actualizada = Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants.currentArgentinianDateTime();

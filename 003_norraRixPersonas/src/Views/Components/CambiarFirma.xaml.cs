@@ -51,7 +51,7 @@ namespace norraRix.Personas.Views.Components
         {
             // Returning true stops the default back navigation; CloseMe does the pop and the
             // switch to the profile page.
-            Task.Run(async () => await CloseMe()).Wait();
+            Device.BeginInvokeOnMainThread(async () => await CloseMe());
             return true;
         }
         private async void TapClose(System.Object sender, EventArgs e)
@@ -69,9 +69,9 @@ namespace norraRix.Personas.Views.Components
                 return;
             }
             await this.Spinner.SpinnerRender(this.controlGrid, true);
-            SKSurface surface = SKSurface.Create(new SKImageInfo((int)this.PaintPad.CanvasSize.Width, (int)this.PaintPad.CanvasSize.Height, SKColorType.RgbaF32, SKAlphaType.Premul));
+            using SKSurface surface = SKSurface.Create(new SKImageInfo((int)this.PaintPad.CanvasSize.Width, (int)this.PaintPad.CanvasSize.Height, SKColorType.RgbaF32, SKAlphaType.Premul));
             SKCanvas canvas = surface.Canvas;
-            SKPaint skpaint = new SKPaint
+            using SKPaint skpaint = new SKPaint
             {
                 Color = SKColors.Black,
                 StrokeWidth = 5,
@@ -83,7 +83,8 @@ namespace norraRix.Personas.Views.Components
             }
             // Only finished strokes from paths are drawn; a stroke still held down in
             // temporaryPaths is left out of the PNG.
-            var mdat = surface.Snapshot().Encode(SKEncodedImageFormat.Png, 100).AsStream(true);
+            using SKImage snapshot = surface.Snapshot();
+            using var mdat = snapshot.Encode(SKEncodedImageFormat.Png, 100).AsStream(true);
             await (App.GetApp().MainPage as HomePage).setSignatureConfigs(mdat);
             await this.Spinner.SpinnerRender(this.controlGrid, false);
             await CloseMe();

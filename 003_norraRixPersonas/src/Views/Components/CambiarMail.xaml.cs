@@ -37,7 +37,7 @@ namespace norraRix.Personas.Views.Components {
 		}
 
 		protected override bool OnBackButtonPressed() {
-			Task.Run(async () => { await CloseMe(); }).Wait();
+			Device.BeginInvokeOnMainThread(async () => { await CloseMe(); });
 			return true;
 		}
 
@@ -114,6 +114,8 @@ namespace norraRix.Personas.Views.Components {
 						}
 					} catch (Exception ex) {
 						LogHelper.WriteLog($@"Cambiar Mail: '{ex.Message}'", true, true);
+						await DisplayAlert("Cambio De Datos", "No pudimos actualizar los datos", "OK");
+						await Spinner.SpinnerRender(controlGrid, false);
 					}
 				} else {
 					await DisplayAlert("Cambio De Datos", "La constraseña es incorrecta", "OK");

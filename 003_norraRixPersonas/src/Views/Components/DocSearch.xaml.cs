@@ -90,7 +90,7 @@ namespace norraRix.Personas.Views.Components
         {
             // Returning true stops the platform from popping the page itself, and CloseMe does the
             // pop after the parent has been notified.
-            Task.Run(async () => { await this.CloseMe(); }).Wait();
+            Device.BeginInvokeOnMainThread(async () => { await this.CloseMe(); });
             return true;
         }
 
@@ -180,7 +180,8 @@ namespace norraRix.Personas.Views.Components
                 // The picked file's stream is copied into memory and rewound, so the attachment
                 // can be read from the start after the media file is no longer needed.
                 this.Strm = new MemoryStream();
-                file.GetStream().CopyTo(this.Strm);
+                using (Stream source = file.GetStream())
+                    source.CopyTo(this.Strm);
                 this.Strm.Position = 0;
                 await this.FinalizarProceso();
             }
@@ -238,7 +239,8 @@ namespace norraRix.Personas.Views.Components
                 this.FName = this.FLoc.Substring(this.FLoc.ToUpper().LastIndexOf('/')).Substring(1);
                 this.FExt = this.FName.Substring(this.FName.ToUpper().LastIndexOf('.')).Substring(1);
                 this.Strm = new MemoryStream();
-                file.GetStream().CopyTo(this.Strm);
+                using (Stream source = file.GetStream())
+                    source.CopyTo(this.Strm);
                 this.Strm.Position = 0;
                 await this.FinalizarProceso();
             }
@@ -328,7 +330,7 @@ namespace norraRix.Personas.Views.Components
                     // a gallery file with an unlisted extension falls through to the empty state.
                     if (this.FName.EndsWith("pdf", StringComparison.OrdinalIgnoreCase))
                     {
-                        this._item.Id = this.FName.Substring(0, this.FName.Length - 5);
+                        this._item.Id = this.FName.Substring(0, this.FName.Length - this.FExt.Length - 1);
                         this._item.RtaDestino = this.FLoc;
                         this._item.FleDestino = this.FName;
                         // URL carries the extension, for example "pdf" or "jpg", not an address.
@@ -342,7 +344,7 @@ namespace norraRix.Personas.Views.Components
                     }
                     else if (this.FName.EndsWith("jpg", StringComparison.OrdinalIgnoreCase) || this.FName.EndsWith("jpeg", StringComparison.OrdinalIgnoreCase) || this.FName.EndsWith("gif", StringComparison.OrdinalIgnoreCase) || this.FName.EndsWith("png", StringComparison.OrdinalIgnoreCase))
                     {
-                        this._item.Id = this.FName.Substring(0, this.FName.Length - 5);
+                        this._item.Id = this.FName.Substring(0, this.FName.Length - this.FExt.Length - 1);
                         this._item.RtaDestino = this.FLoc;
                         this._item.FleDestino = this.FName;
                         this._item.URL = this.FExt;
@@ -369,7 +371,7 @@ namespace norraRix.Personas.Views.Components
                 case "ENVIAR DOCUMENTOS":
                     if (this.FName.EndsWith("pdf", StringComparison.OrdinalIgnoreCase))
                     {
-                        this._item.Id = this.FName.Substring(0, this.FName.Length - 5);
+                        this._item.Id = this.FName.Substring(0, this.FName.Length - this.FExt.Length - 1);
                         this._item.RtaDestino = this.FLoc;
                         this._item.FleDestino = this.FName;
                         this._item.URL = this.FExt;
@@ -380,7 +382,7 @@ namespace norraRix.Personas.Views.Components
                     }
                     else if (this.FName.EndsWith("jpg", StringComparison.OrdinalIgnoreCase) || this.FName.EndsWith("jpeg", StringComparison.OrdinalIgnoreCase) || this.FName.EndsWith("gif", StringComparison.OrdinalIgnoreCase) || this.FName.EndsWith("png", StringComparison.OrdinalIgnoreCase))
                     {
-                        this._item.Id = this.FName.Substring(0, this.FName.Length - 5);
+                        this._item.Id = this.FName.Substring(0, this.FName.Length - this.FExt.Length - 1);
                         this._item.RtaDestino = this.FLoc;
                         this._item.FleDestino = this.FName;
                         this._item.URL = this.FExt;

@@ -48,12 +48,12 @@ namespace norraRix.Personas.Views.Components
         /// </summary>
         protected override bool OnBackButtonPressed()
         {
-            // Blocks the UI thread until the close finishes. The method then returns true so the
+            // The close runs on the UI thread once this returns. The method returns true so the
             // system never performs its own back navigation on top of it.
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await CloseMe();
-            }).Wait();
+            });
 
 
             return true;

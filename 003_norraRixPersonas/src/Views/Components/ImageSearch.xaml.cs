@@ -54,9 +54,9 @@ namespace norraRix.Personas.Views.Components
 
         protected override bool OnBackButtonPressed()
         {
-            // Blocks the UI thread until CloseMe finishes; returning true always suppresses the
+            // CloseMe runs on the UI thread once this returns; returning true always suppresses the
             // default back navigation, so the page is only ever closed through CloseMe.
-            Task.Run(async () => { await CloseMe(); }).Wait();
+            Device.BeginInvokeOnMainThread(async () => { await CloseMe(); });
 
             return true;
         }
@@ -160,7 +160,8 @@ namespace norraRix.Personas.Views.Components
             // The photo is copied into memory and rewound to the start so the upload reads it from
             // the first byte.
             var ms = new MemoryStream();
-            file.GetStream().CopyTo(ms);
+            using (Stream source = file.GetStream())
+                source.CopyTo(ms);
             ms.Position = 0;
             ms.Seek(0, SeekOrigin.Begin);
 

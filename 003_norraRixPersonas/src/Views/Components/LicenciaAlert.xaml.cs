@@ -47,12 +47,12 @@ namespace norraRix.Personas.Views.Components
         }
         protected override bool OnBackButtonPressed()
         {
-            // The pop runs on a worker task and is waited on, and returning true stops the
+            // The pop runs on the main thread once this returns, and returning true stops the
             // platform from also closing the page.
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await CloseMe();
-            }).Wait();
+            });
             return true;
         }
         protected override async void OnAppearing()

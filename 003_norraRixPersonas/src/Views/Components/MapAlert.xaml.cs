@@ -84,7 +84,7 @@ namespace norraRix.Personas.Views.Components
 
         protected override bool OnBackButtonPressed()
         {
-            Task.Run(async () => { await CloseMe(); }).Wait();
+            Device.BeginInvokeOnMainThread(async () => { await CloseMe(); });
             // Returning true stops the platform's own back navigation; the page closes only
             // through CloseMe.
             return true;
@@ -104,9 +104,8 @@ namespace norraRix.Personas.Views.Components
                     {
                         await CloseMe();
                     });
-                    // Returning true keeps the timer repeating; later ticks are harmless because
-                    // CloseMe does nothing once isVisible is false.
-                    return true;
+                    // One tick closes the alert, so the timer stops there.
+                    return false;
                 });
             }
         }

@@ -37,10 +37,10 @@ namespace norraRix.Personas.Views.Components
 
         protected override bool OnBackButtonPressed()
         {
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await CloseMe();
-            }).Wait();
+            });
 
             // Returning true stops the platform's default back handling, so the page is closed
             // only through CloseMe.

@@ -83,10 +83,10 @@ namespace norraRix.Personas.Views.Components
 
 		protected override bool OnBackButtonPressed()
 		{
-			System.Threading.Tasks.Task.Run(async () =>
+			Device.BeginInvokeOnMainThread(async () =>
 			{
 				await CloseMe();
-			}).Wait();
+			});
 
 			// True stops the default back navigation; CloseMe does the pop instead.
 			return true;
@@ -100,8 +100,7 @@ namespace norraRix.Personas.Views.Components
 
 			if (this.autoClose)
 			{
-				// Returning true reschedules the timer, so it fires every interval; after the
-				// first close, CloseMe does nothing because isVisible is false.
+				// One tick closes the alert, so the timer does not repeat.
 				Device.StartTimer(TimeSpan.FromSeconds(loginUser.Empresa.CantidadSegundosPopup), () =>
 				{
 					Device.BeginInvokeOnMainThread(async () =>
@@ -109,7 +108,7 @@ namespace norraRix.Personas.Views.Components
 						await CloseMe();
 					});
 
-					return true;
+					return false;
 				});
 			}
 		}

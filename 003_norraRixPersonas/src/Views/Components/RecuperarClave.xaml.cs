@@ -34,8 +34,8 @@ namespace norraRix.Personas.Views.Components
         protected override bool OnBackButtonPressed()
         {
             // Returning true consumes the hardware back press, so the page leaves only through
-            // CloseMe; blocking with Wait makes the pop happen before the handler returns.
-            Task.Run(async () => { await CloseMe(); }).Wait();
+            // CloseMe, which runs on the main thread once the handler returns.
+            Device.BeginInvokeOnMainThread(async () => { await CloseMe(); });
             return true;
         }
 

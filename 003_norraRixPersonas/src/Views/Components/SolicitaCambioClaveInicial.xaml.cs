@@ -57,10 +57,10 @@ namespace norraRix.Personas.Views.Components
         {
             // Back is always consumed (returns true), so the page is closed only through CloseMe
             // and its isVisible guard.
-            Task.Run(async () =>
+            Device.BeginInvokeOnMainThread(async () =>
             {
                 await CloseMe();
-            }).Wait();
+            });
             return true;
         }
 
@@ -106,10 +106,11 @@ namespace norraRix.Personas.Views.Components
             var sVal = "Evaluando";
             // Checks run in a fixed order: strength of the new password, then match with the
             // confirmation, then the old password. The first failure shows its alert and returns,
-            // clearing only the field to retype.
+            // clearing only the fields to retype.
             if (!iTools.ValidarClave(nClaveEntry.Text, out sVal))
             {
                 await DisplayAlert("Cambio De Datos", "La Clave no cumple los requerimientos mínimos", "OK");
+                nClaveEntry.Text = "";
                 cClaveEntry.Text = "";
                 return;
             }

@@ -102,9 +102,9 @@ namespace norraRix.Personas.Views.Menu
         }
 
         /// <summary>
-        /// SelectionChanged fires on every selection, and since SelectedItem is never cleared,
-        /// tapping the same document twice in a row raises nothing; when a selection is cleared,
-        /// SelectedItem is null and the guard does nothing.
+        /// SelectionChanged fires on every selection. SelectedItem is cleared at the end, so the
+        /// same document can be tapped again; that clearing raises it with SelectedItem null, and
+        /// the guard does nothing.
         /// </summary>
         private async void RptTemplate_ItemTapped(object sender, EventArgs args)
         {
@@ -126,13 +126,13 @@ namespace norraRix.Personas.Views.Menu
                     if (item.Estado == 2)
                     {
                         // Blocks opening a pending document while another pending one was created
-                        // at or before it. Documents with no creation date on either side are
-                        // never counted as older, and equal dates block each other.
+                        // before it. Documents with no creation date on either side are never
+                        // counted as older, and equal dates do not block each other.
                         var anterior = misDocumentos.Where(
                             doc =>
                                 doc.Id != item.Id && doc.Estado == 2 &&
                                 ((doc.Documento.DTFechaCreacion.HasValue && item.Documento.DTFechaCreacion.HasValue) &&
-                                 doc.Documento.DTFechaCreacion <=
+                                 doc.Documento.DTFechaCreacion <
                                  item.Documento.DTFechaCreacion)).FirstOrDefault();
                         if (anterior != null)
                         {
@@ -199,6 +199,7 @@ namespace norraRix.Personas.Views.Menu
             {
                 // Runs on every path, including the early returns for no connection or an older
                 // unsigned document, so the spinner is always hidden again.
+                RptTemplate.SelectedItem = null;
                 await Spinner.SpinnerRender(controlGrid, false);
             }
         }

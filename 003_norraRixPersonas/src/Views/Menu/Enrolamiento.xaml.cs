@@ -189,6 +189,7 @@ namespace norraRix.Personas.Views.Menu
             catch (Exception ex)
             {
                 LogHelper.WriteLog($"ValidarCapturaViva Enrolamiento: '{ex.Message}'", isError: true, consoleOut: true);
+                await FinalizarEnrolado();
                 return new KeyValuePair<bool, RekognitionResultEventArgs>(false, null);
             }
         }

@@ -116,8 +116,17 @@ namespace norraRix.Personas.Views.Menu
                 {
                     this.adjunto.Str.Seek(0, SeekOrigin.Begin);
                     // Images go through HomePage.ConvertirImg as Base64 and come back as Base64,
-                    // so every accepted file is stored under a .pdf key.
-                    fs = new MemoryStream(Convert.FromBase64String(await HomePage.ConvertirImg(App.GetApp().iTools.StreamToBAse64(this.adjunto.Str))));
+                    // so every accepted file is stored under a .pdf key. A failed conversion gives
+                    // no PDF, and nothing is sent.
+                    string pdf = await HomePage.ConvertirImg(App.GetApp().iTools.StreamToBAse64(this.adjunto.Str));
+                    if (string.IsNullOrEmpty(pdf))
+                    {
+                        await DisplayAlert("Ups!", "No pudimos procesar el adjunto. Aguarda un instante e intenta nuevamente.", "OK");
+
+                        await Spinner.SpinnerRender(this.controlGrid, false);
+                        return;
+                    }
+                    fs = new MemoryStream(Convert.FromBase64String(pdf));
                 }
                 else
                 {

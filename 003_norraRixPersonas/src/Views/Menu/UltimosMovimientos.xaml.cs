@@ -104,7 +104,8 @@ namespace norraRix.Personas.Views.Menu
                 //scroll to first item if there are items
                 if (processMovements.Count > 0)
                 {
-                    processMovements.OrderByDescending(movement => movement.Fecha);
+                    foreach (var item in processMovements.OrderByDescending(movement => movement.Fecha).ToList())
+                        processMovements.Move(processMovements.IndexOf(item), processMovements.Count - 1);
                     // The refresh always scrolls to the top, even when nothing new arrived, unlike
                     // the timer path.
                     ProcessMovementsViewCollection.ScrollTo(0, -1, ScrollToPosition.MakeVisible, false);
@@ -202,32 +203,41 @@ namespace norraRix.Personas.Views.Menu
                 //do all processing on main UI thread
                 Device.BeginInvokeOnMainThread(() =>
                 {
-                    //boolean to determine if there has been an inserted movement
-                    var displayInserted = false;
-
-                    //get currently inserted, offline and spoofed movements
-                    var insertedMovements = InsertedMovementHelper.GetDisplayInsertedMovements();
-                    var offlineMovements = OfflineMovementHelper.GetDisplayOfflineMovements();
-                    var spoofedMovements = SpoofedMovementHelper.GetDisplaySpoofedMovements();
-
-                    //add all movements to a single list
-                    var retrievedMovements = new List<DisplayProcessMovement>();
-                    // Inserted, offline and spoofed movements are merged into one list, so an
-                    // entry stays shown as long as any one of the three sources still returns it.
-                    retrievedMovements.AddRange(insertedMovements);
-                    retrievedMovements.AddRange(offlineMovements);
-                    retrievedMovements.AddRange(spoofedMovements);
-
-                    //process display movement based on the items available
-                    ProcessDisplayMovements(retrievedMovements, processMovements, out displayInserted);
-
-                    //scroll to first item if displayInserted is true
-                    if (displayInserted && processMovements.Count > 0)
+                    // This runs later on the main thread, outside the try below, so its errors are caught here
+                    try
                     {
-                        processMovements.OrderByDescending(movement => movement.Fecha);
-                        // An index of 0 with group -1 targets the first item of an ungrouped list,
-                        // which is where new movements are inserted.
-                        ProcessMovementsViewCollection.ScrollTo(0, -1, ScrollToPosition.MakeVisible, false);
+                        //boolean to determine if there has been an inserted movement
+                        var displayInserted = false;
+
+                        //get currently inserted, offline and spoofed movements
+                        var insertedMovements = InsertedMovementHelper.GetDisplayInsertedMovements();
+                        var offlineMovements = OfflineMovementHelper.GetDisplayOfflineMovements();
+                        var spoofedMovements = SpoofedMovementHelper.GetDisplaySpoofedMovements();
+
+                        //add all movements to a single list
+                        var retrievedMovements = new List<DisplayProcessMovement>();
+                        // Inserted, offline and spoofed movements are merged into one list, so an
+                        // entry stays shown as long as any one of the three sources still returns it.
+                        retrievedMovements.AddRange(insertedMovements);
+                        retrievedMovements.AddRange(offlineMovements);
+                        retrievedMovements.AddRange(spoofedMovements);
+
+                        //process display movement based on the items available
+                        ProcessDisplayMovements(retrievedMovements, processMovements, out displayInserted);
+
+                        //scroll to first item if displayInserted is true
+                        if (displayInserted && processMovements.Count > 0)
+                        {
+                            foreach (var item in processMovements.OrderByDescending(movement => movement.Fecha).ToList())
+                                processMovements.Move(processMovements.IndexOf(item), processMovements.Count - 1);
+                            // An index of 0 with group -1 targets the first item of an ungrouped list,
+                            // which is where new movements are inserted.
+                            ProcessMovementsViewCollection.ScrollTo(0, -1, ScrollToPosition.MakeVisible, false);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        LogHelper.WriteLog($"LoadData: '{e.Message}'");
                     }
                 });
             }
