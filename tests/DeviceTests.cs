@@ -40,12 +40,14 @@ namespace norraRix.Tests
             launcher.Execute($"camera {folder}");
 
             List<Resultados> shots = null;
-            launcher.OnMainThread(() =>
+            // Opens the camera page as the app does; its shots land in 'shots'
+            void OpenCamera() => launcher.OnMainThread(() =>
             {
                 var camera = new MyReconocedor(PhotoResultExpectedExpression.NoExpression, RecognitionAccess.probar);
                 camera.OnPhotoResult += (images, expression, access) => shots = images;
                 return Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(camera, false);
             });
+            OpenCamera();
             launcher.Execute("wait 100");
 
             Assert.NotNull(shots);
@@ -55,12 +57,7 @@ namespace norraRix.Tests
 
             // Leaving the page while it counts down releases the camera; the capture then ends without an error
             shots = null;
-            launcher.OnMainThread(() =>
-            {
-                var camera = new MyReconocedor(PhotoResultExpectedExpression.NoExpression, RecognitionAccess.probar);
-                camera.OnPhotoResult += (images, expression, access) => shots = images;
-                return Xamarin.Forms.Application.Current.MainPage.Navigation.PushModalAsync(camera, false);
-            });
+            OpenCamera();
             launcher.OnMainThread(() => Xamarin.Forms.Application.Current.MainPage.Navigation.PopModalAsync(false));
             launcher.Execute("wait 100");
 

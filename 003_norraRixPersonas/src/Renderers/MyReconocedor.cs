@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Dll.Shared.norraRix.MobileApps;
@@ -48,7 +49,7 @@ namespace norraRix.Personas.Renderers
 
             if (!xconf.Available)
             {
-                if (!Enumerable.Range(0, 6).Any(e => this.loginUser.AppConfiguration.GetExpressionConfig((PhotoResultExpectedExpression)e).Available))
+                if (!Enum.GetValues(typeof(PhotoResultExpectedExpression)).Cast<PhotoResultExpectedExpression>().Any(e => this.loginUser.AppConfiguration.GetExpressionConfig(e).Available))
                 {
                     return PhotoResultExpectedExpression.NoExpression;
                 }
