@@ -24,7 +24,7 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
                 if (Txt.EndsWith(Environment.NewLine)) Txt = Txt.Remove(Txt.Length - 1);
                 string pK = string.Format("{0}{1}", KeyPrefix, key);
 
-                if (eK != "" & eK != string.Empty)
+                if (eK != "")
                     pK = string.Format("{0}{1}", KeyPrefix, eK);
 
                 return Encrypt(Txt, pK);
@@ -43,7 +43,7 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
                 if (Txt.EndsWith(Environment.NewLine)) Txt = Txt.Remove(Txt.Length - 1);
                 string pK = string.Format("{0}{1}", KeyPrefix, key);
 
-                if (eK != "" & eK != string.Empty)
+                if (eK != "")
                     pK = string.Format("{0}{1}", KeyPrefix, eK);
 
                 return DeCrypt(Txt, pK);
@@ -61,18 +61,15 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
                 return string.Empty;
             }
 
-            string passPhrase = Key;
-            string saltValue = SaltValue;
             string hashAlgorithm = "SHA1";
             int passwordIterations = 2;
-            string initVector = InitVector;
             int keySize = 256;
 
-            var initVectorBytes = Encoding.ASCII.GetBytes(initVector);
-            var saltValueBytes = Encoding.ASCII.GetBytes(saltValue);
+            var initVectorBytes = Encoding.ASCII.GetBytes(InitVector);
+            var saltValueBytes = Encoding.ASCII.GetBytes(SaltValue);
             var plainTextBytes = Encoding.UTF8.GetBytes(OrgTxt);
 
-            var password = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
+            var password = new PasswordDeriveBytes(Key, saltValueBytes, hashAlgorithm, passwordIterations);
             var keyBytes = password.GetBytes(keySize / 8);
             var symmetricKey = new RijndaelManaged() { Mode = CipherMode.CBC };
             var encryptor = symmetricKey.CreateEncryptor(keyBytes, initVectorBytes);
@@ -101,17 +98,14 @@ namespace Dll.Shared.norraRix.MobileApps.Helpers
             {
                 return string.Empty;
             }
-            string passPhrase = Key;
-            string saltValue = SaltValue;
             string hashAlgorithm = "SHA1";
             int passwordIterations = 2;
-            string initVector = InitVector;
             int keySize = 256;
 
-            var initVectorBytes = Encoding.ASCII.GetBytes(initVector);
-            var saltValueBytes = Encoding.ASCII.GetBytes(saltValue);
+            var initVectorBytes = Encoding.ASCII.GetBytes(InitVector);
+            var saltValueBytes = Encoding.ASCII.GetBytes(SaltValue);
             var cipherTextBytes = Convert.FromBase64String(CryptoTxt);
-            var password = new PasswordDeriveBytes(passPhrase, saltValueBytes, hashAlgorithm, passwordIterations);
+            var password = new PasswordDeriveBytes(Key, saltValueBytes, hashAlgorithm, passwordIterations);
             var keyBytes = password.GetBytes(keySize / 8);
             var symmetricKey = new RijndaelManaged() { Mode = CipherMode.CBC };
             var decryptor = symmetricKey.CreateDecryptor(keyBytes, initVectorBytes);
