@@ -5,6 +5,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
     using Amazon.Rekognition.Model;
     using Amazon.Runtime;
     using Dll.Shared.norraRix.MobileApps.Extensions;
+    using Dll.Shared.norraRix.MobileApps.iRekognition.Constants;
     using Dll.Shared.norraRix.MobileApps.iRekognition.Helpers;
     using Dll.Shared.norraRix.MobileApps.Models;
     using System;
@@ -82,11 +83,11 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                 LogMetrics = false,
                 LogResponse = false,
                 RegionEndpoint = aws_Region,
-                Timeout = TimeSpan.FromSeconds(30),
-                RetryMode = RequestRetryMode.Standard,
-                MaxErrorRetry = 5,
-                BufferSize = 128,
-                ProgressUpdateInterval = 128,
+                Timeout = TimeSpan.FromSeconds(AppConstants.timeout),
+                RetryMode = AppConstants.requestRetryMode,
+                MaxErrorRetry = AppConstants.maxErrorRetry,
+                BufferSize = AppConstants.bufferSize,
+                ProgressUpdateInterval = AppConstants.bufferSize,
                 FastFailRequests = true,
                 ThrottleRetries = true,
                 UseHttp = false,
@@ -156,8 +157,8 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
             List<FaceDetailExtended> rekognitionFaces = new List<FaceDetailExtended>();
             await Task.WhenAll(imagesFromResult.Select(async img =>
             {
-                Amazon.Rekognition.Model.Image cui_Image = GetRekognitionImage(new MemoryStream(img.Img));
-                List<FaceDetail> rsFaces = await GetFacesFromImage(cui_Image, true);
+                Amazon.Rekognition.Model.Image rekognitionImage = GetRekognitionImage(new MemoryStream(img.Img));
+                List<FaceDetail> rsFaces = await GetFacesFromImage(rekognitionImage, true);
                 if (rsFaces.Count == 1)
                 {
                     FaceDetailExtended faceDetailExtended = new FaceDetailExtended(rsFaces[0], img);
@@ -197,8 +198,8 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                 return GetErrorMinimumMessage(appConfig);
             }
 
-            IEnumerable<IGrouping<double, FaceDetailExtended>> GroupOfYawns = rekognitionFaces.GroupBy(face => face.FaceDetail.Pose.Yaw.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio));
-            if (!ValidateMinimunMovements(GroupOfYawns, appConfig.LivenessProofMinimumPhases))
+            IEnumerable<IGrouping<double, FaceDetailExtended>> GroupOfYaws = rekognitionFaces.GroupBy(face => face.FaceDetail.Pose.Yaw.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio));
+            if (!ValidateMinimunMovements(GroupOfYaws, appConfig.LivenessProofMinimumPhases))
             {
                 return GetErrorMinimumMessage(appConfig);
             }
@@ -209,8 +210,8 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                 return GetErrorMinimumMessage(appConfig);
             }
 
-            IEnumerable<IGrouping<double, FaceDetailExtended>> GroupOfEyesYawns = rekognitionFaces.GroupBy(face => face.FaceDetail.EyeDirection.Yaw.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio));
-            if (!ValidateMinimunMovements(GroupOfEyesYawns, appConfig.LivenessProofMinimumPhases))
+            IEnumerable<IGrouping<double, FaceDetailExtended>> GroupOfEyesYaws = rekognitionFaces.GroupBy(face => face.FaceDetail.EyeDirection.Yaw.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio));
+            if (!ValidateMinimunMovements(GroupOfEyesYaws, appConfig.LivenessProofMinimumPhases))
             {
                 return GetErrorMinimumMessage(appConfig);
             }
@@ -272,21 +273,21 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                 case PhotoResultExpectedExpression.TakeAPictureWhithAClosedEye:
                     // The expression's confidence is rounded together with its boolean value, so
                     // frames in the open and closed states land in different groups.
-                    groupByThreshold = rekognitionFaces.GroupBy(face => face.FaceDetail.EyesOpen.Confidence.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio).RoundTo(appConfig.BlinkExpressionConfig.RoundUpValue, (bool)face.FaceDetail.EyesOpen.Value));
+                    groupByThreshold = rekognitionFaces.GroupBy(face => face.FaceDetail.EyesOpen.Confidence.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio).RoundTo(appConfig.BlinkExpressionConfig.RoundUpValue, face.FaceDetail.EyesOpen.Value));
                     if (!ValidateThreshold(groupByThreshold, appConfig.BlinkExpressionConfig, appConfig))
                     {
                         return GetErrorMessage(appConfig);
                     }
                     break;
                 case PhotoResultExpectedExpression.TakeAPictureWhithAnOpenedMouth:
-                    groupByThreshold = rekognitionFaces.GroupBy(face => face.FaceDetail.MouthOpen.Confidence.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio).RoundTo(appConfig.SpellWordExpressionConfig.RoundUpValue, (bool)face.FaceDetail.MouthOpen.Value));
+                    groupByThreshold = rekognitionFaces.GroupBy(face => face.FaceDetail.MouthOpen.Confidence.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio).RoundTo(appConfig.SpellWordExpressionConfig.RoundUpValue, face.FaceDetail.MouthOpen.Value));
                     if (!ValidateThreshold(groupByThreshold, appConfig.SpellWordExpressionConfig, appConfig))
                     {
                         return GetErrorMessage(appConfig);
                     }
                     break;
                 case PhotoResultExpectedExpression.TakeAPictureWhithASmile:
-                    groupByThreshold = rekognitionFaces.GroupBy(face => face.FaceDetail.Smile.Confidence.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio).RoundTo(appConfig.SmileExpressionConfig.RoundUpValue, (bool)face.FaceDetail.Smile.Value));
+                    groupByThreshold = rekognitionFaces.GroupBy(face => face.FaceDetail.Smile.Confidence.RoundToDeviceRatio(appConfig.LivenessProofMinimumPhases, deviceRatio).RoundTo(appConfig.SmileExpressionConfig.RoundUpValue, face.FaceDetail.Smile.Value));
                     if (!ValidateThreshold(groupByThreshold, appConfig.SmileExpressionConfig, appConfig))
                     {
                         return GetErrorMessage(appConfig);
@@ -375,8 +376,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
             faceDetails = faceDetails.OrderBy(face => face.Key);
             // Two groups means both the true and the false state appeared in at least one frame
             // each.
-            bool bothEyes = faceDetails.Count() == 2;
-            return bothEyes;
+            return faceDetails.Count() == 2;
         }
 
         /// <summary>
@@ -422,9 +422,9 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                 tasks.Add(task);
             }
 
-            var lib_Results = await Task.WhenAll(tasks);
+            var results = await Task.WhenAll(tasks);
             // True only when every frame passed. An empty list gives true.
-            return !lib_Results.Any(validatedResult => !validatedResult);
+            return !results.Any(validatedResult => !validatedResult);
         }
 
         /// <summary>
@@ -595,7 +595,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
         {
             // Reverses PerIdToExternalId. For example, "iRI_42.JPG" gives 42. Any id not in that
             // form gives -1, and a null id throws.
-            if (!int.TryParse(externalImageId.Replace("iRI_", "").Replace(".JPG", ""), out int perId))
+            if (!int.TryParse(externalImageId.Replace(AppConstants.aws_s3_rekognition_collection_file_prefix, "").Replace(AppConstants.aws_s3_rekognition_collection_file_sufix, ""), out int perId))
             {
                 return -1;
             }
@@ -611,7 +611,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
         {
             // For example, 42 gives "iRI_42.JPG". ExternalImageIdToPerId and Collection_Duplicado
             // depend on exactly this format.
-            return $"iRI_{perId}.JPG";
+            return $"{AppConstants.aws_s3_rekognition_collection_file_prefix}{perId}{AppConstants.aws_s3_rekognition_collection_file_sufix}";
         }
 
         /// <summary>

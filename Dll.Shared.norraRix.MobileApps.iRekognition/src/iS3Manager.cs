@@ -38,9 +38,9 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
 
         private AmazonS3Config GetS3Config()
         {
-            AmazonS3Config ec2_config = new AmazonS3Config()
+            AmazonS3Config s3Config = new AmazonS3Config()
             {
-                Timeout = TimeSpan.FromSeconds(30),
+                Timeout = TimeSpan.FromSeconds(AppConstants.timeout),
                 AllowAutoRedirect = true,
                 DisableLogging = true,
                 LogMetrics = false,
@@ -56,10 +56,10 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
             };
             if (!string.IsNullOrEmpty(KeyConstants.S3ServiceUrl))
             {
-                ec2_config.ServiceURL = KeyConstants.S3ServiceUrl;
-                ec2_config.ForcePathStyle = true;
+                s3Config.ServiceURL = KeyConstants.S3ServiceUrl;
+                s3Config.ForcePathStyle = true;
             }
-            return ec2_config;
+            return s3Config;
         }
 
         public async Task<bool> UploadFile(string bucket, string fullpath, string data, string contentType = "text/plain")
@@ -235,8 +235,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
                         {
                             if (string.IsNullOrEmpty(extension) || entry.Key.ToUpper().EndsWith("." + extension.ToUpper()))
                             {
-                                string fecha = string.Empty;
-                                fecha = DateTime.UtcNow.AddHours(-3).ToString("yyyyMMddHHmmss");
+                                string fecha = DateTime.UtcNow.AddHours(-3).ToString("yyyyMMddHHmmss");
                                 s3Obj data = new s3Obj($"https://{bucket}.s3.amazonaws.com/{entry.Key}?{fecha}", entry);
                                 res.Add(data);
                             }
@@ -317,8 +316,7 @@ namespace Dll.Shared.norraRix.MobileApps.iRekognition
         public static string GetLogDirectory(string empresa, int cdSucursal, string filePath, string fileName)
         {
             empresa = empresa.ToUpper();
-            string _path = "LOGS".ToUpper();
-            return $"{empresa}/{_path}/{cdSucursal}/{filePath}/{fileName}";
+            return $"{empresa}/LOGS/{cdSucursal}/{filePath}/{fileName}";
         }
 
         public async Task<string> StoreRemoteLog(string empresa, int cdSucursal, string filePath, string fileName, string serializedLog)

@@ -1,5 +1,5 @@
 // Stand-in for the back office's face enrolment: the back office enrols the employees' faces in the
-// company's collection (the app's own enrolment, J21, stays behind the licence check). For every
+// company's collection (the app's own enrolment stays behind the licence check). For every
 // employee of stubs/ApiServer/seed.json with a face enrolment date, it draws that employee's face
 // and adds it through iRekognitionManager.Collection_Agregar to the collection of the Rekognition
 // stand-in (rekognition-collections.json in the device folder, NORRARIX_DEVICE_DIR), once; it also
