@@ -28,16 +28,16 @@ namespace norraRix.Personas.Views
         /// </summary>
         public async Task<TB.Objects.ConfiguracionesFirmas> getSignatureConfigs(bool forceRefresh = false)
         {
-            TB.Objects.ConfiguracionesFirmas xx;
+            TB.Objects.ConfiguracionesFirmas configuracionesFirmas;
 
-            xx = PreferencesHelper.GetConfiguracionesFirmas();
-            if ((xx != null) && (!forceRefresh))
-                return xx;
+            configuracionesFirmas = PreferencesHelper.GetConfiguracionesFirmas();
+            if ((configuracionesFirmas != null) && (!forceRefresh))
+                return configuracionesFirmas;
 
             try
             {
                 // Offline, this returns whatever is cached, which may be null.
-                if (!(await App.GetApp().HayInternet())) { return xx; }
+                if (!(await App.GetApp().HayInternet())) { return configuracionesFirmas; }
 
                 // The merge starts from Default_Empleados, so if neither file exists, the defaults
                 // are what gets stored.
@@ -118,14 +118,14 @@ namespace norraRix.Personas.Views
                 // previous cached value in place.
                 PreferencesHelper.SetConfiguracionesFirmas(myCF);
 
-                xx = myCF;
+                configuracionesFirmas = myCF;
             }
             catch (Exception ex)
             {
                 LogHelper.WriteLog("Al Obtener Configuracion Firma: '" + ex.Message + "'", true, true);
             }
 
-            return xx;
+            return configuracionesFirmas;
         }
 
         /// <summary>

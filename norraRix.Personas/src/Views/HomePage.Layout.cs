@@ -22,36 +22,36 @@ namespace norraRix.Personas.Views
         /// </summary>
         private void InitializeComponent()
         {
-            var cells = new Xamarin.Forms.DataTemplate(CrearCeldaMenu);
-            var listViewCells = new Xamarin.Forms.ListView();
-            var page = new Xamarin.Forms.ContentPage();
-            var FirstPage = new norraRix.Personas.Views.Menu.Inicio();
-            var HomePage = new Xamarin.Forms.NavigationPage((Xamarin.Forms.Page)FirstPage);
-            MainListView = listViewCells;
+            var cellTemplate = new Xamarin.Forms.DataTemplate(CrearCeldaMenu);
+            var menuListView = new Xamarin.Forms.ListView();
+            var menuPage = new Xamarin.Forms.ContentPage();
+            var inicioPage = new norraRix.Personas.Views.Menu.Inicio();
+            var detailPage = new Xamarin.Forms.NavigationPage((Xamarin.Forms.Page)inicioPage);
+            MainListView = menuListView;
             this.SetValue(Xamarin.Forms.Page.TitleProperty, "norraRix");
             this.SetValue(Xamarin.Forms.NavigationPage.HasNavigationBarProperty, false);
             this.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, Xamarin.Forms.Color.White);
-            page.SetValue(Xamarin.Forms.Page.TitleProperty, "☰");
-            page.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
-            page.SetValue(Xamarin.Forms.Page.PaddingProperty, new Xamarin.Forms.Thickness(0, 0, 0, 0));
-            page.SetValue(Xamarin.Forms.VisualElement.HeightRequestProperty, 45d);
-            page.SetValue(Xamarin.Forms.VisualElement.MinimumHeightRequestProperty, 45d);
-            page.SetValue(Xamarin.Forms.VisualElement.MinimumWidthRequestProperty, 45d);
-            page.SetValue(Xamarin.Forms.VisualElement.WidthRequestProperty, 45d);
-            listViewCells.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
-            listViewCells.SetValue(Xamarin.Forms.ListView.SeparatorColorProperty, Xamarin.Forms.Color.White);
-            listViewCells.SetValue(Xamarin.Forms.ListView.SeparatorVisibilityProperty, Xamarin.Forms.SeparatorVisibility.None);
-            listViewCells.SetValue(Xamarin.Forms.ListView.HasUnevenRowsProperty, true);
-            listViewCells.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 150d / 10d);
-            listViewCells.ItemTapped += MainListView_ItemTapped;
+            menuPage.SetValue(Xamarin.Forms.Page.TitleProperty, "☰");
+            menuPage.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
+            menuPage.SetValue(Xamarin.Forms.Page.PaddingProperty, new Xamarin.Forms.Thickness(0, 0, 0, 0));
+            menuPage.SetValue(Xamarin.Forms.VisualElement.HeightRequestProperty, 45d);
+            menuPage.SetValue(Xamarin.Forms.VisualElement.MinimumHeightRequestProperty, 45d);
+            menuPage.SetValue(Xamarin.Forms.VisualElement.MinimumWidthRequestProperty, 45d);
+            menuPage.SetValue(Xamarin.Forms.VisualElement.WidthRequestProperty, 45d);
+            menuListView.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
+            menuListView.SetValue(Xamarin.Forms.ListView.SeparatorColorProperty, Xamarin.Forms.Color.White);
+            menuListView.SetValue(Xamarin.Forms.ListView.SeparatorVisibilityProperty, Xamarin.Forms.SeparatorVisibility.None);
+            menuListView.SetValue(Xamarin.Forms.ListView.HasUnevenRowsProperty, true);
+            menuListView.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 150d / 10d);
+            menuListView.ItemTapped += MainListView_ItemTapped;
             this.Appearing += Page_Appearing;
-            listViewCells.SetValue(Xamarin.Forms.ListView.ItemTemplateProperty, cells);
-            page.SetValue(Xamarin.Forms.ContentPage.ContentProperty, listViewCells);
-            this.Master = page;
-            HomePage.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(255d / 255, 255d / 255, 255d / 255));
-            HomePage.SetValue(Xamarin.Forms.NavigationPage.BarBackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
-            HomePage.SetValue(Xamarin.Forms.NavigationPage.BarTextColorProperty, new Xamarin.Forms.Color(255d / 255, 255d / 255, 255d / 255));
-            this.Detail = HomePage;
+            menuListView.SetValue(Xamarin.Forms.ListView.ItemTemplateProperty, cellTemplate);
+            menuPage.SetValue(Xamarin.Forms.ContentPage.ContentProperty, menuListView);
+            this.Master = menuPage;
+            detailPage.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(255d / 255, 255d / 255, 255d / 255));
+            detailPage.SetValue(Xamarin.Forms.NavigationPage.BarBackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
+            detailPage.SetValue(Xamarin.Forms.NavigationPage.BarTextColorProperty, new Xamarin.Forms.Color(255d / 255, 255d / 255, 255d / 255));
+            this.Detail = detailPage;
         }
 
         /// <summary>

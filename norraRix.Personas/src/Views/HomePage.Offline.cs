@@ -158,7 +158,7 @@ namespace norraRix.Personas.Views
 				return;
 			}
 
-			ApiHelper ApiHelper = App.GetApp().apiHelper;
+			ApiHelper apiHelper = App.GetApp().apiHelper;
             User LoggedUser = offlineMovement.LoggedUserData;
             Sucursal EmpresaSucursal = LoggedUser.Sucursal;
             AppConfiguration AppConfig = LoggedUser.AppConfiguration;
@@ -245,7 +245,7 @@ namespace norraRix.Personas.Views
 			string insertMovSQLcommand = $"SP_InsertarMovimiento_ONLINE_Certificado '{ProcessMovementFecha:yyyyMMdd HH:mm:ss}', {nPersonIdReconocido}," +
 				$" {movFinger}, {movEvent}, {CDSucursal}, {by}, {biometricEngine}, {deviceSerial}, {location}, '{AppConstants.GetAppVersion()?.Replace("'", "''")}', '{s3Key?.Replace("'", "''")}'";
 
-			var resultMovimiento = await ApiHelper.GetGenericAsync(LoggedUser.Empresa.NorraRixConfig.ConnectionString, TdcApi.Norrarix_Movimientos, insertMovSQLcommand);
+			var resultMovimiento = await apiHelper.GetGenericAsync(LoggedUser.Empresa.NorraRixConfig.ConnectionString, TdcApi.Norrarix_Movimientos, insertMovSQLcommand);
 			if (!(resultMovimiento is DataTable))
 			{
 				LogHelper.WriteLog($"Reconocido offline (PER_ID: '{nPersonIdReconocido}'), pero no inserto el movimiento", true, true);

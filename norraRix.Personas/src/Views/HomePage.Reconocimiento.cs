@@ -107,10 +107,10 @@ namespace norraRix.Personas.Views
             var processMovementFecha = processMovement.ServerTime.HasValue ? processMovement.ServerTime.Value : processMovement.LocalTime;
 
             LogHelper.WriteLog("Iniciando reconocimiento", forceShow: true);
-            var iRekognitionManager = App.GetApp().rekognitionManager;
+            var rekognitionManager = App.GetApp().rekognitionManager;
             var reconocimientoMemoryStream = new MemoryStream(rekognitionResult.FaceDetail.Resultado.Img);
             var reconocimiento = iRekognitionManager.GetRekognitionImage(reconocimientoMemoryStream);
-            var perIdReconocido = await iRekognitionManager.Collection_Buscar(usuarioEmpresaRazonSocial, reconocimiento, (float)sucursalUsuario.ThresholdReconocimiento);
+            var perIdReconocido = await rekognitionManager.Collection_Buscar(usuarioEmpresaRazonSocial, reconocimiento, (float)sucursalUsuario.ThresholdReconocimiento);
 
             if (!perIdReconocido.HasValue || !perIdReconocido.HasValue)
             {

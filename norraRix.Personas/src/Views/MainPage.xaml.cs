@@ -331,8 +331,8 @@ namespace norraRix.Personas.Views
             SqlSenderParameters paramLatitudHabilitada = new SqlSenderParameters("@Coordenada1", SqlDbType.NVarChar, ParameterDirection.Output, 50, "");
             SqlSenderParameters paramLongitudHabilitada = new SqlSenderParameters("@Coordenada2", SqlDbType.NVarChar, ParameterDirection.Output, 50, "");
             SqlSenderParameters paramPrecisionGPSHabilitada = new SqlSenderParameters("@PrecisionGeolocalizacion", SqlDbType.NVarChar, ParameterDirection.Output, 10, "");
-            SqlSenderParameters paramNitidezImagenHabilitada = new SqlSenderParameters("@BrilloImagen", SqlDbType.NVarChar, ParameterDirection.Output, 10, "");
-            SqlSenderParameters paramBrilloImagenHabilitada = new SqlSenderParameters("@NitidezImagen", SqlDbType.NVarChar, ParameterDirection.Output, 10, "");
+            SqlSenderParameters paramBrilloImagenHabilitada = new SqlSenderParameters("@BrilloImagen", SqlDbType.NVarChar, ParameterDirection.Output, 10, "");
+            SqlSenderParameters paramNitidezImagenHabilitada = new SqlSenderParameters("@NitidezImagen", SqlDbType.NVarChar, ParameterDirection.Output, 10, "");
             SqlSenderParameters paramThresholdReconocimiento = new SqlSenderParameters("@DSThresholdReconocimiento", SqlDbType.NVarChar, ParameterDirection.Output, 5, "");
             SqlSenderParameters paramHFichar = new SqlSenderParameters("@ICPermiteFicharDispositivoMovil", SqlDbType.NVarChar, ParameterDirection.Output, 1, "");
             SqlSenderParameters paramLicencias = new SqlSenderParameters("@ICPermiteSolicitarLicencia", SqlDbType.NVarChar, ParameterDirection.Output, 1, "");
@@ -352,8 +352,8 @@ namespace norraRix.Personas.Views
                 paramLatitudHabilitada,
                 paramLongitudHabilitada,
                 paramPrecisionGPSHabilitada,
-                paramNitidezImagenHabilitada,
                 paramBrilloImagenHabilitada,
+                paramNitidezImagenHabilitada,
                 paramThresholdReconocimiento,
                 paramHFichar,
                 paramLicencias,
@@ -385,31 +385,31 @@ namespace norraRix.Personas.Views
             }
 
             Sucursal sucursal = new Sucursal();
-            SqlSenderParameters param0 = Datos.FirstOrDefault(obj => obj.Nombre == "@Log");
-            sucursal.Log = iTools.ConvertToBoolean(((object)param0.Valor).ToString());
+            SqlSenderParameters datoLog = Datos.FirstOrDefault(obj => obj.Nombre == "@Log");
+            sucursal.Log = iTools.ConvertToBoolean(((object)datoLog.Valor).ToString());
 
-            SqlSenderParameters param1 = Datos.FirstOrDefault(obj => obj.Nombre == "@LogDetallado");
-            sucursal.LogDetallado = iTools.ConvertToBoolean(((object)param1.Valor).ToString());
+            SqlSenderParameters datoLogDetallado = Datos.FirstOrDefault(obj => obj.Nombre == "@LogDetallado");
+            sucursal.LogDetallado = iTools.ConvertToBoolean(((object)datoLogDetallado.Valor).ToString());
 
-            SqlSenderParameters param2 = Datos.FirstOrDefault(obj => obj.Nombre == "@DSThresholdReconocimiento");
-            if (!iTools.IsNumeric(((object)param2.Valor).ToString()))
+            SqlSenderParameters datoThresholdReconocimiento = Datos.FirstOrDefault(obj => obj.Nombre == "@DSThresholdReconocimiento");
+            if (!iTools.IsNumeric(((object)datoThresholdReconocimiento.Valor).ToString()))
             {
-                param2.Valor = "0";
+                datoThresholdReconocimiento.Valor = "0";
             }
-            sucursal.ThresholdReconocimiento = Convert.ToInt32(param2.Valor);
+            sucursal.ThresholdReconocimiento = Convert.ToInt32(datoThresholdReconocimiento.Valor);
 
-            SqlSenderParameters param3 = Datos.FirstOrDefault(obj => obj.Nombre == "@CDSucursal");
-            if (!iTools.IsNumeric(((object)param3.Valor).ToString()))
+            SqlSenderParameters datoCDSucursal = Datos.FirstOrDefault(obj => obj.Nombre == "@CDSucursal");
+            if (!iTools.IsNumeric(((object)datoCDSucursal.Valor).ToString()))
             {
-                param3.Valor = "0";
+                datoCDSucursal.Valor = "0";
             }
-            sucursal.CDSucursal = Convert.ToInt32(param3.Valor);
+            sucursal.CDSucursal = Convert.ToInt32(datoCDSucursal.Valor);
 
-            SqlSenderParameters param4 = Datos.FirstOrDefault(obj => obj.Nombre == "@DSSucursal");
-            sucursal.DSSucursal = ((object)param4.Valor).ToString();
+            SqlSenderParameters datoDSSucursal = Datos.FirstOrDefault(obj => obj.Nombre == "@DSSucursal");
+            sucursal.DSSucursal = ((object)datoDSSucursal.Valor).ToString();
 
-            SqlSenderParameters param5 = Datos.FirstOrDefault(obj => obj.Nombre == "@ICValidarGPS");
-            sucursal.ValidarGPS = int.TryParse(((object)param5.Valor).ToString(), out int validarGPS) ? validarGPS : 0;
+            SqlSenderParameters datoValidarGPS = Datos.FirstOrDefault(obj => obj.Nombre == "@ICValidarGPS");
+            sucursal.ValidarGPS = int.TryParse(((object)datoValidarGPS.Valor).ToString(), out int validarGPS) ? validarGPS : 0;
 
             string paramLatitudHabilitadaValue = ((object)Datos.FirstOrDefault(obj => obj.Nombre == "@Coordenada1").Valor).ToString();
             if (!iTools.IsDecimal(paramLatitudHabilitadaValue))
@@ -424,24 +424,24 @@ namespace norraRix.Personas.Views
             }
             sucursal.LongitudHabilitada = Convert.ToDouble(paramLongitudHabilitadaValue);
 
-            SqlSenderParameters param11 = Datos.FirstOrDefault(obj => obj.Nombre == "@PrecisionGeolocalizacion");
-            if (!iTools.IsNumeric(((object)param11.Valor).ToString()))
+            SqlSenderParameters datoPrecisionGeolocalizacion = Datos.FirstOrDefault(obj => obj.Nombre == "@PrecisionGeolocalizacion");
+            if (!iTools.IsNumeric(((object)datoPrecisionGeolocalizacion.Valor).ToString()))
             {
-                param11.Valor = "0";
+                datoPrecisionGeolocalizacion.Valor = "0";
             }
-            sucursal.PrecisionGeoLocalizacion = Convert.ToInt32(param11.Valor);
+            sucursal.PrecisionGeoLocalizacion = Convert.ToInt32(datoPrecisionGeolocalizacion.Valor);
 
-            SqlSenderParameters param18 = Datos.FirstOrDefault(obj => obj.Nombre == "@ICHabilitarAutoEnrolarRostro");
-            sucursal.PermiteEnrolar = iTools.ConvertToBoolean(((object)param18.Valor).ToString());
+            SqlSenderParameters datoAutoEnrolarRostro = Datos.FirstOrDefault(obj => obj.Nombre == "@ICHabilitarAutoEnrolarRostro");
+            sucursal.PermiteEnrolar = iTools.ConvertToBoolean(((object)datoAutoEnrolarRostro.Valor).ToString());
 
-            SqlSenderParameters param19 = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteFicharDispositivoMovil");
-            sucursal.PermiteFichar = iTools.ConvertToBoolean(((object)param19.Valor).ToString());
+            SqlSenderParameters datoPermiteFichar = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteFicharDispositivoMovil");
+            sucursal.PermiteFichar = iTools.ConvertToBoolean(((object)datoPermiteFichar.Valor).ToString());
 
-            SqlSenderParameters param20 = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteSolicitarLicencia");
-            sucursal.LicenciasHabilitadas = iTools.ConvertToBoolean(((object)param20.Valor).ToString());
+            SqlSenderParameters datoPermiteSolicitarLicencia = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteSolicitarLicencia");
+            sucursal.LicenciasHabilitadas = iTools.ConvertToBoolean(((object)datoPermiteSolicitarLicencia.Valor).ToString());
 
-            SqlSenderParameters param21 = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteAutoDetectarSucursal");
-            sucursal.PermiteAutoDetectarSucursal = iTools.ConvertToBoolean(((object)param21.Valor).ToString());
+            SqlSenderParameters datoPermiteAutoDetectarSucursal = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteAutoDetectarSucursal");
+            sucursal.PermiteAutoDetectarSucursal = iTools.ConvertToBoolean(((object)datoPermiteAutoDetectarSucursal.Valor).ToString());
 
             sucursal.SucursalesDetectadas = new List<SucursalPersist>();
             if (sucursal.PermiteAutoDetectarSucursal)
@@ -449,8 +449,8 @@ namespace norraRix.Personas.Views
                 sucursal.SucursalesDetectadas = await GetSucursalesDetectadas(icToken, true);
             }
 
-            SqlSenderParameters param22 = Datos.FirstOrDefault(obj => obj.Nombre == "@DTFechaCreacionRostro");
-            sucursal.DTFechaCreacionRostro = param22 == null ? string.Empty : ((object)param22.Valor).ToString();
+            SqlSenderParameters datoFechaCreacionRostro = Datos.FirstOrDefault(obj => obj.Nombre == "@DTFechaCreacionRostro");
+            sucursal.DTFechaCreacionRostro = datoFechaCreacionRostro == null ? string.Empty : ((object)datoFechaCreacionRostro.Valor).ToString();
 
             return sucursal;
         }
@@ -762,9 +762,9 @@ namespace norraRix.Personas.Views
             {
                 LogHelper.WriteLog("Al verificar colleción empresa: No existe. Creando", false);
 
-                bool belready_Empresa = await rekognitionManager.Collection_Crear(myDataLogin.DSRazon_Social);
+                bool creada = await rekognitionManager.Collection_Crear(myDataLogin.DSRazon_Social);
 
-                LogHelper.WriteLog("Al crear colleción empresa: " + (belready_Empresa ? "Creo" : "No Creo"), false);
+                LogHelper.WriteLog("Al crear colleción empresa: " + (creada ? "Creo" : "No Creo"), false);
             }
 
             LogHelper.WriteLog("Al validar login: " + Environment.NewLine + "\tCDPersona: " + loginUsuario.CDPersona, false);

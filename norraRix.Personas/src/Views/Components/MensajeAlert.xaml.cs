@@ -96,7 +96,7 @@ namespace norraRix.Personas.Views.Components
             // The object key and the URL built below must use the same four path parts in the same
             // order. With a message Id of 42 the key ends in ".../42.pdf" and the URL ends with
             // the same key.
-            string logFle = string.Format(
+            string adjuntoKey = string.Format(
                 "{0}/{1}/{2}/{3}.pdf",
                 _nsd.AWS_Bucket_Folder_norraRix(),
                 _loginUser.Empresa.DSRazonSocial,
@@ -105,13 +105,13 @@ namespace norraRix.Personas.Views.Components
 
             iS3Manager _s3Man = new iS3Manager(_nsd.AWS_AK_norraRix(), _nsd.AWS_SK_norraRix(), Amazon.RegionEndpoint.GetBySystemName(_nsd.AWS_sRG_norraRix()));
 
-            var fle = await _s3Man.ReadStream(_nsd.AWS_Bucket_norraRix(), logFle);
+            var fle = await _s3Man.ReadStream(_nsd.AWS_Bucket_norraRix(), adjuntoKey);
 
             // A missing or empty attachment is logged and the page shows only the title, date and
             // text.
             if (fle == null || fle.Length == 0)
             {
-                LogHelper.WriteLog("No pudimos obtener el adjunto --> " + logFle, true, true);
+                LogHelper.WriteLog("No pudimos obtener el adjunto --> " + adjuntoKey, true, true);
                 return;
             }
 

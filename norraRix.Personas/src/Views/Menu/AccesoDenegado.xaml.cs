@@ -22,7 +22,7 @@ namespace norraRix.Personas.Views.Menu
         /// Page whose image source comes from the caller's string and is bound through the page
         /// itself, with the footer fixed below.
         /// </summary>
-        public AccesoDenegado(string Entidad)
+        public AccesoDenegado(string imagen)
         {
             InitializeComponent();
 
@@ -30,7 +30,7 @@ namespace norraRix.Personas.Views.Menu
             BindingContext = this;
             this.SetupUserPage();
 
-            ImageSource = Entidad;
+            ImageSource = imagen;
         }
 
         private string _imageSource;

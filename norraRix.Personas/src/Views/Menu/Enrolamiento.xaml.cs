@@ -208,7 +208,7 @@ namespace norraRix.Personas.Views.Menu
             var empresaRazonSocial = loggedUser.Empresa.DSRazonSocial;
             var sucursalId = sucursal.CDSucursal;
             var permiteFicharSucursal = sucursal.PermiteFichar;
-            var machineName = processMovement.ServerTime.HasValue ? processMovement.ServerTime.Value : processMovement.LocalTime;
+            var processMovementFecha = processMovement.ServerTime.HasValue ? processMovement.ServerTime.Value : processMovement.LocalTime;
 
             LogHelper.WriteLog("Iniciando reconocimiento", consoleOut: true);
             var rekognitionManager = App.GetApp().rekognitionManager;

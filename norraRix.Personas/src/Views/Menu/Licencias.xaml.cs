@@ -33,7 +33,7 @@ namespace norraRix.Personas.Views.Menu
             base.OnAppearing();
 
             // force false lets HomePage return already loaded data; pull-to-refresh passes true.
-            await SetupMessages(force: false);
+            await SetupLicencias(force: false);
         }
 
         protected override void OnDisappearing()
@@ -48,7 +48,7 @@ namespace norraRix.Personas.Views.Menu
             base.OnDisappearing();
         }
 
-        private async Task SetupMessages(bool force)
+        private async Task SetupLicencias(bool force)
         {
             await Spinner.SpinnerRender(ControlGrid);
 
@@ -59,7 +59,7 @@ namespace norraRix.Personas.Views.Menu
             if (misLicencias.FindAll(o => o.Estado.ToUpper() == "PENDIENTE").Count == 0)
             {
                 // Setting IsChecked raises RadioButton_CheckedChanged, which already calls
-                // SelectDocs; the explicit call below still runs so the list is set even if
+                // SelectLicencias; the explicit call below still runs so the list is set even if
                 // neither state changed.
                 RdoTodas.IsChecked = true;
                 RdoPendientes.IsChecked = false;
@@ -70,12 +70,12 @@ namespace norraRix.Personas.Views.Menu
                 RdoPendientes.IsChecked = true;
             }
 
-            SelectDocs();
+            SelectLicencias();
 
             await Spinner.SpinnerRender(ControlGrid, false);
         }
 
-        private void SelectDocs()
+        private void SelectLicencias()
         {
             if (RdoPendientes.IsChecked)
             {
@@ -103,7 +103,7 @@ namespace norraRix.Personas.Views.Menu
 
             Rfh.IsRefreshing = true;
 
-            await SetupMessages(force: true);
+            await SetupLicencias(force: true);
 
             // Stops the pull indicator after the reload, since setting IsRefreshing from code does
             // not clear itself.
@@ -114,7 +114,7 @@ namespace norraRix.Personas.Views.Menu
 
         private void RadioButton_CheckedChanged(object sender, CheckedChangedEventArgs e)
         {
-            SelectDocs();
+            SelectLicencias();
         }
 
         private void ImgButton_Todos(System.Object sender, System.EventArgs e)
@@ -122,7 +122,7 @@ namespace norraRix.Personas.Views.Menu
             RdoTodas.IsChecked = true;
             RdoPendientes.IsChecked = false;
 
-            SelectDocs();
+            SelectLicencias();
         }
 
         private void ImgButton_Pendientes(System.Object sender, System.EventArgs e)
@@ -130,7 +130,7 @@ namespace norraRix.Personas.Views.Menu
             RdoTodas.IsChecked = false;
             RdoPendientes.IsChecked = true;
 
-            SelectDocs();
+            SelectLicencias();
         }
 
         private async void RptTemplate_ItemTapped(System.Object sender, System.EventArgs args)

@@ -28,12 +28,12 @@ namespace norraRix.Personas.Views.Menu
             // The loaded flag keeps a return from the attachment modal, which fires OnAppearing
             // again, from rebuilding the slots and wiping the attachments already picked.
             if (!loaded)
-                await SetupMessages(false);
+                await SetupSolicitud(false);
         }
         protected override void OnDisappearing() { base.OnDisappearing(); }
         #endregion
 
-        async System.Threading.Tasks.Task SetupMessages(bool forceRefresh)
+        async System.Threading.Tasks.Task SetupSolicitud(bool forceRefresh)
         {
             await norraRix.Personas.Extensions.ComponentsExtension.SpinnerRender(Spinner, controlGrid, true, 0);
             var justificaciones = await ((HomePage)App.GetApp().MainPage).GetTipoJustificaciones(forceRefresh);
@@ -175,7 +175,7 @@ namespace norraRix.Personas.Views.Menu
                         if (rsp)
                         {
                             // Removing an attachment puts every field back to the empty-slot
-                            // values used in SetupMessages, including the original id.
+                            // values used in SetupSolicitud, including the original id.
                             item.Id = item.Id_original;
                             item.RtaDestino = "";
                             item.FleDestino = "";
