@@ -172,8 +172,7 @@ namespace norraRix.Personas.Helpers
                     FillColor = Color.FromHex("#88FFC0CB"),
                     StrokeWidth = 5
                 };
-                Circle circle2 = circle;
-                map.MapElements.Add(circle2);
+                map.MapElements.Add(circle);
             }
 
             map.MoveToRegion(MapSpan.FromCenterAndRadius(new Position(currentLatitude, currentLongitude), Distance.FromMeters(displayRadio)));

@@ -345,7 +345,7 @@ namespace norraRix.Personas.Views
                     return false;
                 }
 
-                return true; ;
+                return true;
             }
             catch (Exception ex)
             {

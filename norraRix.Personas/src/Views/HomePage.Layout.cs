@@ -26,7 +26,7 @@ namespace norraRix.Personas.Views
             var menuListView = new Xamarin.Forms.ListView();
             var menuPage = new Xamarin.Forms.ContentPage();
             var inicioPage = new norraRix.Personas.Views.Menu.Inicio();
-            var detailPage = new Xamarin.Forms.NavigationPage((Xamarin.Forms.Page)inicioPage);
+            var detailPage = new Xamarin.Forms.NavigationPage(inicioPage);
             MainListView = menuListView;
             this.SetValue(Xamarin.Forms.Page.TitleProperty, "norraRix");
             this.SetValue(Xamarin.Forms.NavigationPage.HasNavigationBarProperty, false);
@@ -48,9 +48,9 @@ namespace norraRix.Personas.Views
             menuListView.SetValue(Xamarin.Forms.ListView.ItemTemplateProperty, cellTemplate);
             menuPage.SetValue(Xamarin.Forms.ContentPage.ContentProperty, menuListView);
             this.Master = menuPage;
-            detailPage.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, new Xamarin.Forms.Color(255d / 255, 255d / 255, 255d / 255));
+            detailPage.SetValue(Xamarin.Forms.VisualElement.BackgroundColorProperty, Xamarin.Forms.Color.White);
             detailPage.SetValue(Xamarin.Forms.NavigationPage.BarBackgroundColorProperty, new Xamarin.Forms.Color(58d / 255, 58d / 255, 91d / 255));
-            detailPage.SetValue(Xamarin.Forms.NavigationPage.BarTextColorProperty, new Xamarin.Forms.Color(255d / 255, 255d / 255, 255d / 255));
+            detailPage.SetValue(Xamarin.Forms.NavigationPage.BarTextColorProperty, Xamarin.Forms.Color.White);
             this.Detail = detailPage;
         }
 

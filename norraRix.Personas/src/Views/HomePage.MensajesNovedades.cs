@@ -65,8 +65,8 @@ namespace norraRix.Personas.Views
                             { "Origin", user.Empresa.NorraRixConfig.Token.Origin ?? "" },
                             { "Server", user.Empresa.NorraRixConfig.Token.Server ?? "" } };
 
-                        string _params = $"?CDP={user.CDPersona}&TNOT={"Todas"}";
-                        var response = await apiHelper.GetAsync($"{"sDocuments"}{_params}", _headers, new System.Threading.CancellationToken(), 0);
+                        string _params = $"?CDP={user.CDPersona}&TNOT=Todas";
+                        var response = await apiHelper.GetAsync($"sDocuments{_params}", _headers, new System.Threading.CancellationToken(), 0);
                         if (response.Key == HttpStatusCode.OK)
                         {
                             var lista = JsonConvert.DeserializeObject<List<Documento_Persona>>(response.Value);
@@ -158,13 +158,13 @@ namespace norraRix.Personas.Views
                                 obj.Key.ToUpper().EndsWith(".gif".ToUpper()) ||
                                 obj.Key.ToUpper().EndsWith(".png".ToUpper())
                                 ) {
-                                var currentDate = DateTime.UtcNow.AddHours(-3);
+                                var currentDate = DateTimeConstants.currentArgentinianDateTime();
                                 // The query string carries the current local time to the second,
                                 // so each load gets a different URL and image caches do not serve
                                 // an older version of a file replaced under the same key.
                                 string date = currentDate.ToString("yyyyMMddHHmmss");
 
-                                Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj item = new Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj($"https://{keys.AWS_Bucket_iC()}.s3.amazonaws.com/{obj.Key}{"?" + date}", obj);
+                                Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj item = new Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj($"https://{keys.AWS_Bucket_iC()}.s3.amazonaws.com/{obj.Key}?{date}", obj);
 
                                 lista.Add(item);
                             }
@@ -194,10 +194,10 @@ namespace norraRix.Personas.Views
                                     obj.Key.ToUpper().EndsWith(".gif".ToUpper()) ||
                                     obj.Key.ToUpper().EndsWith(".png".ToUpper())
                                     ) {
-                                    var currentDate = DateTime.UtcNow.AddHours(-3);
+                                    var currentDate = DateTimeConstants.currentArgentinianDateTime();
                                     string date = currentDate.ToString("yyyyMMddHHmmss");
 
-                                    Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj item = new Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj($"https://{keys.AWS_Bucket_iC()}.s3.amazonaws.com/{obj.Key}{"?" + date}", obj);
+                                    Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj item = new Dll.Shared.norraRix.MobileApps.iRekognition.iS3Manager.s3Obj($"https://{keys.AWS_Bucket_iC()}.s3.amazonaws.com/{obj.Key}?{date}", obj);
 
                                     lista.Add(item);
                                 }

@@ -175,7 +175,7 @@ namespace norraRix.Personas.Views
 			iRekognitionManager rekognitionClient = App.GetApp().rekognitionManager;
 
 			// Buscando en Rekognition (AWS) la cara en la coleccion de la empresa
-			int? PersonIdReconocido = await rekognitionClient.Collection_Buscar(EmpresaRazonSocial, iRekognitionManager.GetRekognitionImage(new MemoryStream(rekognitionResult.FaceDetail.Resultado.Img)), (float)EmpresaSucursal.ThresholdReconocimiento);
+			int? PersonIdReconocido = await rekognitionClient.Collection_Buscar(EmpresaRazonSocial, iRekognitionManager.GetRekognitionImage(new MemoryStream(rekognitionResult.FaceDetail.Resultado.Img)), EmpresaSucursal.ThresholdReconocimiento);
 			if (!PersonIdReconocido.HasValue)
 			{
 				LogHelper.WriteLog($"No reconocido offline", false, true);

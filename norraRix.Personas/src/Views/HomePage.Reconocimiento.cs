@@ -110,9 +110,9 @@ namespace norraRix.Personas.Views
             var rekognitionManager = App.GetApp().rekognitionManager;
             var reconocimientoMemoryStream = new MemoryStream(rekognitionResult.FaceDetail.Resultado.Img);
             var reconocimiento = iRekognitionManager.GetRekognitionImage(reconocimientoMemoryStream);
-            var perIdReconocido = await rekognitionManager.Collection_Buscar(usuarioEmpresaRazonSocial, reconocimiento, (float)sucursalUsuario.ThresholdReconocimiento);
+            var perIdReconocido = await rekognitionManager.Collection_Buscar(usuarioEmpresaRazonSocial, reconocimiento, sucursalUsuario.ThresholdReconocimiento);
 
-            if (!perIdReconocido.HasValue || !perIdReconocido.HasValue)
+            if (!perIdReconocido.HasValue)
             {
                 LogHelper.WriteLog("No reconocido", forceShow: true);
 
@@ -191,7 +191,7 @@ namespace norraRix.Personas.Views
                 return;
             }
 
-            var list = (System.Data.DataTable)resultado;
+            var list = returnedDataTable;
             var count = list.Rows.Count;
             if (count == 0)
             {

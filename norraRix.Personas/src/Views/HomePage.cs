@@ -147,7 +147,7 @@ namespace norraRix.Personas.Views
                 if (toolbarItems != null && toolbarItems.Count > 0)
                 {
                     string IconSource = await getMsgsIcon(forzar);
-                    ((ToolbarItem)toolbarItems[0]).IconImageSource = ImageSource.FromFile(IconSource);
+                    toolbarItems[0].IconImageSource = ImageSource.FromFile(IconSource);
                 }
             }
             catch (System.Exception ex)

@@ -68,11 +68,11 @@ namespace norraRix.Personas.Views
 
         private async Task FieldSelector()
         {
-            if (string.IsNullOrWhiteSpace(DocumentoEntry.Text) || string.IsNullOrWhiteSpace(DocumentoEntry.Text))
+            if (string.IsNullOrWhiteSpace(DocumentoEntry.Text))
             {
                 DocumentoEntry.Focus();
             }
-            else if (string.IsNullOrWhiteSpace(ClaveEntry.Text) || string.IsNullOrWhiteSpace(ClaveEntry.Text))
+            else if (string.IsNullOrWhiteSpace(ClaveEntry.Text))
             {
                 ClaveEntry.Focus();
             }
@@ -386,38 +386,38 @@ namespace norraRix.Personas.Views
 
             Sucursal sucursal = new Sucursal();
             SqlSenderParameters datoLog = Datos.FirstOrDefault(obj => obj.Nombre == "@Log");
-            sucursal.Log = iTools.ConvertToBoolean(((object)datoLog.Valor).ToString());
+            sucursal.Log = iTools.ConvertToBoolean(datoLog.Valor.ToString());
 
             SqlSenderParameters datoLogDetallado = Datos.FirstOrDefault(obj => obj.Nombre == "@LogDetallado");
-            sucursal.LogDetallado = iTools.ConvertToBoolean(((object)datoLogDetallado.Valor).ToString());
+            sucursal.LogDetallado = iTools.ConvertToBoolean(datoLogDetallado.Valor.ToString());
 
             SqlSenderParameters datoThresholdReconocimiento = Datos.FirstOrDefault(obj => obj.Nombre == "@DSThresholdReconocimiento");
-            if (!iTools.IsNumeric(((object)datoThresholdReconocimiento.Valor).ToString()))
+            if (!iTools.IsNumeric(datoThresholdReconocimiento.Valor.ToString()))
             {
                 datoThresholdReconocimiento.Valor = "0";
             }
             sucursal.ThresholdReconocimiento = Convert.ToInt32(datoThresholdReconocimiento.Valor);
 
             SqlSenderParameters datoCDSucursal = Datos.FirstOrDefault(obj => obj.Nombre == "@CDSucursal");
-            if (!iTools.IsNumeric(((object)datoCDSucursal.Valor).ToString()))
+            if (!iTools.IsNumeric(datoCDSucursal.Valor.ToString()))
             {
                 datoCDSucursal.Valor = "0";
             }
             sucursal.CDSucursal = Convert.ToInt32(datoCDSucursal.Valor);
 
             SqlSenderParameters datoDSSucursal = Datos.FirstOrDefault(obj => obj.Nombre == "@DSSucursal");
-            sucursal.DSSucursal = ((object)datoDSSucursal.Valor).ToString();
+            sucursal.DSSucursal = datoDSSucursal.Valor.ToString();
 
             SqlSenderParameters datoValidarGPS = Datos.FirstOrDefault(obj => obj.Nombre == "@ICValidarGPS");
-            sucursal.ValidarGPS = int.TryParse(((object)datoValidarGPS.Valor).ToString(), out int validarGPS) ? validarGPS : 0;
+            sucursal.ValidarGPS = int.TryParse(datoValidarGPS.Valor.ToString(), out int validarGPS) ? validarGPS : 0;
 
-            string paramLatitudHabilitadaValue = ((object)Datos.FirstOrDefault(obj => obj.Nombre == "@Coordenada1").Valor).ToString();
+            string paramLatitudHabilitadaValue = Datos.FirstOrDefault(obj => obj.Nombre == "@Coordenada1").Valor.ToString();
             if (!iTools.IsDecimal(paramLatitudHabilitadaValue))
             {
                 paramLatitudHabilitadaValue = "0";
             }
             sucursal.LatitudHabilitada = Convert.ToDouble(paramLatitudHabilitadaValue);
-            string paramLongitudHabilitadaValue = ((object)Datos.FirstOrDefault(obj => obj.Nombre == "@Coordenada2").Valor).ToString();
+            string paramLongitudHabilitadaValue = Datos.FirstOrDefault(obj => obj.Nombre == "@Coordenada2").Valor.ToString();
             if (!iTools.IsDecimal(paramLongitudHabilitadaValue))
             {
                 paramLongitudHabilitadaValue = "0";
@@ -425,23 +425,23 @@ namespace norraRix.Personas.Views
             sucursal.LongitudHabilitada = Convert.ToDouble(paramLongitudHabilitadaValue);
 
             SqlSenderParameters datoPrecisionGeolocalizacion = Datos.FirstOrDefault(obj => obj.Nombre == "@PrecisionGeolocalizacion");
-            if (!iTools.IsNumeric(((object)datoPrecisionGeolocalizacion.Valor).ToString()))
+            if (!iTools.IsNumeric(datoPrecisionGeolocalizacion.Valor.ToString()))
             {
                 datoPrecisionGeolocalizacion.Valor = "0";
             }
             sucursal.PrecisionGeoLocalizacion = Convert.ToInt32(datoPrecisionGeolocalizacion.Valor);
 
             SqlSenderParameters datoAutoEnrolarRostro = Datos.FirstOrDefault(obj => obj.Nombre == "@ICHabilitarAutoEnrolarRostro");
-            sucursal.PermiteEnrolar = iTools.ConvertToBoolean(((object)datoAutoEnrolarRostro.Valor).ToString());
+            sucursal.PermiteEnrolar = iTools.ConvertToBoolean(datoAutoEnrolarRostro.Valor.ToString());
 
             SqlSenderParameters datoPermiteFichar = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteFicharDispositivoMovil");
-            sucursal.PermiteFichar = iTools.ConvertToBoolean(((object)datoPermiteFichar.Valor).ToString());
+            sucursal.PermiteFichar = iTools.ConvertToBoolean(datoPermiteFichar.Valor.ToString());
 
             SqlSenderParameters datoPermiteSolicitarLicencia = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteSolicitarLicencia");
-            sucursal.LicenciasHabilitadas = iTools.ConvertToBoolean(((object)datoPermiteSolicitarLicencia.Valor).ToString());
+            sucursal.LicenciasHabilitadas = iTools.ConvertToBoolean(datoPermiteSolicitarLicencia.Valor.ToString());
 
             SqlSenderParameters datoPermiteAutoDetectarSucursal = Datos.FirstOrDefault(obj => obj.Nombre == "@ICPermiteAutoDetectarSucursal");
-            sucursal.PermiteAutoDetectarSucursal = iTools.ConvertToBoolean(((object)datoPermiteAutoDetectarSucursal.Valor).ToString());
+            sucursal.PermiteAutoDetectarSucursal = iTools.ConvertToBoolean(datoPermiteAutoDetectarSucursal.Valor.ToString());
 
             sucursal.SucursalesDetectadas = new List<SucursalPersist>();
             if (sucursal.PermiteAutoDetectarSucursal)
@@ -450,7 +450,7 @@ namespace norraRix.Personas.Views
             }
 
             SqlSenderParameters datoFechaCreacionRostro = Datos.FirstOrDefault(obj => obj.Nombre == "@DTFechaCreacionRostro");
-            sucursal.DTFechaCreacionRostro = datoFechaCreacionRostro == null ? string.Empty : ((object)datoFechaCreacionRostro.Valor).ToString();
+            sucursal.DTFechaCreacionRostro = datoFechaCreacionRostro == null ? string.Empty : datoFechaCreacionRostro.Valor.ToString();
 
             return sucursal;
         }
@@ -564,10 +564,10 @@ namespace norraRix.Personas.Views
 
         public static async Task<KeyValuePair<User, string>> ValidarLogin(string documento, string clave)
         {
-            if (string.IsNullOrWhiteSpace(documento) || string.IsNullOrWhiteSpace(documento))
+            if (string.IsNullOrWhiteSpace(documento))
             { return new KeyValuePair<User, string>(null, null); }
 
-            if (string.IsNullOrWhiteSpace(clave) || string.IsNullOrWhiteSpace(clave))
+            if (string.IsNullOrWhiteSpace(clave))
             { return new KeyValuePair<User, string>(null, null); }
 
             ApiHelper apiHelper = App.GetApp().apiHelper;

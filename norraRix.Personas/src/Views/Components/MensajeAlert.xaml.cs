@@ -145,7 +145,7 @@ namespace norraRix.Personas.Views.Components
             // Blanks the small viewer so that only the enlarged viewer holds the PDF.
             Nav.Source = "about:blank";
 
-            MNav.Source = ComponentsHelper.LoadPdf(fnlDest); ;
+            MNav.Source = ComponentsHelper.LoadPdf(fnlDest);
             MaxView.IsVisible = true;
         }
 
@@ -155,7 +155,7 @@ namespace norraRix.Personas.Views.Components
             // Blanks the enlarged viewer before the small viewer loads the PDF again.
             MNav.Source = "about:blank";
 
-            Nav.Source = ComponentsHelper.LoadPdf(fnlDest); ;
+            Nav.Source = ComponentsHelper.LoadPdf(fnlDest);
             controlGrid.IsVisible = true;
         }
 

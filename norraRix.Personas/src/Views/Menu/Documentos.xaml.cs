@@ -170,7 +170,7 @@ namespace norraRix.Personas.Views.Menu
                             loginUser.Empresa.GuidToken,
                             Dll.Shared.norraRix.MobileApps.Constants.DateTimeConstants
                                 .currentArgentinianDateTime().ToString("yyyyMMddHHmmss"));
-                        var result = await apiHelper.PostAsync("sDocuments" + action, headers, (object)null);
+                        var result = await apiHelper.PostAsync("sDocuments" + action, headers, null);
                         // A failed mark is only logged; the document still opens, and the next
                         // open will try to mark it again.
                         if (result.Key != System.Net.HttpStatusCode.OK)

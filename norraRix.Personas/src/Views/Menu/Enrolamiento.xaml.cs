@@ -214,7 +214,7 @@ namespace norraRix.Personas.Views.Menu
             var rekognitionManager = App.GetApp().rekognitionManager;
             var rekognitionImage = iRekognitionManager.GetRekognitionImage(new System.IO.MemoryStream(rekognitionResult.FaceDetail.Resultado.Img));
 
-            if (await rekognitionManager.Collection_Duplicado(empresaRazonSocial, rekognitionImage, personaEnrolada.PER_ID, (float)sucursal.ThresholdReconocimiento))
+            if (await rekognitionManager.Collection_Duplicado(empresaRazonSocial, rekognitionImage, personaEnrolada.PER_ID, sucursal.ThresholdReconocimiento))
             {
                 LogHelper.WriteLog($"{processMovement.LoggedUserData.AppConfiguration.RepeatedEnrollMessage}. PerId procesado: {personaEnrolada.PER_ID}", isError: true, consoleOut: true);
                 await DisplayAlert(processMovement.LoggedUserData.AppConfiguration.LivenessProofEnrollMessagePopupTitle, processMovement.LoggedUserData.AppConfiguration.RepeatedEnrollMessage, "OK", TiposIconos.Alert, FinalizarEnrolado);

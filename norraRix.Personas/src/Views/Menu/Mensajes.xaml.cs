@@ -178,9 +178,7 @@ namespace norraRix.Personas.Views.Menu
                     if (!msg.Leido)
                     {
                         //Marca mensaje como leido en servidor.
-                        _ = App.GetApp().iTools;
                         ApiHelper apiHelper = App.GetApp().apiHelper;
-                        _ = App.GetApp().iEncripter;
 
                         Models.User u = PreferencesHelper.GetLoginUser();
                         Dictionary<string, string> KeysValue = new Dictionary<string, string>()
