@@ -145,8 +145,6 @@ namespace norraRix.Personas.Droid.Renderers
 			mnSpinner.SetPadding(p / 2, p2 /2, p / 2, p2 / 2);
 			mnSpinner.MaxHeight = scan_width;
 			mnSpinner.MinHeight = scan_width;
-			mnSpinner.MaxHeight = scan_width;
-			mnSpinner.MinHeight = scan_width;
 			mnSpinner.Top = 0;
 			mnSpinner.Visibility = ViewStates.Gone;
 			mnSpinner.SetForegroundGravity(GravityFlags.Center);
@@ -202,7 +200,7 @@ namespace norraRix.Personas.Droid.Renderers
 			// proportion; e.g. 2160/1080 gives 2.00000, and a 1080-wide frame is cropped to 2160
 			// rows.
 			decimal proporcion = Math.Round((decimal)Height / Width, 5);
-			var m = new List<Resultados>();
+			var shots = new List<Resultados>();
 			for (int i = 0; i < loginUser.AppConfiguration.CameraShots; i++)
 			{
 				var r = new Resultados()
@@ -220,16 +218,16 @@ namespace norraRix.Personas.Droid.Renderers
 					tt_labeled_big.Text = (loginUser.AppConfiguration.CameraShots - i).ToString();
 					await Task.Delay(500);
 				}
-				m.Add(r);
+				shots.Add(r);
 			}
 
 			// Ids are assigned in order, so this sort keeps the existing order.
-			m = m.OrderBy(item=>item.Id).ToList();
+			shots = shots.OrderBy(item=>item.Id).ToList();
 			await Task.Delay(loginUser.AppConfiguration.InitialDelay);
 			tt_labeled_big.Visibility = ViewStates.Gone;
 			tt_labeled.SetBackgroundColor(Color.ParseColor("#5A000000"));
 			tt_labeled.SetShadowLayer(1, 1, 1, Color.White);
-			foreach (var item in m.ToList())
+			foreach (var item in shots.ToList())
 			{
 				try
 				{
@@ -242,10 +240,10 @@ namespace norraRix.Personas.Droid.Renderers
 					// Thumbnail is always 250 wide with height kept to aspect; e.g. 1080x2160
 					// gives 250x500.
 					double eh = Math.Round(w / aspectoFoto);
-					var tmb_11 = Bitmap.CreateScaledBitmap(img_origin, w, (int)eh, false);
+					var thumbnailBitmap = Bitmap.CreateScaledBitmap(img_origin, w, (int)eh, false);
 					MemoryStream ms_thumbnail = new MemoryStream();
-					await tmb_11.CompressAsync(Bitmap.CompressFormat.Jpeg, 100, ms_thumbnail);
-					tmb_11.Recycle();
+					await thumbnailBitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, 100, ms_thumbnail);
+					thumbnailBitmap.Recycle();
 					byte[] thumbnail = ms_thumbnail.ToArray();
 
 					int max = loginUser.AppConfiguration.CameraMaxWidth;
@@ -269,7 +267,7 @@ namespace norraRix.Personas.Droid.Renderers
 					item.Height = liveView.Bitmap.Height;
 					item.Thumbnail = thumbnail;
 					img_origin = null;
-					tmb_11 = null;
+					thumbnailBitmap = null;
 					ms_img = null;
 					thumbnail = null;
 					ms_thumbnail = null;
@@ -278,14 +276,14 @@ namespace norraRix.Personas.Droid.Renderers
 				{
 					// A failed shot is removed, so the list can hold fewer than CameraShots items,
 					// or none; iterating a ToList copy keeps Remove from breaking the loop.
-					m.Remove(item);
+					shots.Remove(item);
 				}
 			}
 			mnSpinner.Visibility = ViewStates.Visible;
 			// Preview stops but the camera stays open here; release happens only when the surface
 			// is destroyed.
 			StopCamera(false);
-			return m;
+			return shots;
 		}
 		void StopCamera(bool release)
 		{
@@ -321,50 +319,50 @@ namespace norraRix.Personas.Droid.Renderers
 				sel_camara = (int)loginUser.AppConfiguration.PreferCameraFacing;
 			}
 			camera = Android.Hardware.Camera.Open(sel_camara);
-			var fuck = camera.GetParameters();
+			var parameters = camera.GetParameters();
 			// Ratio as height/width of the surface, compared below against width/height of preview
 			// sizes, which matches a portrait view showing landscape sensor sizes.
 			decimal aspect = Math.Round((decimal)height / width, 5);
 			Size size = null;
-			List<Size> st = new List<Size>();
+			List<Size> sizes;
 			// Preview size picked in falling order of preference: exact size match, same ratio,
 			// ratio not above the view's, then any size; each step takes the widest.
-			st = fuck.SupportedPreviewSizes.Where(s => width == s.Width && height == s.Height)
+			sizes = parameters.SupportedPreviewSizes.Where(s => width == s.Width && height == s.Height)
 							 .OrderByDescending(s => s.Width).ToList();
-			if (st.Count() > 0)
+			if (sizes.Count() > 0)
 			{
-				size = st.FirstOrDefault();
+				size = sizes.FirstOrDefault();
 			}
 			if (size == null)
 			{
-				st = fuck.SupportedPreviewSizes.Where(s => Math.Round((decimal)s.Width / s.Height, 5) == aspect)
+				sizes = parameters.SupportedPreviewSizes.Where(s => Math.Round((decimal)s.Width / s.Height, 5) == aspect)
 							 .OrderByDescending(s => s.Width).ToList();
-				if (st.Count() > 0)
+				if (sizes.Count() > 0)
 				{
-					size = st.FirstOrDefault();
+					size = sizes.FirstOrDefault();
 				}
 			}
 			if (size == null)
 			{
-				st = fuck.SupportedPreviewSizes.Where(s => Math.Round((decimal)s.Width / s.Height, 5) <= aspect)
+				sizes = parameters.SupportedPreviewSizes.Where(s => Math.Round((decimal)s.Width / s.Height, 5) <= aspect)
 							 .OrderByDescending(s => s.Width).ToList();
-				if (st.Count() > 0)
+				if (sizes.Count() > 0)
 				{
-					size = st.FirstOrDefault();
+					size = sizes.FirstOrDefault();
 				}
 			}
 			if (size == null)
 			{
-				st = fuck.SupportedPreviewSizes
+				sizes = parameters.SupportedPreviewSizes
 							 .OrderByDescending(s => s.Width).ToList();
-				if (st.Count() > 0)
+				if (sizes.Count() > 0)
 				{
-					size = st.FirstOrDefault();
+					size = sizes.FirstOrDefault();
 				}
 			}
 			// size is null only if the camera reports no preview sizes, in which case this throws.
-			fuck.SetPreviewSize(size.Width, size.Height);
-			camera.SetParameters(fuck);
+			parameters.SetPreviewSize(size.Width, size.Height);
+			camera.SetParameters(parameters);
 			camera.SetPreviewTexture(surface);
 			// Rotates the preview 90 degrees for portrait display; captured frames come from the
 			// TextureView, so they match what is shown.
