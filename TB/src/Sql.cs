@@ -148,9 +148,9 @@ namespace TB
                     MItem.Proxy = null;
                     MItem.ContentLength = _binaryTemp.Length;
                     MItem.ContentType = "text/xml";
-                    Stream Stream2 = MItem.GetRequestStream();
-                    Stream2.Write(_binaryTemp, 0, _binaryTemp.Length);
-                    Stream2.Close();
+                    Stream requestStream = MItem.GetRequestStream();
+                    requestStream.Write(_binaryTemp, 0, _binaryTemp.Length);
+                    requestStream.Close();
 
                     System.Net.HttpWebResponse _Response = MItem.GetResponse() as System.Net.HttpWebResponse;
                     StreamReader Lector = new StreamReader(_Response.GetResponseStream());
@@ -222,9 +222,9 @@ namespace TB
                     MItem.Proxy = null;
                     MItem.ContentLength = _binaryTemp.Length;
                     MItem.ContentType = "text/xml";
-                    Stream Stream2 = MItem.GetRequestStream();
-                    Stream2.Write(_binaryTemp, 0, _binaryTemp.Length);
-                    Stream2.Close();
+                    Stream requestStream = MItem.GetRequestStream();
+                    requestStream.Write(_binaryTemp, 0, _binaryTemp.Length);
+                    requestStream.Close();
 
                     System.Net.HttpWebResponse _Response = MItem.GetResponse() as System.Net.HttpWebResponse;
                     StreamReader Lector = new StreamReader(_Response.GetResponseStream());
@@ -287,9 +287,9 @@ namespace TB
                     MItem.Proxy = null;
                     MItem.ContentLength = _binaryTemp.Length;
                     MItem.ContentType = "text/xml";
-                    Stream Stream2 = MItem.GetRequestStream();
-                    Stream2.Write(_binaryTemp, 0, _binaryTemp.Length);
-                    Stream2.Close();
+                    Stream requestStream = MItem.GetRequestStream();
+                    requestStream.Write(_binaryTemp, 0, _binaryTemp.Length);
+                    requestStream.Close();
 
                     System.Net.HttpWebResponse _Response = MItem.GetResponse() as System.Net.HttpWebResponse;
                     StreamReader Lector = new StreamReader(_Response.GetResponseStream());
@@ -619,7 +619,7 @@ namespace TB
                     _Response = null;
                     if (!string.IsNullOrEmpty(_Text))
                     {
-                        string parsedContent = JToken.Parse(_Text.ToString()).ToString();
+                        string parsedContent = JToken.Parse(_Text).ToString();
                         SqlReturnParameters Params = JsonConvert.DeserializeObject<SqlReturnParameters>(parsedContent);
                         string parsedReturn = JToken.Parse(Params.Returner.ToString()).ToString();
                         ObjGetBack = JsonConvert.DeserializeObject<System.Data.DataTable>(parsedReturn);
@@ -697,7 +697,7 @@ namespace TB
                     _Response = null;
                     if (!string.IsNullOrEmpty(_Text))
                     {
-                        string parsedContent = JToken.Parse(_Text.ToString()).ToString();
+                        string parsedContent = JToken.Parse(_Text).ToString();
                         SqlReturnParameters Params = JsonConvert.DeserializeObject<SqlReturnParameters>(parsedContent);
                         ObjGetBack = Params.Returner;
                         LOP = JsonConvert.SerializeObject(Params.Lister);
@@ -774,7 +774,7 @@ namespace TB
                     _Response = null;
                     if (!string.IsNullOrEmpty(_Text))
                     {
-                        string parsedContent = JToken.Parse(_Text.ToString()).ToString();
+                        string parsedContent = JToken.Parse(_Text).ToString();
                         SqlReturnParameters Params = JsonConvert.DeserializeObject<SqlReturnParameters>(parsedContent);
                         ObjGetBack = Convert.ToInt32(Params.Returner);
                         LOP = JsonConvert.SerializeObject(Params.Lister);
@@ -949,7 +949,7 @@ namespace TB
                     _Response = null;
                     if (!string.IsNullOrEmpty(_Text))
                     {
-                        string parsedContent = JToken.Parse(_Text.ToString()).ToString();
+                        string parsedContent = JToken.Parse(_Text).ToString();
                         ObjReturn = parsedContent;
                     }
                     else

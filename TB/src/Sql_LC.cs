@@ -627,33 +627,32 @@ namespace TB
             if (oStr == "")
                 return null;
 
-            object[] _pArray = null;
             // Regex.Escape makes the splitter literal; without it the "|" and "*" in the default
             // separator would act as regex operators. A separator at either end yields an empty
             // first or last item.
-            string[] pArray = Regex.Split(oStr, Regex.Escape(splitter));
-            _pArray = new object[pArray.Length];
-            for (int i = 0; i <= pArray.Length - 1; i++)
+            string[] items = Regex.Split(oStr, Regex.Escape(splitter));
+            object[] values = new object[items.Length];
+            for (int i = 0; i <= items.Length - 1; i++)
             {
-                string txt = Convert.ToString(pArray[i]);
+                string txt = items[i];
                 // Quoted items lose their outer quotes, and TRUE/SI and FALSE/NO (any case) become
                 // bools. Everything else stays a string, including integers, and decimal commas
                 // become dots. Example: "'abc'<|*|>si<|*|>3,5<|*|>7" gives { "abc", true, "3.5",
                 // "7" }.
                 if (txt.Length > 1 & txt.StartsWith("'") & txt.EndsWith("'"))
-                    _pArray[i] = txt.Substring(1, txt.Length - 2);
+                    values[i] = txt.Substring(1, txt.Length - 2);
                 else if (txt.ToUpper() == "TRUE" || txt.ToUpper() == "SI")
-                    _pArray[i] = true;
+                    values[i] = true;
                 else if (txt.ToUpper() == "FALSE" || txt.ToUpper() == "NO")
-                    _pArray[i] = false;
+                    values[i] = false;
                 else if (txt.Contains(",") || txt.Contains("."))
-                    _pArray[i] = txt.Replace(",", ".");
+                    values[i] = txt.Replace(",", ".");
                 else if (int.TryParse(txt, out _))
-                    _pArray[i] = txt;
+                    values[i] = txt;
                 else
-                    _pArray[i] = txt;
+                    values[i] = txt;
             }
-            return _pArray;
+            return values;
         }
 
         /// <summary>
@@ -808,7 +807,7 @@ namespace TB
                 // The table name tells the caller the outcome: "RETURN" holds the data, "EMPTY"
                 // means no columns, and "ERROR" means any exception, including a member ObjDLL
                 // lacks at run time.
-                DataTable RETUR_Col = new DataTable("RETURN");
+                DataTable returnTable = new DataTable("RETURN");
 
                 // Recuperamos datos de Columnas
                 int NroCols = ObjDLL.FieldsCount;
@@ -817,18 +816,18 @@ namespace TB
                     for (Int16 i = 0; i <= NroCols - 1; i++)
                     {
                         string _ColN = Convert.ToString(ObjDLL.FieldsIndexName(i));
-                        string vartyp = Convert.ToString(Change_TypesADO_TypesNET((TypesOfColumns)ObjDLL.FieldsIndexType(i)));
+                        string vartyp = Change_TypesADO_TypesNET((TypesOfColumns)ObjDLL.FieldsIndexType(i));
 
                         // Columns Names Not Duplicates if yes we do ColumnNamed#
-                        bool sl = false;
+                        bool nameIsFree = false;
                         // DataColumnCollection.Contains ignores case. Fields "Id", "ID" and "id"
                         // become "Id", "ID#" and "id##".
-                        while (!sl)
+                        while (!nameIsFree)
                         {
-                            if (RETUR_Col.Columns.Contains(_ColN))
+                            if (returnTable.Columns.Contains(_ColN))
                                 _ColN += "#";
                             else
-                                sl = true;
+                                nameIsFree = true;
                         }
 
                         DataColumn DC = new DataColumn(_ColN, Type.GetType(vartyp));
@@ -838,7 +837,7 @@ namespace TB
                         {
                             DC.DateTimeMode = DataSetDateTime.Unspecified; // Específico en .Net En VBA no existe
                         }
-                        RETUR_Col.Columns.Add(DC);
+                        returnTable.Columns.Add(DC);
                     }
 
                     //Recuperamos datos Filas/Records
@@ -853,18 +852,18 @@ namespace TB
                         // Añadimos los registros
                         for (int i = 0; i <= _RecCount - 1; i++)
                         {
-                            DataRow row = RETUR_Col.NewRow();
+                            DataRow row = returnTable.NewRow();
                             // Values are set by the column's final name at index j. Renaming keeps
                             // column order, so index j still matches field j of ObjDLL.
                             for (Int16 j = 0; j <= NroCols - 1; j++)
-                                row[RETUR_Col.Columns[j].ColumnName] = ObjDLL.FieldsIndex(j);
+                                row[returnTable.Columns[j].ColumnName] = ObjDLL.FieldsIndex(j);
 
                             // Agregamos la fila a la tabla
-                            RETUR_Col.Rows.Add(row);
+                            returnTable.Rows.Add(row);
                             ObjDLL.MoveNext();
                         }
                     }
-                    return RETUR_Col;
+                    return returnTable;
                 }
                 else
                     return new DataTable("EMPTY");
@@ -890,19 +889,19 @@ namespace TB
             // Only name, SqlDbType, Direction, Size and Value carry over to each copy. Value is
             // taken as the original holds it when the copy is made. A null element in org throws
             // here.
-            SqlParameter[] NewOne = new SqlParameter[org.Length];
+            SqlParameter[] copies = new SqlParameter[org.Length];
             int j = 0;
             foreach (SqlParameter item in org)
             {
-                SqlParameter _Sql = new SqlParameter(item.ParameterName, item.SqlDbType);
-                _Sql.Direction = item.Direction;
-                _Sql.Size = item.Size;
-                _Sql.Value = item.Value;
+                SqlParameter copy = new SqlParameter(item.ParameterName, item.SqlDbType);
+                copy.Direction = item.Direction;
+                copy.Size = item.Size;
+                copy.Value = item.Value;
 
-                NewOne[j] = _Sql;
+                copies[j] = copy;
                 j++;
             }
-            return NewOne;
+            return copies;
         }
 
         #region Aux_Types_Routines

@@ -35,9 +35,9 @@ namespace TB
             if (_Comun.ValK())
             {
                 this._lps = _lps;
-                var x = Common.GetGlobalVariables();
-                Thread.CurrentThread.CurrentCulture = x;
-                Thread.CurrentThread.CurrentUICulture = x;
+                var culture = Common.GetGlobalVariables();
+                Thread.CurrentThread.CurrentCulture = culture;
+                Thread.CurrentThread.CurrentUICulture = culture;
             }
         }
 
@@ -62,7 +62,7 @@ namespace TB
                             // runs twice, giving mi 100 and ma 999. At qChars 10 the next ma would
                             // be 9999999999, which overflows Convert.ToInt32; that is why 10 and
                             // above take the other branch.
-                            for (int i = 0, loopTo = qChars - 2; i <= loopTo; i++)
+                            for (int i = 0; i <= qChars - 2; i++)
                             {
                                 mi = Convert.ToInt32(Convert.ToString(mi) + "0");
                                 ma = Convert.ToInt32(Convert.ToString(ma) + "9");
@@ -74,8 +74,8 @@ namespace TB
                     // 998. Values from the 10-and-above branch can have fewer digits than qChars,
                     // so Convert_Length left-pads them with zeros. For example, 12 digits with a
                     // draw of 6 gives "000000000006".
-                    int rSeed = rdm.Next(mi, ma);
-                    return Convert_Length(qChars, "0", Convert.ToString(rSeed), false);
+                    int draw = rdm.Next(mi, ma);
+                    return Convert_Length(qChars, "0", Convert.ToString(draw), false);
                 }
 
                 return "";
@@ -322,7 +322,7 @@ namespace TB
                     if (txt.Length > lng)
                         return txt.Substring(0, lng);
                     string newStr = txt;
-                    for (int i = Convert.ToInt32(txt.Length), loopTo = lng - 1; i <= loopTo; i++)
+                    for (int i = txt.Length; i <= lng - 1; i++)
                     {
                         if (!after)
                             newStr = filler + newStr;
@@ -481,7 +481,7 @@ namespace TB
         {
             // Reads pairs of hex digits. With an odd length, the last digit is ignored.
             var bytes = new byte[hexString.Length / 2];
-            for (int i = 0, loopTo = bytes.Length - 1; i <= loopTo; i++)
+            for (int i = 0; i <= bytes.Length - 1; i++)
                 bytes[i] = Convert.ToByte(hexString.Substring(i * 2, 2), 16);
             return Encoding.Unicode.GetString(bytes);
         }
@@ -568,8 +568,7 @@ namespace TB
                 {
                     dStream.Seek(0L, SeekOrigin.Begin);
                     dStream.CopyTo(ms);
-                    byte[] fileBytes = null;
-                    fileBytes = ms.ToArray();
+                    byte[] fileBytes = ms.ToArray();
                     b64 = Convert.ToBase64String(fileBytes, 0, fileBytes.Length);
                 }
             }
@@ -806,7 +805,7 @@ namespace TB
                 string tMAC = "";
                 // Groups pairs with colons: "001A2B3C4D5E" gives "00:1A:2B:3C:4D:5E". An odd
                 // length throws on the last pair, and empty input gives "".
-                for (int i = 0, loopTo = MAC.Length - 1; i <= loopTo; i += 2)
+                for (int i = 0; i <= MAC.Length - 1; i += 2)
                 {
                     if (tMAC == "")
                     {
