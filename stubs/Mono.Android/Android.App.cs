@@ -1,6 +1,6 @@
 // Stand-in for Android.App (Activity, ActivityAttribute), Android.Content (Context, Resources,
 // ColorStateList), Android.OS.Bundle, Android.Runtime.ResourceIdManager and Android.Util.DisplayMetrics:
-// what the head (004) uses. The phone's part (starting an activity and walking it through its
+// what the head (norraRix.Personas.Droid) uses. The phone's part (starting an activity and walking it through its
 // lifecycle) is done by the launcher through the Perform* members.
 using Android.Content.Res;
 using Android.OS;
